@@ -84,6 +84,7 @@ namespace WelraRel.LightsStudio
         Medium,
         High,
         Ultra,
+        Cheapest = -1,
     }
 
     public enum StudioDebugView

@@ -313,6 +313,8 @@ namespace WelraRel.LightsStudio
         internal static readonly int ReceiverCount = Shader.PropertyToID("_LsRecvCount");
         internal static readonly int ReceiverLayers = Shader.PropertyToID("_LsRecvLayers");
         internal static readonly int ReceiverOrders = Shader.PropertyToID("_LsRecvOrders");
+        internal static readonly int Receivers = Shader.PropertyToID("_LsReceivers");
+        internal static readonly int State = Shader.PropertyToID("_LsState");
         internal static readonly int CamOrigin = Shader.PropertyToID("_LsCamOrigin");
         internal static readonly int CamRight = Shader.PropertyToID("_LsCamRight");
         internal static readonly int CamUp = Shader.PropertyToID("_LsCamUp");

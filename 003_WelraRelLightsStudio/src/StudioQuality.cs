@@ -2,11 +2,6 @@ using UnityEngine;
 
 namespace WelraRel.LightsStudio
 {
-    /// <summary>
-    /// Quality of the studio's lit map, from the cheapest level to the most expensive.
-    /// </summary>
-    public enum StudioQuality { Low, Mobile, Medium, High, Ultra }
-
     /// <summary>What a quality level asks of the pass, for StudioQualitySettings.Preset below to build.</summary>
     internal readonly struct StudioQualitySettings
     {

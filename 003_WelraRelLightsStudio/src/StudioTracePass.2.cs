@@ -606,7 +606,7 @@ namespace WelraRel.LightsStudio
             for (var i = 0; i < glass.Count; i++)
             {
                 var panel = glass[i];
-                if (!panel.IsDrawn || panel.placement != StudioGlassPlacement.Front)
+                if (!panel.IsDrawn || panel.placement != StudioGlassPlacement.Upright)
                 {
                     continue;
                 }

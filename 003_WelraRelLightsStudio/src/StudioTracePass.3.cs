@@ -258,6 +258,116 @@ namespace WelraRel.LightsStudio
 			drawn.solid = occluder.IsOpaque;
 			drawn.profile = true;
 		}
+		/// <summary>
+		/// Fills the occluder tables for this frame: what stands on the ground in s_Drawn, with s_Order listing it
+		/// from lowest to tallest; what hangs (Lift, or a Profile's upper part) in s_Lifted, with its span in
+		/// s_LiftedLow..s_LiftedHigh; and how many casters stand up. A bake leaves out occluders not marked Baked.
+		/// </summary>
+		private static void OrderOccluders()
+		{
+			s_DrawnCount = s_LiftedCount = s_Standing = 0;
+			s_LiftedLow = float.MaxValue;
+			s_LiftedHigh = 0f;
+			List<StudioOccluder> occluders = StudioRegistry.Occluders;
+			for (int i = 0; i < occluders.Count; i++)
+			{
+				StudioOccluder occluder = occluders[i];
+				if (!occluder.IsDrawn || StudioRegistry.Baking && !occluder.baked)
+				{
+					continue;
+				}
+				if (occluder.StandsUp)
+				{
+					s_Standing++;
+				}
+				if (occluder.MeshShaped && occluder.ShapeInUse == StudioOccluderShape.Profile)
+				{
+					// The ground part stands as tall as its tallest column; the upper part hangs over its span.
+					Mesh ground = occluder.ProfileMeshes(out Matrix4x4 matrix, out Mesh upper, out float groundTop,
+						out float upperLow, out float upperTop);
+					if (ground != null)
+					{
+						ref DrawnOccluder drawn = ref Next(ref s_Drawn, ref s_DrawnCount);
+						Profiled(ref drawn, occluder, ground, matrix);
+						drawn.height = groundTop;
+					}
+					if (upper != null)
+					{
+						ref DrawnOccluder hanging = ref Next(ref s_Lifted, ref s_LiftedCount);
+						Profiled(ref hanging, occluder, upper, matrix);
+						hanging.lift = upperLow;
+						hanging.height = upperTop - upperLow;
+						s_LiftedLow = Mathf.Min(s_LiftedLow, upperLow);
+						s_LiftedHigh = Mathf.Max(s_LiftedHigh, upperTop);
+					}
+					continue;
+				}
+				bool lifted = occluder.Lifted;
+				ref DrawnOccluder entry = ref lifted ? ref Next(ref s_Lifted, ref s_LiftedCount) : ref Next(ref s_Drawn, ref s_DrawnCount);
+				// A footprint, profile or collider shape draws its mesh; any other shape draws the renderer.
+				Mesh shape = occluder.Shape(out Matrix4x4 at);
+				Renderer target = occluder.MeshShaped ? null : occluder.Target;
+				Bounds box = occluder.Bounds;
+				entry.occluder = occluder;
+				entry.target = target;
+				entry.shape = shape;
+				entry.at = at;
+				entry.middle = box.center;
+				entry.half = box.extents;
+				entry.box = box;
+				// Particles, skinned meshes and SpriteSkin can draw outside the box they report.
+				entry.boxed = !Changing(target);
+				entry.solid = occluder.IsOpaque;
+				entry.height = occluder.height;
+				entry.lift = lifted ? occluder.lift : 0f;
+				if (lifted)
+				{
+					s_LiftedLow = Mathf.Min(s_LiftedLow, occluder.lift);
+					s_LiftedHigh = Mathf.Max(s_LiftedHigh, occluder.Top);
+				}
+			}
+			if (s_LiftedCount == 0)
+			{
+				s_LiftedLow = 0f;
+			}
+			// Ranks follow the sorting order: the lowest Sorting Layer and Order in Layer ranks 1, and an
+			// occluder ranks one above every occluder sorted below it, capped at MaxRank; stored over MaxRank.
+			if (s_RankKeys.Length < s_DrawnCount)
+			{
+				s_RankKeys = new long[s_Drawn.Length];
+			}
+			for (int i = 0; i < s_DrawnCount; i++)
+			{
+				s_RankKeys[i] = RankKey(s_Drawn[i].occluder);
+			}
+			Array.Sort(s_RankKeys, 0, s_DrawnCount);
+			s_Order.Clear();
+			for (int i = 0; i < s_DrawnCount; i++)
+			{
+				int below = Array.BinarySearch(s_RankKeys, 0, s_DrawnCount, RankKey(s_Drawn[i].occluder));
+				while (below > 0 && s_RankKeys[below - 1] == s_RankKeys[below])
+				{
+					below--;
+				}
+				s_Drawn[i].rank = Mathf.Min(below + 1, MaxRank) / (float)MaxRank;
+				s_Order.Add(i);
+			}
+			s_Order.Sort(s_ByHeight);
+		}
+		private static long RankKey(StudioOccluder occluder)
+			=> StudioRegistry.SortKey(SortingLayer.GetLayerValueFromID(occluder.SortingLayer), occluder.SortingOrder);
+		/// <summary>
+		/// The next free entry of an occluder table, cleared; a full table is replaced by one twice as large.
+		/// </summary>
+		private static ref DrawnOccluder Next(ref DrawnOccluder[] table, ref int count)
+		{
+			if (count == table.Length)
+			{
+				Array.Resize(ref table, 2 * table.Length);
+			}
+			table[count] = default;
+			return ref table[count++];
+		}
 		private static float HeightOf(in DrawnOccluder drawn, float texel)
 			=> drawn.profile ? 1f / texel : drawn.height / texel;
 		/// <summary>
@@ -294,6 +404,7 @@ namespace WelraRel.LightsStudio
 				{
 					RasterCommandBuffer cmd = context.cmd;
 					Rect area = new Rect(data.grid.Origin, data.grid.WorldSize);
+					SceneArea scope = new SceneArea { area = area, d = data };
 					List<StudioEmitter> emitters = StudioRegistry.Emitters;
 					// In baked mode, lights are drawn only into a solve.
 					bool lighting = !s_BakedMode || data.solve != null;
@@ -327,9 +438,9 @@ namespace WelraRel.LightsStudio
 					}
 					for (int k = 0; k < s_Order.Count; k++)
 					{
-						if (Cast(in s_Drawn[s_Order[k]], ref data))
+						if (Shows(in s_Drawn[s_Order[k]], ref scope))
 						{
-							CastOne(cmd, in s_Drawn[s_Order[k]], ref data);
+							DrawOccluder(cmd, in s_Drawn[s_Order[k]], ref scope);
 						}
 					}
 					s_Covering.Clear();
@@ -357,11 +468,11 @@ namespace WelraRel.LightsStudio
 					}
 					for (int k = 0; k < s_Order.Count; k++)
 					{
-						if (!s_Covering.Contains(s_Order[k]) || !Cast(in s_Drawn[s_Order[k]], ref data))
+						if (!s_Covering.Contains(s_Order[k]) || !Shows(in s_Drawn[s_Order[k]], ref scope))
 						{
 							continue;
 						}
-						CastOne(cmd, in s_Drawn[s_Order[k]], ref data);
+						DrawOccluder(cmd, in s_Drawn[s_Order[k]], ref scope);
 					}
 					if (!lighting)
 					{

@@ -270,7 +270,7 @@ namespace WelraRel.LightsStudio
                         }
                         // Only Source-tinted panes scatter. Half the scatter is scaled to the
                         // rect's UV extent.
-                        var scatter = pane.tint == StudioGlassTint.Source ? 0.5f * pane.scatter : 0f;
+                        var scatter = pane.tint == StudioGlassTint.SpriteColors ? 0.5f * pane.scatter : 0f;
                         context.cmd.SetGlobalVector(StudioIds.GlassSpread,
                             new Vector4(scatter * (rect.z - rect.x), scatter * (rect.w - rect.y), 0f, 0f));
                         context.cmd.SetGlobalVector(StudioIds.GlassRect, rect);
@@ -392,7 +392,7 @@ namespace WelraRel.LightsStudio
         // Cascaded probe trace
         // ------------------------------------------------------------------------------
 
-        private static TextureHandle Create(RenderGraph graph, int width, int height, UnityEngine.Experimental.Rendering.GraphicsFormat format, string name, bool clear, FilterMode filter = FilterMode.Point)
+        private static TextureHandle Create(RenderGraph graph, int width, int height, UnityEngine.Experimental.Rendering.GraphicsFormat format, string name, bool clear = false, FilterMode filter = FilterMode.Point)
         {
             // The texture is clamped at the edges. When clear is set, it starts transparent black.
             var desc = new TextureDesc(width, height, false, false)
@@ -481,7 +481,7 @@ namespace WelraRel.LightsStudio
                     new Params().With(StudioIds.Cascade, new Vector4(k, cascades, 2f * scale, m_Settings.RaySteps))
                         .With(StudioIds.Sky, sky).With(StudioIds.SkyUp, m_Look.camera.value == StudioCamera.Side ? 1f : 0f)
                         .With(StudioIds.CascadeScale, scale).With(StudioIds.OverheadInfo, CascadeOverhead(in overhead, sky.w))
-                        .With(StudioIds.CascadeThrough, through), extra: lifted ? Lifted : null);
+                        .With(StudioIds.CascadeThrough, through), material: lifted ? Lifted : null);
 
                 prevHandle = cascadeColor;
             }

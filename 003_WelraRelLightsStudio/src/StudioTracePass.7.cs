@@ -9,8 +9,6 @@ namespace WelraRel.LightsStudio
 {
     internal sealed partial class StudioTracePass : ScriptableRenderPass
     {
-        private Material m_Material;
-
         private void Blit(RenderGraph graph, string name, int pass, TextureHandle target, Textures textures,
             Params parameters, TextureHandle second = default, Material material = null)
         {
@@ -80,6 +78,10 @@ namespace WelraRel.LightsStudio
         /// Also not readonly, starting at 8 entries.
         /// </summary>
         private static DrawnOccluder[] s_Lifted = new DrawnOccluder[8];
+        /// <summary>
+        /// Sort keys of the drawn occluders, sorted, for their ranks. Grown with s_Drawn.
+        /// </summary>
+        private static long[] s_RankKeys = new long[64];
         private static readonly HashSet<int> s_Covering = new HashSet<int>();
         private static readonly HashSet<StudioOccluder> s_LetOut = new HashSet<StudioOccluder>();
         private static readonly List<SurfaceDraw> s_SurfaceDraws = new List<SurfaceDraw>();
@@ -108,14 +110,14 @@ namespace WelraRel.LightsStudio
         private static readonly List<Rect> s_PanesInReach = new List<Rect>();
         private static readonly float[] s_LyingHeights = new float[4];
 
-        private static bool Shows(in DrawnOccluder drawn, ref SceneScope scope)
+        private static bool Shows(in DrawnOccluder drawn, ref SceneArea scope)
         {
             // An unboxed occluder skips the map test. Every occluder must still pass the caster
             // filter on sorting layer and order.
             return (!drawn.boxed || OnMap(drawn.box, scope.area)) && scope.d.casters.Matches(drawn.occluder.SortingLayer, drawn.occluder.SortingOrder);
         }
 
-        private static void DrawOccluder(RasterCommandBuffer c, in DrawnOccluder drawn, ref SceneScope scope)
+        private static void DrawOccluder(RasterCommandBuffer c, in DrawnOccluder drawn, ref SceneArea scope)
         {
             StudioOccluder who = drawn.occluder;
             Color tint = who.bounceTint;
@@ -261,16 +263,19 @@ namespace WelraRel.LightsStudio
             public int id2;
             public int id3;
             public int id4;
+            public int id5;
             public Vector4 v0;
             public Vector4 v1;
             public Vector4 v2;
             public Vector4 v3;
             public Vector4 v4;
+            public Vector4 v5;
             public bool f0;
             public bool f1;
             public bool f2;
             public bool f3;
             public bool f4;
+            public bool f5;
 
             public Params With(int id, Vector4 value) => Add(id, value, false);
             /// <summary>
@@ -281,8 +286,8 @@ namespace WelraRel.LightsStudio
 
             private Params Add(int id, Vector4 value, bool isFloat)
             {
-                // Five slots. The sixth and later entries overwrite slot 4, the same way Textures
-                // overwrites its last slot.
+                // Six slots, as many as the cascade blit sets. The seventh and later entries
+                // overwrite slot 5, the same way Textures overwrites its last slot.
                 int entry = count++;
                 switch (entry)
                 {
@@ -290,7 +295,8 @@ namespace WelraRel.LightsStudio
                     case 1: id1 = id; v1 = value; f1 = isFloat; break;
                     case 2: id2 = id; v2 = value; f2 = isFloat; break;
                     case 3: id3 = id; v3 = value; f3 = isFloat; break;
-                    default: id4 = id; v4 = value; f4 = isFloat; break;
+                    case 4: id4 = id; v4 = value; f4 = isFloat; break;
+                    default: id5 = id; v5 = value; f5 = isFloat; break;
                 }
                 return this;
             }
@@ -302,6 +308,7 @@ namespace WelraRel.LightsStudio
                 if (count > 2) Set(id2, v2, f2);
                 if (count > 3) Set(id3, v3, f3);
                 if (count > 4) Set(id4, v4, f4);
+                if (count > 5) Set(id5, v5, f5);
             }
 
             private static void Set(int id, Vector4 value, bool isFloat)

@@ -83,6 +83,31 @@ namespace WelraRel.LightsStudio
             public int layer, order;
         }
 
+        /// <summary>
+        /// Shader passes by role, numbered as in StudioIds. The Lifted ones index the Lifted shader.
+        /// </summary>
+        enum Pass
+        {
+            CascadeWorldLifted = StudioIds.LiftedPassCascade,
+            CascadeWorldFixedLifted = StudioIds.LiftedPassCascadeFixed,
+            CascadeWorld = StudioIds.PassCascade,
+            CascadeWorldFixed = StudioIds.PassCascadeFixed,
+            Resolve = StudioIds.PassResolve,
+            Glass = StudioIds.PassGlass,
+            Mask = StudioIds.PassOverhead,
+            CascadeSolids = StudioIds.PassCascadeSolids,
+        }
+
+        /// <summary>
+        /// What a recorded add or stamp draws with: the previous result, the material and the sampler.
+        /// </summary>
+        struct PassParams
+        {
+            public RTHandle prev;
+            public Material material;
+            public ProfilingSampler profilingSampler;
+        }
+
         void RecordAdd(RenderGraph g, ContextContainer frame, in PassParams p)
         {
             var res = frame.Get<UniversalResourceData>();
@@ -100,10 +125,10 @@ namespace WelraRel.LightsStudio
             {
                 d.material = p.material;
                 d.source = empty ? tPrev : source;
-                // The receiver count arrives as a float in a global vector, so it is rounded to
-                // the nearest integer.
-                d.receivers = empty ? 0 : Mathf.RoundToInt(state.x);
-                d.layers = layers;
+                // A count and a vector name no sorting layers, so this add filters no receivers:
+                // SetReceivers then sends zero layers and binds no layer map.
+                d.receivers = default;
+                d.layers = TextureHandle.nullHandle;
                 // Keeps the pass even when the render graph finds no later reader of its output.
                 b.AllowPassCulling(false);
 				// The color attachment is bound only when the active color texture is valid.

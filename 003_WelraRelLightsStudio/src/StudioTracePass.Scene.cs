@@ -109,7 +109,7 @@ namespace WelraRel.LightsStudio {
             var surfaces = StudioRegistry.Surfaces;
             for (int i = 0; i < surfaces.Count; i++) {
                 var surface = surfaces[i];
-                Add(surface.Target, surface.KindValue, surface.Line);
+                AddSurfaceDraw(surface.Target, surface.KindValue, surface.Line);
             }
 
             var occluders = StudioRegistry.Occluders;
@@ -123,7 +123,7 @@ namespace WelraRel.LightsStudio {
                     continue;
                 }
                 bool cutout = occluder.StandsUp;
-                Add(renderer,
+                AddSurfaceDraw(renderer,
                     cutout ? 1f + occluder.TopRise / 64f : 4f,
                     cutout ? occluder.FootLine : 0);
                 if (!cutout) {
