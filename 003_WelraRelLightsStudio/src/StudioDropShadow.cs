@@ -190,8 +190,8 @@ namespace WelraRel.LightsStudio {
         // World position where the sprite's bottom edge sits at its horizontal middle. Flip is part of the pose, so a caster that turns has its shadow turn with it.
         Vector2 Foot(Sprite art) {
             var b = art.bounds;
-            // With flipY the drawn bottom is the art's max y.
-            return transform.TransformPoint(new Vector3(b.center.x, m_Sprite.flipY ? b.max.y : b.min.y, 0f));
+            // A flip mirrors the art about its pivot: with flipY the drawn bottom is the art's max y, mirrored.
+            return transform.TransformPoint(new Vector3(m_Sprite.flipX ? -b.center.x : b.center.x, m_Sprite.flipY ? -b.max.y : b.min.y, 0f));
         }
 
         void Draw(Sprite art, Vector2 cast, float fade) {

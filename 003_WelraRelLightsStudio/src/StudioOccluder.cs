@@ -141,7 +141,7 @@ namespace WelraRel.LightsStudio
             Mesh bodyShape = m_Body.Shape(this, out matrix);
             return bodyShape;
         }
-        if (ShapeInUse == StudioOccluderShape.Collider) return m_Body.ColliderShape(out matrix);
+        if (ShapeInUse == StudioOccluderShape.Collider || Target == null) return m_Body.ColliderShape(out matrix);
         if (ShapeInUse == StudioOccluderShape.Profile)
         {
             Mesh ground = ProfileMeshes(out matrix, out Mesh above, out _, out _, out _);

@@ -274,7 +274,7 @@ namespace WelraRel.LightsStudio
                         context.cmd.SetGlobalVector(StudioIds.GlassSpread,
                             new Vector4(scatter * (rect.z - rect.x), scatter * (rect.w - rect.y), 0f, 0f));
                         context.cmd.SetGlobalVector(StudioIds.GlassRect, rect);
-                        context.cmd.DrawRenderer(pane.Target, MaterialFor(pane.Target, d.material), 0, (int)Pass.Glass);
+                        context.cmd.DrawRenderer(pane.Target, MaterialFor(pane.Target, d.material), 0, (int)(d.lying ? Pass.GlassLying : Pass.Glass));
                     }
 
                     // The grid's own mapping is restored, because later passes read this global.

@@ -94,6 +94,7 @@ namespace WelraRel.LightsStudio
             CascadeWorldFixed = StudioIds.PassCascadeFixed,
             Resolve = StudioIds.PassResolve,
             Glass = StudioIds.PassGlass,
+            GlassLying = StudioIds.PassGlassLying,
             Mask = StudioIds.PassOverhead,
             CascadeSolids = StudioIds.PassCascadeSolids,
         }
