@@ -46,9 +46,9 @@ namespace WelraRel.LightsStudio.Demo
             m_Clips[Sound.Pop] = LabSounds.Tone("Pop", 0.08f, _ => Mathf.Lerp(560f, 280f, _ / 0.08f), decay: 40f);
             m_Clips[Sound.Switch] = LabSounds.Tone("Switch", 0.07f, _ => 300f, decay: 55f, volume: 0.5f);
 
-            m_Clips[Sound.Chime] = LabSounds.Chord("Chime", 0.9f, 4f, volume: 0.07f, 392f, 494f, 587f);
-            m_Clips[Sound.Big] = LabSounds.Chord("Big", 2.4f, 1.3f, volume: 0.18f, 196f, 247f, 294f, 392f);
-            m_Clips[Sound.Swell] = LabSounds.Chord("Swell", 1.2f, 2.2f, volume: 0.05f, 131f, 196f, 262f);
+            m_Clips[Sound.Chime] = LabSounds.Chord("Chime", 0.9f, 4f, stagger: 0.07f, 392f, 494f, 587f);
+            m_Clips[Sound.Big] = LabSounds.Chord("Big", 2.4f, 1.3f, stagger: 0.18f, 196f, 247f, 294f, 392f);
+            m_Clips[Sound.Swell] = LabSounds.Chord("Swell", 1.2f, 2.2f, stagger: 0.05f, 131f, 196f, 262f);
             // Repeat over 0.44s gives 0.22s at 330 Hz, then 0.22s at 262 Hz, and so on.
             m_Clips[Sound.Alarm] = LabSounds.Tone("Alarm", 0.9f,
                 _ => Mathf.Repeat(_, 0.44f) < 0.22f ? 330f : 262f, decay: 1.5f, volume: 0.4f);
@@ -61,7 +61,7 @@ namespace WelraRel.LightsStudio.Demo
 
             m_Hum = LabSounds.Hum("Hum", 4f, 0.22f, 55f, 110.5f, 165f);
             m_ReactorHum = LabSounds.Hum("Reactor Hum", 4f, 0.32f, 49f, 98f, 147.3f, 196f);
-            m_Wind = LabSounds.Noise("Wind", 6f, 180, 260, k => 0.55f + 0.45f * Mathf.Sin(k * 2f * Mathf.PI), lfo: true, seed: 5);
+            m_Wind = LabSounds.Noise("Wind", 6f, 180, 260, k => 0.55f + 0.45f * Mathf.Sin(k * 2f * Mathf.PI), loop: true, seed: 5);
 
             // Pitch belongs to the source, so setting it retunes any one-shot still sounding
             // there. Rotating over six voices keeps that rare.
@@ -77,7 +77,7 @@ namespace WelraRel.LightsStudio.Demo
             m_Roll = gameObject.AddComponent<AudioSource>();
             // Loops from the start at zero volume. LateUpdate only changes its volume and pitch
             // and never restarts it.
-            m_Roll.clip = LabSounds.Noise("Roll", 2f, 90, 140, _ => 1f, lfo: true, seed: 9);
+            m_Roll.clip = LabSounds.Noise("Roll", 2f, 90, 140, _ => 1f, loop: true, seed: 9);
             m_Roll.loop = true;
             m_Roll.volume = 0f;
             m_Roll.Play();

@@ -152,7 +152,7 @@ namespace WelraRel.LightsStudio.Demo
             StudioFeature feature = StudioFeature.Find();
             // An emitter in a Group, or a scene with no renderer feature, never counts as solved
             // alone.
-            bool solved = e.Group == null && feature != null && feature.emitters == StudioEmitterSolve.Separate;
+            bool solved = e.Group == null && feature != null && feature.emitters == StudioEmitterSolve.EachAlone;
             switch (field)
             {
                 case "shadowStrength":

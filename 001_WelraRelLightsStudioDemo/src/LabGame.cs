@@ -80,7 +80,7 @@ namespace WelraRel.LightsStudio.Demo
             if (start > 0)
             {
                 // A launched room skips the menu and starts in free mode.
-                Begin(true);
+                hud.StartGame(true);
                 Open(Array.Find(rooms, r => r.number == start));
             }
         }
@@ -168,9 +168,9 @@ namespace WelraRel.LightsStudio.Demo
                     foreach (StudioOccluder blocker in room.GetComponentsInChildren<StudioOccluder>(true))
                         if (blocker.lift > 0f) { blocker.height += blocker.lift; blocker.lift = 0f; }
             }
-            m_Feature.compose = StudioCompose.Accumulate;
+            m_Feature.compose = StudioCompose.Screen;
             m_Feature.normalMaps = true;
-            m_Feature.lighting = StudioLighting.Match;
+            m_Feature.lighting = StudioLighting.Realtime;
             m_Feature.reuseStillFrames = true;
             StudioFeature.MarkChanged();
         }

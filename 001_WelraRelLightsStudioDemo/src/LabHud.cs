@@ -273,7 +273,7 @@ namespace WelraRel.LightsStudio.Demo
             return column;
         }
 
-        void StartGame(bool free)
+        internal void StartGame(bool free)
         {
             m_Card.style.display = DisplayStyle.None;
             Game.Begin(free);
@@ -463,7 +463,7 @@ namespace WelraRel.LightsStudio.Demo
             // Only the wish is recorded here. ApplyStudio in the next Update does the actual
             // switching, so the Q key, the button and the settings toggle all go through one path.
             m_LightsStudioWanted = on;
-            LabFeedback.Play(on ? LabFeedback.Sound.Switch : LabFeedback.Sound.Lever, 1f);
+            LabFeedback.Play(on ? LabFeedback.Sound.Switch : LabFeedback.Sound.Low, 1f);
             if (on) m_LightsStudioButton.AddToClassList("sg-on");
             else m_LightsStudioButton.RemoveFromClassList("sg-on");
             Toast(on
@@ -835,7 +835,7 @@ namespace WelraRel.LightsStudio.Demo
             var room = Game != null ? Game.Room : null;
             if (room == null) return;
             // Only the first light of type Sun in the room is used, and inactive ones count.
-            var sun = Array.Find(room.GetComponentsInChildren<StudioLight>(true), l => l.type == StudioLightType.Sun);
+            var sun = Array.Find(room.GetComponentsInChildren<StudioLight>(true), l => l.type == StudioLightType.Directional);
             var day = room.GetComponentInChildren<StudioDayNight>(true);
             if (sun != null)
             {

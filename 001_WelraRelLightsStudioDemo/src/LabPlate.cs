@@ -45,7 +45,7 @@ namespace WelraRel.LightsStudio.Demo
             {
                 m_Pressed = pressed;
                 states.Set(pressed);
-                LabFeedback.Play(pressed ? LabFeedback.Sound.Press : LabFeedback.Sound.Release, pressed ? 0.9f : 1f);
+                LabFeedback.Play(pressed ? LabFeedback.Sound.Thud : LabFeedback.Sound.Click, pressed ? 0.9f : 1f);
                 LabFeedback.Flash(transform.position, new Color(1f, 0.55f, 0.15f), pressed ? 6f : 2f, 2.5f, 0.4f);
                 // Once the game is won, plates no longer move doors.
                 if (game != null && !game.Won) game.SetDoor(door, pressed);

@@ -82,7 +82,7 @@ namespace WelraRel.LightsStudio.Demo
             game.SetDoor(door, true);
             LabFeedback.Play(LabFeedback.Sound.Chime, 1.2f);
             LabFeedback.Flash(transform.position, new Color(0.5f, 1f, 0.5f),
-                radius: 16f, intensity: 5f, amount: 1.1f);
+                range: 16f, intensity: 5f, seconds: 1.1f);
             LabFeedback.Punch(transform, 0.3f, 0.5f);
             m_TrippedAt = Time.time;
             game.hud.Toast("The sensor is lit: the reactor door opens (Studio Probe, On Lit).", LabHud.ToastKind.Good);

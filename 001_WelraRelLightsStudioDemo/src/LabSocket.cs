@@ -54,7 +54,7 @@ namespace WelraRel.LightsStudio.Demo
                 slot != null ? slot.sortingOrder + 1 : order);
             LabFeedback.Play(LabFeedback.Sound.Chime, 0.8f);
             LabFeedback.Flash(transform.position, new Color(0.5f, 1f, 0.9f),
-                radius: 12f, intensity: 5f, amount: 0.9f);
+                range: 12f, intensity: 5f, seconds: 0.9f);
             LabFeedback.Punch(transform, 0.1f, 0.35f);
             LabFeedback.Shake(0.05f, 0.2f);
             // This needs a LabGame in the scene, because Instance is used without a null check.

@@ -15,7 +15,7 @@ namespace WelraRel.LightsStudio.Demo
 
         /// <summary>A sine-ish tone bending over its life: <paramref name="hz"/> is asked for every sample (t in seconds).</summary>
         public static AudioClip Tone(string name, float seconds, Func<float, float> hz, float decay,
-            float triangle = 0f, float attack = 0.006f)
+            float triangle = 0f, float attack = 0.006f, float volume = 1f)
         {
             // Rounded up: 0.3 s gives 13230 samples.
             var count = Mathf.CeilToInt(seconds * Rate);
@@ -37,7 +37,7 @@ namespace WelraRel.LightsStudio.Demo
                 // The envelope is a linear rise over `attack`, then exponential decay, then a 10
                 // ms fade so the clip ends on silence.
                 var env = Mathf.Clamp01(t / attack) * Mathf.Exp(-t * decay) * Mathf.Clamp01((seconds - t) / 0.01f);
-                data[i] = wave * env * 0.55f;
+                data[i] = wave * env * 0.55f * volume;
             }
             // LowPass filters the array in place.
             return Make(name, LowPass(data, 2500f));

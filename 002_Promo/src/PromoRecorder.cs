@@ -237,10 +237,10 @@ namespace Promo
             // This keeps frame count and take timing in step (see seconds * 30 below).
             Time.captureFramerate = 30;
             var feature = StudioFeature.Find();
-            // The current quality is saved, forced to Full for recording, and restored after all
+            // The current quality is saved, forced to Ultra for recording, and restored after all
             // takes.
-            var quality = feature != null ? feature.quality : StudioQuality.Full;
-            if (feature != null) feature.quality = StudioQuality.Full;
+            var quality = feature != null ? feature.quality : StudioQuality.Ultra;
+            if (feature != null) feature.quality = StudioQuality.Ultra;
             var game = LabGame.Instance;
             m_View = game != null ? game.view : Camera.main;
 
@@ -326,6 +326,7 @@ namespace Promo
                 float clear;
                 way = Plan(take.path, centre, player.transform, out clear);
                 Log += $"[{take.name}: {Length(way):0.0} units, {clear:0.00} clear] ";
+                Directory.CreateDirectory("Recordings/Takes");
                 System.IO.File.WriteAllLines("Recordings/Takes/" + take.name + "_way.txt",
                     way.ConvertAll(p => $"{p.x - centre.x:0.000} {p.y - centre.y:0.000}"));
                 // Kinematic, so physics cannot push the avatar off the planned route while Place
@@ -340,13 +341,13 @@ namespace Promo
             Directory.CreateDirectory(folder);
             // Old frames are removed so a shorter take does not leave stale images behind.
             foreach (var old in Directory.GetFiles(folder, "*.jpg")) File.Delete(old);
-            // The loop starts 30 frames early as a warm-up: u stays at 0 (Max(0, i)), so the
+            // The loop starts 30 frames early as a warm-up: u stays at 0, so the
             // camera and avatar hold their start pose while the lighting settles. Those frames are
             // written only for a "_dbg" folder. A take with 0 seconds writes no frames unless it
             // is a "_dbg" take.
             for (var i = -30; i < frames; i++)
             {
-                var u = Mathf.Clamp01(Mathf.Max(0, i) / 30f / take.seconds);
+                var u = i <= 0 ? 0f : Mathf.Clamp01(i / 30f / take.seconds);
                 // SmoothStep eases the camera; z is the orthographic size, not depth.
                 var camera = Vector3.Lerp(take.from, take.to, Mathf.SmoothStep(0f, 1f, u));
                 m_Frame = new Vector3(centre.x + camera.x, centre.y + camera.y, camera.z);

@@ -43,7 +43,7 @@ namespace WelraRel.LightsStudio.Demo
                         m_Cookies[i] = m_Lights[i].cookie;
                         // A 360-degree spot with no cookie draws as a plain circle, leaving only
                         // the falloff to compare.
-                        m_Lights[i].shape = StudioLightShape.Spot;
+                        m_Lights[i].shape = StudioLightShape.Circle;
                         m_Lights[i].spotAngle = 360f;
                         m_Lights[i].cookie = null;
                     }

@@ -46,8 +46,8 @@ public sealed class PassTiming : MonoBehaviour
             FindObjectsInactive.Include, FindObjectsSortMode.None);
         var cam = Camera.main;
         bool quick = Array.IndexOf(Environment.GetCommandLineArgs(), "-quick") >= 0;
-        foreach (var level in quick ? new[] { StudioQuality.Minimum } :
-                new[] { StudioQuality.Minimum, StudioQuality.Standard })
+        foreach (var level in quick ? new[] { StudioQuality.Low } :
+                new[] { StudioQuality.Low, StudioQuality.High })
         {
         feature.quality = level;
         foreach (int number in new[] { 1, 5, 7 })

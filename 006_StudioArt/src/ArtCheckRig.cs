@@ -117,7 +117,7 @@ namespace StudioArt
             // these values. Without a StudioLook it leaves the render settings untouched.
             if (look != null && look.sharedProfile != null && look.sharedProfile.TryGet(out StudioLook grade))
             {
-                grade.view.Override(pixel ? StudioView.Pixel : StudioView.Smooth);
+                grade.view.Override(pixel ? StudioView.PixelArt : StudioView.HD);
                 // The render restated as overrides rather than trusted from the volume's
                 // saved values, so nothing in the scene has to be exactly right. Pixel
                 // quantises light into 5 steps, dithers it and raises the contrast;
@@ -188,7 +188,7 @@ namespace StudioArt
             view.orthographicSize = viewUnits * .5f;
             var feature = StudioFeature.Find();
             if (feature != null)
-                feature.compose = pixel ? StudioCompose.Indexed : StudioCompose.Hdr;
+                feature.compose = StudioCompose.Screen;
         }
 
         public void SetOrbitTime(float seconds) { m_Orbit = seconds; Apply(); }

@@ -52,7 +52,8 @@ namespace UnityEngine
         public static bool isMobilePlatform => false;
         public static int targetFrameRate { get; set; } = -1;
         public static bool runInBackground { get; set; }
-        public static string absoluteURL => "";
+        // The page address of a Web build; the host may set it (e.g. "?room=4") as a browser would.
+        public static string absoluteURL { get; set; } = "";
         public static string dataPath => Path.Combine(Directory.GetCurrentDirectory(), "Data");
         public static RuntimePlatform platform => OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer
             : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
