@@ -188,7 +188,7 @@ namespace StudioArt
             view.orthographicSize = viewUnits * .5f;
             var feature = StudioFeature.Find();
             if (feature != null)
-                feature.compose = StudioCompose.Screen;
+                feature.compose = pixel ? StudioCompose.Materials : StudioCompose.Screen;
         }
 
         public void SetOrbitTime(float seconds) { m_Orbit = seconds; Apply(); }

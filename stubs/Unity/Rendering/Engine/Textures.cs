@@ -12,6 +12,8 @@ namespace UnityEngine
     public class Texture : Object
     {
         internal Color[] m_Pixels;
+        // Until something writes single pixels, a cleared texture is one colour and keeps no array.
+        internal Color m_Uniform;
         int m_Width, m_Height;
         GraphicsFormat m_Format = GraphicsFormat.R8G8B8A8_UNorm;
         public virtual int width { get => m_Width; set => m_Width = value; }
@@ -25,13 +27,17 @@ namespace UnityEngine
 
         protected Texture() { name = ""; }
 
-        // The stored pixels, made (black) on first use and remade when the size changed.
+        // The stored pixels, made (in the last clear colour, else black) on first use and remade when the size changed.
         internal Color[] Pixels
         {
             get
             {
                 int n = Math.Max(width, 0) * Math.Max(height, 0);
-                if (m_Pixels == null || m_Pixels.Length != n) m_Pixels = new Color[n];
+                if (m_Pixels == null || m_Pixels.Length != n)
+                {
+                    m_Pixels = new Color[n];
+                    if (m_Uniform != default) Array.Fill(m_Pixels, m_Uniform);
+                }
                 return m_Pixels;
             }
         }
@@ -42,6 +48,7 @@ namespace UnityEngine
         internal Color Texel(int x, int y, TextureWrapMode mode)
         {
             if (width <= 0 || height <= 0) return Color.clear;
+            if (m_Pixels == null) return m_Uniform;
             return Pixels[Wrap(y, height, mode) * width + Wrap(x, width, mode)];
         }
 
@@ -56,12 +63,18 @@ namespace UnityEngine
             return Color.Lerp(bottom, top, fy);
         }
 
-        internal void Fill(Color color) => Array.Fill(Pixels, color);
+        internal void Fill(Color color) { m_Pixels = null; m_Uniform = color; }
 
         // A Blit: every pixel of this texture samples the source at its own uv * scale + offset.
         internal void CopyFrom(Texture source, Vector2 scale, Vector2 offset)
         {
+            if (source.m_Pixels == null) { Fill(source.m_Uniform); return; }
             var to = Pixels;
+            if (source.width == width && source.height == height && scale == Vector2.one && offset == Vector2.zero)
+            {
+                Array.Copy(source.Pixels, to, to.Length);
+                return;
+            }
             bool bilinear = source.filterMode != FilterMode.Point;
             for (int y = 0; y < height; y++)
                 for (int x = 0; x < width; x++)
@@ -120,7 +133,7 @@ namespace UnityEngine
             this.height = height;
             this.format = format;
             mipmapCount = hasMipMap ? 1 + (int)Math.Floor(Math.Log2(Math.Max(Math.Max(width, height), 1))) : 1;
-            m_Pixels = null;
+            m_Pixels = null; m_Uniform = default;
             return true;
         }
 
@@ -222,7 +235,7 @@ namespace UnityEngine
         public bool useMipMap { get => m_Desc.useMipMap; set => m_Desc.useMipMap = value; }
 
         public bool Create() { m_Created = true; _ = Pixels; return true; }
-        public void Release() { m_Created = false; m_Pixels = null; }
+        public void Release() { m_Created = false; m_Pixels = null; m_Uniform = default; }
         public bool IsCreated() => m_Created;
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default,
