@@ -97,9 +97,10 @@ namespace Example
 
         static void Walk(VisualElement e, string path)
         {
-            if (e == null) return;
+            // What is hidden, or under something hidden, is not seen.
+            if (e == null || e.resolvedStyle.display == DisplayStyle.None || !e.visible) return;
             string key = path + "/" + (string.IsNullOrEmpty(e.name) ? e.GetType().Name : e.name);
-            if (e is TextElement t && t.resolvedStyle.display != DisplayStyle.None)
+            if (e is TextElement t)
             {
                 s_Shown.TryGetValue(key, out string old);
                 if (old != t.text && !string.IsNullOrEmpty(t.text)) Console.WriteLine("[" + key + "] " + t.text);
