@@ -6,7 +6,6 @@
 // swatch's number), `compare N` (hold the HUD's Compare for N frames), `aim X Y` (the pointer over a point of the
 // stand, in world units from its centre), `rows` (every row's value).
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Rendering;
