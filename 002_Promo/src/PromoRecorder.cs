@@ -253,7 +253,7 @@ namespace Promo
 
             if (game != null && !game.Playing)
             {
-                // Calls LabHud's private StartGame by name; renaming that method makes this throw.
+                // Calls LabHud's non-public StartGame by name; renaming that method makes this throw.
                 typeof(LabHud).GetMethod("StartGame", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(game.hud, new object[] { true });
                 yield return Wait(20);
             }

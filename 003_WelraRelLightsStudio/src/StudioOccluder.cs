@@ -119,7 +119,7 @@ namespace WelraRel.LightsStudio
         get
         {
             if (!MeshShaped) return m_Body.Bounds;
-            if (ShapeInUse == StudioOccluderShape.Collider) return m_Body.Collider.bounds;
+            if (ShapeInUse == StudioOccluderShape.Collider || Target == null) return m_Body.Collider.bounds;
             PlaceShape((SpriteRenderer)Target);
             // Starting from the first point with no size keeps the box from reaching out to the
             // origin.
