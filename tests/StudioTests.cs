@@ -284,6 +284,7 @@ public sealed class StudioTests : IDisposable
     public void OccluderShapesAndSignedDistance()
     {
         Stage();
+        Lamp(new Vector2(-3f, 2f));
         var crate = Sprite<StudioOccluder>("Crate", Vector2.zero, 2f, 1f);
         var wall = StudioScene.Add<BoxCollider2D>("Wall", new Vector2(5f, 0f));
         wall.size = new Vector2(1f, 2f);
@@ -422,15 +423,12 @@ public sealed class StudioTests : IDisposable
         var light = Assert.Single(Draws("Studio Direct"), d => d.shaderPass == 10);
         Assert.Equal(8f, ((Vector4)light.Get("_LsLightTarget")).w);
         var boxes = (Vector4[])light.Get("_LsGlassBoxes");
-        // Every pane's box (in texels, padded by one) lies inside one of the eight.
-        var origin = MapTexel(Vector2.zero);
-        float texel = 1f / (Shader.GetGlobalVector(StudioIds.WorldToMap).x * Shader.GetGlobalVector(StudioIds.MapSize).x);
+        // Every pane's centre (in map texels) lies inside one of the eight boxes.
         for (int i = 0; i < 10; i++)
         {
             var c = MapTexel(new Vector2(-4.5f + i, 2f));
             Assert.Contains(boxes, b => b.x <= c.x && b.z >= c.x && b.y <= c.y && b.w >= c.y);
         }
-        Assert.True(texel > 0f && origin.x > 0f);
     }
 
     [Fact]
@@ -548,6 +546,12 @@ public sealed class StudioTests : IDisposable
         lamp.transform.position = new Vector3(1f, 0f, 0f);
         Frames(1);
         Assert.True(Recorded("Studio Direct"));
+        // A change the pass cannot see is marked by hand.
+        Frames(61);
+        Assert.False(Recorded("Studio Direct"));
+        StudioFeature.MarkChanged();
+        Frames(1);
+        Assert.True(Recorded("Studio Direct"));
 
         feature.reuseStillFrames = false;
         Frames(70);
@@ -572,5 +576,598 @@ public sealed class StudioTests : IDisposable
         var tiles = Draws("Studio Shadow Cache");
         Assert.NotEmpty(tiles);
         Assert.All(tiles, d => Assert.Equal(31, d.shaderPass));
+    }
+
+    // ---- Rules: flicker
+
+    [Theory]
+    [InlineData(StudioFlickerPattern.Pulse, 0f, 1f)]          // 1 at whole swings
+    [InlineData(StudioFlickerPattern.Pulse, 0.5f, 0.65f)]     // 0 half way: amount 0.35 dips to 0.65
+    [InlineData(StudioFlickerPattern.Strobe, 0.03f, 1f)]      // on for the first quarter of each 1/6 s
+    [InlineData(StudioFlickerPattern.Strobe, 0.1f, 0.65f)]
+    [InlineData(StudioFlickerPattern.Cycle, 2f, 0.35f)]       // half a 4 s turn of the default curve
+    public void FlickerPatternsAtAMoment(StudioFlickerPattern pattern, float time, float expected)
+    {
+        var flicker = StudioScene.Add<StudioFlicker>("F", Vector2.zero);
+        flicker.pattern = pattern;
+        if (pattern == StudioFlickerPattern.Pulse) flicker.speed = 1f;
+        Assert.Equal(expected, flicker.Evaluate(time), 3);
+    }
+
+    [Fact]
+    public void FlickerNoiseStaysWithinItsAmountAndCycleCurvesAreHeld()
+    {
+        var flicker = StudioScene.Add<StudioFlicker>("F", Vector2.zero);
+        foreach (var pattern in new[] { StudioFlickerPattern.Flame, StudioFlickerPattern.Drift, StudioFlickerPattern.Faulty })
+        {
+            flicker.pattern = pattern;
+            var values = Enumerable.Range(0, 400).Select(i => flicker.Evaluate(i * 0.037f)).ToList();
+            Assert.All(values, v => Assert.InRange(v, 0.65f - 1e-5f, 1f + 1e-5f));
+            Assert.True(values.Max() - values.Min() > 0.05f, pattern.ToString());
+        }
+        flicker.pattern = StudioFlickerPattern.Cycle;
+        flicker.brightness = new AnimationCurve();
+        Assert.Equal(1f, flicker.Evaluate(1.3f));
+        flicker.brightness = AnimationCurve.Constant(0f, 1f, -2f);
+        Assert.Equal(0f, flicker.Evaluate(1.3f));
+        // Tint: time 5, period 4, phase 0.25 is half a turn, and the alpha is 1 whatever the gradient's.
+        flicker.phase = 0.25f;
+        flicker.tint = new Gradient();
+        flicker.tint.SetKeys(new[] { new GradientColorKey(new Color(1f, 0f, 0f), 0f), new GradientColorKey(new Color(0f, 0f, 1f), 1f) },
+            new[] { new GradientAlphaKey(0.2f, 0f), new GradientAlphaKey(0.2f, 1f) });
+        Assert.Equal(new Color(0.5f, 0f, 0.5f, 1f), flicker.EvaluateTint(5f));
+        flicker.pattern = StudioFlickerPattern.Pulse;
+        Assert.Equal(Color.white, flicker.EvaluateTint(5f));
+    }
+
+    // ---- Rules: day and night
+
+    [Fact]
+    public void DayNightClockWrapsAndNoonIsTakenFromTheSunOnce()
+    {
+        var sun = StudioScene.Add<StudioLight>("Sun", Vector2.zero);
+        sun.type = StudioLightType.Directional;
+        sun.transform.rotation = Quaternion.Euler(0f, 0f, 30f);
+        var day = StudioScene.Add<StudioDayNight>("Day", Vector2.zero);
+        day.time = 0.9f;
+        day.Advance(24f);                     // a fifth of the 120 s day
+        Assert.Equal(0.1f, day.time, 4);
+
+        // The sun at 30° at dusk, counterclockwise: noon is -60°, so at noon it stands at 300°.
+        day.time = 0.75f;
+        day.sun = sun;
+        day.Apply();
+        day.time = 0.5f;
+        day.Apply();
+        Assert.Equal(300f, sun.transform.eulerAngles.z, 2);
+        Assert.Equal(6f, sun.intensity, 3);
+        day.time = 0.1f;
+        day.Apply();
+        Assert.Equal(0f, sun.intensity);
+
+        // Clockwise the same dusk gives noon at 30 + 90 = 120°.
+        sun.transform.rotation = Quaternion.Euler(0f, 0f, 30f);
+        var other = StudioScene.Add<StudioDayNight>("Other", Vector2.zero);
+        other.clockwise = true;
+        other.time = 0.75f;
+        other.sun = sun;
+        other.Apply();
+        other.time = 0.5f;
+        other.Apply();
+        Assert.Equal(120f, sun.transform.eulerAngles.z, 2);
+    }
+
+    [Fact]
+    public void DayNightKeepsItsVolumeToAZone()
+    {
+        var zone = StudioScene.Add<StudioZone>("Court", new Vector2(3f, 1f));
+        zone.size = new Vector2(8f, 6f);
+        var day = StudioScene.Add<StudioDayNight>("Day", Vector2.zero);
+        day.transform.localScale = new Vector3(2f, 2f, 1f);
+        day.zone = zone;
+        day.Apply();
+        var volume = day.GetComponentInChildren<Volume>(true);
+        Assert.False(volume.isGlobal);
+        var box = volume.GetComponent<BoxCollider>();
+        // Width 8 under a scale of 2: a box of 4, placed at the zone's centre.
+        Assert.Equal(new Vector3(4f, 3f, 1e4f), box.size);
+        Assert.Equal(new Vector3(3f, 1f, 0f), volume.transform.position);
+        day.zone = null;
+        day.Apply();
+        Assert.True(volume.isGlobal);
+        Assert.False(box.enabled);
+    }
+
+    // ---- Rules: zones and the registry
+
+    [Fact]
+    public void ZoneCountsBoundsByTheZonesInView()
+    {
+        var lamp = StudioScene.Add<StudioLight>("Lamp", new Vector2(50f, 0f));
+        var view = new Rect(-5f, -5f, 10f, 10f);
+        StudioZone.ForView(new List<StudioZone>(), view);
+        Assert.True(StudioZone.Counts(lamp, new List<StudioZone>(), out var all));
+        Assert.Equal(new Rect(-1e7f, -1e7f, 2e7f, 2e7f), all);
+
+        var a = StudioScene.Add<StudioZone>("A", new Vector2(-4f, 0f));
+        var b = StudioScene.Add<StudioZone>("B", new Vector2(4f, 0f));
+        a.size = b.size = new Vector2(4f, 4f);
+        a.lights = b.lights = new[] { lamp };
+        var zones = new List<StudioZone> { a, b };
+        StudioZone.ForView(zones, view);
+        Assert.True(StudioZone.Counts(lamp, zones, out var bounds));
+        Assert.Equal(Rect.MinMaxRect(-6f, -2f, 6f, 2f), bounds);
+        // A view with no zone in it: the box left is an empty one at its centre, and nothing counts.
+        StudioZone.ForView(zones, new Rect(20f, 20f, 2f, 2f));
+        Assert.Equal(new Rect(21f, 21f, 0f, 0f), StudioZone.VisibleBounds);
+        Assert.False(StudioZone.Counts(lamp, zones, out _));
+        // The first zone in view replaces the box an earlier view left.
+        StudioZone.ForView(zones, new Rect(3f, -1f, 1f, 1f));
+        Assert.Equal(b.Area, StudioZone.VisibleBounds);
+    }
+
+    [Fact]
+    public void RegistrySortsByLayerThenOrderAndAChangeDropsTheFilter()
+    {
+        Assert.Equal(8_589_934_587L, StudioRegistry.SortKey(2, -5));
+        Assert.True(StudioRegistry.SortKey(1, int.MaxValue) < StudioRegistry.SortKey(2, int.MinValue));
+
+        var members = new StudioMembers<StudioLight>();
+        var one = StudioScene.Add<StudioLight>("One", Vector2.zero);
+        var two = StudioScene.Add<StudioLight>("Two", Vector2.zero);
+        members.Add(one);
+        members.Filter(l => l == one);
+        Assert.Equal(new[] { one }, members.View);
+        members.Add(two);
+        Assert.Equal(new[] { one, two }, members.View);
+    }
+
+    // ---- Rules: the probe
+
+    [Theory]
+    [InlineData(false, 0.5f, true)]    // lit at Lit Above
+    [InlineData(false, 0.4f, false)]
+    [InlineData(true, 0.3f, true)]     // between the two it stays lit
+    [InlineData(true, 0.25f, false)]   // dark at Dark Below
+    public void ProbeLitHasHysteresis(bool was, float brightness, bool expected) =>
+        Assert.Equal(expected, StudioProbe.NowLit(was, brightness, 0.5f, 0.25f));
+
+    [Fact]
+    public void BoundsProbeReadsAGridAndJudgesTheShareLit()
+    {
+        // An 8×8 map over 0..8 world units: texel = floor(world).
+        var map = new RenderTexture(8, 8, 0, GraphicsFormat.R32G32B32A32_SFloat);
+        map.Create();
+        Shader.SetGlobalTexture(StudioIds.Map, map);
+        Shader.SetGlobalVector(StudioIds.WorldToMap, new Vector4(1f / 8f, 1f / 8f, 0f, 0f));
+        var probe = Sprite<StudioProbe>("Crate", new Vector2(1.5f, 1.5f), 3f, 3f);
+        probe.area = StudioProbeArea.Bounds;
+        probe.interval = 0f;
+
+        // n = 3 over 0..3 reads texels 0, 1 and 2 on each axis.
+        void Light(int litTexels)
+        {
+            var page = new Texture2D(8, 8, TextureFormat.RGBAFloat, false, true);
+            var pixels = new Color[64];
+            Array.Fill(pixels, new Color(-4f, -4f, -4f));
+            for (int i = 0; i < litTexels; i++) pixels[(i / 3) * 8 + i % 3] = Color.white;
+            page.SetPixels(pixels);
+            page.filterMode = FilterMode.Point;
+            Graphics.Blit(page, map);
+            Frames(1);
+        }
+        Light(5);
+        Assert.True(probe.IsLit);
+        Assert.Equal(5f / 9f, probe.LitFraction, 4);
+        // Negative texels count as none in the mean.
+        Assert.Equal(5f / 9f, probe.Light.r, 4);
+        Light(4);
+        Assert.True(probe.IsLit);
+        Light(3);
+        Assert.False(probe.IsLit);
+    }
+
+    [Fact]
+    public void BoundsProbesWithTooFewSamplesShareTheRow()
+    {
+        var map = new RenderTexture(8, 8, 0, GraphicsFormat.R32G32B32A32_SFloat);
+        map.Create();
+        Shader.SetGlobalTexture(StudioIds.Map, map);
+        Shader.SetGlobalVector(StudioIds.WorldToMap, new Vector4(1f / 8f, 1f / 8f, 0f, 0f));
+        // Five probes set to one sample from code read 2×2 each: 20 texels in the shared row.
+        var probes = Enumerable.Range(0, 5).Select(i =>
+        {
+            var p = Sprite<StudioProbe>("P" + i, new Vector2(1f + i, 1f));
+            p.area = StudioProbeArea.Bounds;
+            p.samples = 1;
+            return p;
+        }).ToList();
+        Frames(1);
+        Assert.All(probes, p => Assert.True(p.HasReading));
+    }
+
+    // ---- Rules: sight
+
+    [Theory]
+    [InlineData(0f, 9f, false)]      // past the range
+    [InlineData(0f, 5f, true)]
+    [InlineData(3f, 3.5f, false)]    // 45° off up, outside a 60° field
+    [InlineData(0.5f, 0.5f, true)]   // inside the near radius every way is seen
+    public void SightSeesWithinRangeAndField(float x, float y, bool seen)
+    {
+        var sight = StudioScene.Add<StudioSight>("Eye", Vector2.zero);
+        sight.fieldOfView = 60f;
+        Assert.Equal(seen, sight.Sees(new Vector2(x, y)));
+    }
+
+    [Fact]
+    public void SightMemoryTextureSizeAndLoadsOfAnotherSize()
+    {
+        var sight = StudioScene.Add<StudioSight>("Eye", Vector2.zero);
+        sight.exploredArea = new Rect(0f, 0f, 10.1f, 64f);
+        Assert.Equal(41, sight.ExploredTexture.width);
+        Assert.Equal(256, sight.ExploredTexture.height);
+
+        // Bad data leaves the memory as it was.
+        sight.LoadExplored(new byte[] { 1, 0, 0, 0, 1, 0, 0, 0 });
+        Assert.Null(sight.SaveExplored());
+        // A saved memory of another size is scaled into the texture; the copy waits for a read back.
+        var saved = new byte[8 + 4];
+        BitConverter.GetBytes(2).CopyTo(saved, 0);
+        BitConverter.GetBytes(2).CopyTo(saved, 4);
+        saved[8] = saved[9] = saved[10] = saved[11] = 255;
+        sight.LoadExplored(saved);
+        Assert.False(sight.IsExplored(new Vector2(5f, 5f)));
+        sight.RefreshExplored();
+        Assert.True(sight.IsExplored(new Vector2(5f, 5f)));
+        Assert.Equal(1f, sight.ExploredFraction);
+        Assert.Equal(8 + 41 * 256, sight.SaveExplored().Length);
+    }
+
+    // ---- Rules: line of sight
+
+    [Fact]
+    public void LineOfSightRisesOverOccludersAndLetsLightsPassWhatTheyIgnore()
+    {
+        var wall = Sprite<StudioOccluder>("Wall", new Vector2(2f, 0f), 0.5f, 4f);
+        wall.height = 1f;
+        wall.lift = 0.5f;
+        var lamp = StudioScene.Add<StudioLight>("Lamp", Vector2.zero);
+        Vector2 from = Vector2.zero, to = new Vector2(4f, 0f);
+        Assert.False(StudioLineOfSight.Clear(from, to, 1f, null, 0f));
+        // Under the lifted occluder, or rising above its top before it, the line passes.
+        Assert.True(StudioLineOfSight.Clear(from, to, 0.2f, null, 0f));
+        Assert.True(StudioLineOfSight.Clear(from, to, 1f, null, 0.5f));
+        // An end inside the occluder: it is the thing seen.
+        Assert.True(StudioLineOfSight.Clear(from, new Vector2(2f, 0f), 1f, null, 0f));
+        lamp.ignoreOccluders = new[] { wall };
+        Assert.True(StudioLineOfSight.Clear(from, to, 1f, lamp, 0f));
+        lamp.ignoreOccluders = null;
+        lamp.shadowFilter = new StudioSpriteFilter { enabled = true, orderChoice = StudioOrderChoice.One, orders = new Vector2Int(5, 0) };
+        Assert.True(StudioLineOfSight.Clear(from, to, 1f, lamp, 0f));
+        // A see-through sprite does not block.
+        lamp.shadowFilter = StudioSpriteFilter.Everything;
+        wall.GetComponent<SpriteRenderer>().color = new Color(1f, 1f, 1f, 0.2f);
+        Assert.True(StudioLineOfSight.Clear(from, to, 1f, lamp, 0f));
+    }
+
+    // ---- Rules: occluder and body geometry
+
+    [Fact]
+    public void OccluderQuadIsCounterclockwiseFromNearestMinusX()
+    {
+        var crate = Sprite<StudioOccluder>("Crate", new Vector2(1f, 1f), 2f, 1f);
+        crate.transform.rotation = Quaternion.Euler(0f, 0f, 90f);
+        Assert.True(crate.TryGetQuad(out var a, out var b, out var c, out var d));
+        var corners = new[] { a, b, c, d };
+        Assert.Equal(new Vector2(0.5f, 0f), Round(a));
+        for (int i = 0; i < 4; i++)
+        {
+            Vector2 u = corners[i] - new Vector2(1f, 1f), v = corners[(i + 1) % 4] - new Vector2(1f, 1f);
+            Assert.True(u.x * v.y - u.y * v.x > 0f);
+        }
+        crate.shape = StudioOccluderShape.Collider;
+        crate.gameObject.AddComponent<BoxCollider2D>();
+        crate.enabled = false;
+        crate.enabled = true;
+        Assert.False(crate.TryGetQuad(out _, out _, out _, out _));
+    }
+
+    static Vector2 Round(Vector2 v) => new Vector2((float)Math.Round(v.x, 3), (float)Math.Round(v.y, 3));
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void TriangulateCutsAnySimplePathIntoNMinusTwo(bool clockwise)
+    {
+        var l = new[] { new Vector3(0, 0), new Vector3(2, 0), new Vector3(2, 1), new Vector3(1, 1), new Vector3(1, 2), new Vector3(0, 2) };
+        if (clockwise) Array.Reverse(l);
+        var tris = new List<int>();
+        StudioBody.Triangulate(l, tris);
+        Assert.Equal(12, tris.Count);
+        float area = 0f;
+        for (int i = 0; i < tris.Count; i += 3)
+        {
+            Vector3 a = l[tris[i]], b = l[tris[i + 1]], c = l[tris[i + 2]];
+            area += Mathf.Abs((b.x - a.x) * (c.y - a.y) - (b.y - a.y) * (c.x - a.x)) / 2f;
+        }
+        Assert.Equal(3f, area, 4);
+        // A flat corner is dropped without a triangle.
+        StudioBody.Triangulate(new[] { new Vector3(0, 0), new Vector3(1, 0), new Vector3(2, 0), new Vector3(2, 2), new Vector3(0, 2) }, tris);
+        Assert.Equal(6, tris.Count);
+    }
+
+    // ---- Rules: drop shadow
+
+    [Fact]
+    public void DropShadowFadesOverTheLastQuarterOfRangeAndNeedsAnOffset()
+    {
+        var caster = Sprite<StudioDropShadow>("Post", Vector2.zero, 1f, 2f);
+        var lamp = StudioScene.Add<StudioLight>("Lamp", new Vector2(-7f, -1f));
+        lamp.range = 8f;
+        lamp.height = 3f;
+        caster.height = 1f;
+        caster.from = lamp;
+        caster.Refresh();
+        var block = new MaterialPropertyBlock();
+        caster.Shadow.GetPropertyBlock(block);
+        Assert.Equal(caster.strength * 0.5f, block.GetVector(Shader.PropertyToID("_Color")).w, 4);
+        Assert.Equal(3.5f, caster.Cast.x, 3);   // 1 × 7 / (3 − 1)
+
+        lamp.transform.position = new Vector3(-8f, -1f, 0f);
+        caster.Refresh();
+        Assert.False(caster.IsDrawn);
+        Assert.Equal(Vector2.zero, caster.Cast);
+        caster.from = null;
+        caster.offset = Vector2.zero;
+        caster.Refresh();
+        Assert.False(caster.IsDrawn);
+    }
+
+    // ---- Rules: stamps, surfaces
+
+    [Fact]
+    public void StampTakesItsSpritesRectAndFlipAndShowsByBlend()
+    {
+        var sheet = new Texture2D(256, 128);
+        var sr = StudioScene.Add<SpriteRenderer>("Spark", Vector2.zero);
+        sr.sprite = UnityEngine.Sprite.Create(sheet, new Rect(64f, 0f, 32f, 32f), new Vector2(0.5f, 0.5f), 32f);
+        sr.flipX = true;
+        var stamp = sr.gameObject.AddComponent<StudioStamp>();
+        stamp.useSpriteRenderer = true;
+        Assert.True(stamp.Prepare(out var box, out var mesh));
+        // (0.25, 0, 0.125, 0.25) on the sheet, with u swapped by the flip.
+        Assert.Equal(new Vector2(0.375f, 0f), mesh.uv[0]);
+        Assert.Equal(new Vector2(0.25f, 0.25f), mesh.uv[2]);
+        Assert.Equal(new Vector3(1f, 1f, 0f), box.size);
+        Assert.Same(sheet, stamp.Picture);
+
+        stamp.color = Color.black;
+        Assert.False(stamp.Prepare(out _, out _));
+        stamp.blend = StudioStampBlend.Darken;
+        Assert.True(stamp.Shows);
+        // The pool: alpha 255 at the centre, about 143 half way out, 0 at the rim.
+        var pool = StudioStamp.Pool;
+        Assert.InRange(((Color32)pool.GetPixel(32, 32)).a, 254, 255);
+        Assert.True(((Color32)pool.GetPixel(47, 32)).a > 143 && ((Color32)pool.GetPixel(48, 32)).a < 143);
+        Assert.Equal(0, ((Color32)pool.GetPixel(0, 0)).a);
+    }
+
+    [Theory]
+    [InlineData(StudioSurfaceKind.Face, 0f, 1f, 0f)]                    // straight: its bottom
+    [InlineData(StudioSurfaceKind.Face, 26.565f, 6.125f, -1f)]          // slope 0.5 through the lowest corner (2, 0)
+    [InlineData(StudioSurfaceKind.Face, -26.565f, 5.875f, 2f)]
+    [InlineData(StudioSurfaceKind.Floor, 0f, 2f, 2f)]                   // its top
+    public void SurfaceKindAndLine(StudioSurfaceKind kind, float turn, float value, float line)
+    {
+        var surface = Sprite<StudioSurface>("Face", new Vector2(3f, 1f), 2f, 2f);
+        surface.kind = kind;
+        surface.turn = turn;
+        Assert.Equal(value, surface.KindValue, 3);
+        Assert.Equal(line, surface.Line, 3);
+    }
+
+    // ---- Rules: quality, formats, camera state, shadow tiles, grid, filters
+
+    [Fact]
+    public void AutoQualityWaitsOutHitchesStepsDownAndRests()
+    {
+        const float budget = 1f / 60f;
+        var auto = new StudioAutoQuality(StudioQuality.High);
+        // One long hitch counts 4 budgets at most.
+        Assert.False(auto.Tick(10f, budget));
+        Assert.Equal(StudioQuality.High, auto.Level);
+        // 2 s over budget steps down once; then 3 s of frames go unjudged.
+        int frames = 0;
+        while (!auto.Tick(0.05f, budget)) frames++;
+        Assert.Equal(StudioQuality.Medium, auto.Level);
+        Assert.InRange(frames, 30, 40);
+        for (int i = 0; i < 59; i++) Assert.False(auto.Tick(0.05f, budget));
+        // Frames within budget pay back half their time.
+        var low = new StudioAutoQuality(StudioQuality.Low);
+        for (int i = 0; i < 100; i++) Assert.False(low.Tick(0.05f, budget));
+        Assert.Equal(StudioQuality.Low, low.Level);
+    }
+
+    [Theory]
+    [InlineData(true, 2048, false, StudioQuality.Low)]
+    [InlineData(true, 4096, false, StudioQuality.Mobile)]
+    [InlineData(false, 8192, true, StudioQuality.Medium)]
+    [InlineData(false, 8192, false, StudioQuality.High)]
+    public void AutoQualityGuessesFromThePlatform(bool handheld, int memory, bool integrated, StudioQuality expected) =>
+        Assert.Equal(expected, StudioAutoQuality.Guess(handheld, memory, integrated));
+
+    [Theory]
+    [InlineData("Intel(R) UHD Graphics 620", true)]
+    [InlineData("Intel(R) Arc(TM) A770", false)]
+    [InlineData("AMD Radeon(TM) Graphics", true)]
+    [InlineData("Radeon RX Vega 56", false)]
+    [InlineData("NVIDIA GeForce RTX 3060", false)]
+    public void AutoQualityKnowsIntegratedGpus(string name, bool integrated) =>
+        Assert.Equal(integrated, StudioAutoQuality.IsIntegrated(name));
+
+    [Theory]
+    [InlineData(90, 1, 144.0, 90f)]       // a set target wins, uncapped
+    [InlineData(-1, 2, 144.0, 60f)]       // 144 Hz at VSync 2 is 72, capped to 60
+    [InlineData(-1, 2, 100.0, 50f)]
+    [InlineData(-1, 0, 144.0, 60f)]
+    public void AutoQualityTargetRate(int target, int vSync, double refresh, float expected) =>
+        Assert.Equal(expected, StudioAutoQuality.TargetRate(target, vSync, refresh));
+
+    [Fact]
+    public void QualityPresetsAndTheirPixelsPerTexel()
+    {
+        var low = StudioQualitySettings.Preset(StudioQuality.Low);
+        Assert.Equal((0.25f, 8, 2, 128, 1, 24f), (low.Resolution, low.RaySteps, low.FixedCascades, low.FarFieldResolution, low.ShadowRays, low.MaxTexelsPerUnit));
+        Assert.Equal(2, low.PixelsPerTexel);
+        var custom = StudioQualitySettings.Preset(StudioQuality.Custom);
+        Assert.Equal((0.5f, 24, 8, 64f), (custom.Resolution, custom.RaySteps, custom.ShadowRays, custom.MaxTexelsPerUnit));
+        Assert.Equal(1, custom.PixelsPerTexel);
+        Assert.False(StudioQualitySettings.Preset(StudioQuality.Ultra).HalfResolutionBounce);
+    }
+
+    [Fact]
+    public void FormatExactFormsFallBackToTheirCompactSiblings()
+    {
+        StudioFormats.Resolve((f, u) => f != GraphicsFormat.R32G32_SFloat && f != GraphicsFormat.R32G32B32A32_SFloat);
+        Assert.Equal(GraphicsFormat.R16G16_SFloat, StudioFormats.PairExact);
+        Assert.Equal(GraphicsFormat.R16G16B16A16_SFloat, StudioFormats.TwoPairsExact);
+        // Only the pair and the four masks ask for Linear.
+        StudioFormats.Resolve((f, u) => (u & GraphicsFormatUsage.Linear) == 0 || f == GraphicsFormat.R16G16B16A16_SFloat || f == GraphicsFormat.R32G32_SFloat);
+        Assert.Equal(GraphicsFormat.R32G32_SFloat, StudioFormats.Pair);
+        Assert.Equal(GraphicsFormat.None, StudioFormats.FourMasks);
+        Assert.True(StudioFormats.Supported);
+    }
+
+    [Fact]
+    public void CameraStateSettlesOnTheSixtyFirstSamePrint()
+    {
+        var state = new StudioCameraState();
+        for (int i = 0; i < 60; i++) Assert.False(state.Settle(7));
+        Assert.True(state.Settle(7));
+        Assert.True(state.Still);
+        Assert.False(state.Settle(8));
+        for (int i = 0; i < 70; i++) Assert.False(state.Settle(0));
+    }
+
+    [Fact]
+    public void ShadowTilesGrowOutwardToWholeTiles()
+    {
+        Assert.Equal(new RectInt(0, -64, 128, 128), StudioShadowCache.OnTiles(new RectInt(10, -5, 100, 20)));
+        Assert.Equal(new RectInt(64, 0, 64, 64), StudioShadowCache.OnTiles(new RectInt(64, 0, 64, 64)));
+    }
+
+    [Fact]
+    public void GridFromTheViewRoundsMarginsAndSnapsItsOrigin()
+    {
+        var grid = StudioGrid.Create(new Vector2(3.3f, -1.7f), 5f, 16f / 9f, 1080, 0.5f, new Vector4(1f, 0f, 1f, 1f));
+        Assert.Equal(10f / 540f, grid.Texel, 6);
+        // 960 × 540 texels and margins of 64 and 16 span about 1145: six cascades.
+        Assert.Equal(6, grid.Cascades);
+        Assert.Equal(0, grid.Width % 64);
+        Assert.Equal(0, grid.Height % 64);
+        Assert.Equal(RoundUp(960 + 64 + 64 + 16, 64), grid.Width);
+        Assert.Equal(RoundUp(540 + 64 + 128, 64), grid.Height);
+        float side = 64 * grid.Texel;
+        Assert.Equal(0f, Mathf.Repeat(grid.Origin.x / side + 0.001f, 1f), 2);
+        var wtm = grid.WorldToMap;
+        Assert.Equal(0f, grid.Origin.x * wtm.x + wtm.z, 5);
+        Assert.Equal(1f, (grid.Origin.y + grid.WorldSize.y) * wtm.y + wtm.w, 5);
+        // A few texels: the floor on the texel holds, and the 16-texel margins alone need four cascades.
+        var small = StudioGrid.Create(Vector2.zero, 0.5f, 1f, 16, 1f, Vector4.zero, 0.1f);
+        Assert.Equal(0.1f, small.Texel);
+        Assert.Equal(4, small.Cascades);
+    }
+
+    static int RoundUp(int v, int step) => (v + step - 1) / step * step;
+
+    [Fact]
+    public void SpriteFilterMatchesLayersAndOrders()
+    {
+        var range = new StudioSpriteFilter { enabled = true, orderChoice = StudioOrderChoice.Range, orders = new Vector2Int(5, 2) };
+        Assert.Equal(new Vector2Int(2, 5), range.OrderRange);
+        Assert.True(range.Matches(7, 2));
+        Assert.False(range.Matches(7, 6));
+        var layers = new StudioSpriteFilter { enabled = true, sortingLayers = new[] { 1, 2 } };
+        Assert.True(layers.Matches(2, -100));
+        Assert.False(layers.Matches(3, 0));
+        var off = layers;
+        off.enabled = false;
+        Assert.True(off.Matches(3, 0));
+        Assert.True(off.Same(StudioSpriteFilter.Everything));
+        Assert.False(layers.Same(new StudioSpriteFilter { enabled = true, sortingLayers = new[] { 2, 1 } }));
+        Assert.True(StudioLayerFilter.Same(null, new int[0]));
+    }
+
+    // ---- Rules: bake areas, glass, groups, lights
+
+    [Fact]
+    public void BakeAreaCoversAViewWithCurrentDataAndHybridNeedsIndirect()
+    {
+        var area = StudioScene.Add<StudioBakeArea>("Bake", new Vector2(10f, 5f));
+        area.size = new Vector2(40f, 24f);
+        Assert.Equal(Rect.MinMaxRect(-10f, -7f, 30f, 17f), area.Area);
+        var view = new Rect(-12f, -9f, 3f, 3f);
+        Assert.False(StudioBakeArea.Covers(view));
+        area.data = ScriptableObject.CreateInstance<StudioBakedData>();
+        area.data.chunks = new[] { new StudioBakedData.Chunk { light = new Texture2D(2, 2) } };
+        Assert.True(StudioBakeArea.Covers(view));
+        Assert.False(StudioBakeArea.Covers(view, hybrid: true));
+        area.data.chunks[0].indirect = new Texture2D(2, 2);
+        Assert.True(StudioBakeArea.Covers(view, hybrid: true));
+        Assert.False(StudioBakeArea.Covers(new Rect(31f, 0f, 1f, 1f)));
+        area.data.version = 0;
+        Assert.False(StudioBakeArea.Covers(view));
+    }
+
+    [Fact]
+    public void UnbakedGlassStaysOutOfABake()
+    {
+        var pane = Sprite<StudioGlass>("Pane", Vector2.zero);
+        pane.baked = false;
+        Assert.True(pane.IsDrawn);
+        StudioRegistry.Baking = true;
+        Assert.False(pane.IsDrawn);
+        pane.baked = true;
+        Assert.True(pane.IsDrawn);
+        pane.density = 0f;
+        Assert.False(pane.IsDrawn);
+    }
+
+    [Fact]
+    public void GroupJoinsInEitherEnableOrder()
+    {
+        var lamp = StudioScene.Add<StudioLight>("Lamp", Vector2.zero);
+        var group = lamp.gameObject.AddComponent<StudioGroup>();
+        group.profile = ScriptableObject.CreateInstance<StudioGroupProfile>();
+        Assert.Same(group.profile, lamp.Group);
+        var go = new GameObject("Later");
+        var later = go.AddComponent<StudioGroup>();
+        later.profile = group.profile;
+        var light = go.AddComponent<StudioLight>();
+        Assert.Same(group.profile, light.Group);
+        later.enabled = false;
+        Assert.Null(light.Group);
+    }
+
+    [Fact]
+    public void LightEmitsItsScaledColourAndReachesByItsShape()
+    {
+        var lamp = StudioScene.Add<StudioLight>("Lamp", Vector2.zero);
+        lamp.color = Color.white;
+        lamp.intensity = 2f;
+        lamp.intensityScale = 0.5f;
+        lamp.negative = true;
+        Assert.Equal(new Color(-1f, -1f, -1f, -1f), lamp.Emitted);
+        lamp.color = Color.black;
+        Assert.False(lamp.Shines);
+        lamp.shape = StudioLightShape.Rectangle;
+        lamp.size = new Vector2(6f, 8f);
+        Assert.Equal(5f, lamp.Extent, 4);
+        Assert.Equal(3f, lamp.InnerRadius);
+        lamp.shape = StudioLightShape.Polygon;
+        lamp.points = new[] { new Vector2(0f, 2f), new Vector2(3f, -4f), new Vector2(-1f, 0f) };
+        Assert.Equal(5f, lamp.Extent, 4);
+        Assert.Equal(new Vector2(3f, 4f), lamp.HalfSize);
     }
 }

@@ -48,7 +48,7 @@ namespace WelraRel.LightsStudio
     internal static bool ThreeQuarter;
     // What counts for this object: its own setting, or where the Auto choice points right now.
     internal StudioOccluderShape ShapeInUse => shape == StudioOccluderShape.Auto
-        ? (ThreeQuarter && Target is SpriteRenderer ? StudioOccluderShape.Footprint : StudioOccluderShape.Sprite)
+        ? (Target == null ? StudioOccluderShape.Collider : ThreeQuarter && Target is SpriteRenderer ? StudioOccluderShape.Footprint : StudioOccluderShape.Sprite)
         : shape;
     internal bool MeshShaped
     {
@@ -119,7 +119,7 @@ namespace WelraRel.LightsStudio
         get
         {
             if (!MeshShaped) return m_Body.Bounds;
-            if (ShapeInUse == StudioOccluderShape.Collider || Target == null) return m_Body.Collider.bounds;
+            if (ShapeInUse == StudioOccluderShape.Collider) return m_Body.Collider.bounds;
             PlaceShape((SpriteRenderer)Target);
             // Starting from the first point with no size keeps the box from reaching out to the
             // origin.
@@ -141,7 +141,7 @@ namespace WelraRel.LightsStudio
             Mesh bodyShape = m_Body.Shape(this, out matrix);
             return bodyShape;
         }
-        if (ShapeInUse == StudioOccluderShape.Collider || Target == null) return m_Body.ColliderShape(out matrix);
+        if (ShapeInUse == StudioOccluderShape.Collider) return m_Body.ColliderShape(out matrix);
         if (ShapeInUse == StudioOccluderShape.Profile)
         {
             Mesh ground = ProfileMeshes(out matrix, out Mesh above, out _, out _, out _);

@@ -193,7 +193,7 @@ namespace WelraRel.LightsStudio
 
             int total = 0;
             for (int i = 0; i < s_Due.Count; i++)
-                total += s_Due[i] == null ? 0 : s_Due[i].area == StudioProbeArea.Bounds ? s_Due[i].samples * s_Due[i].samples : 1;
+                total += s_Due[i] == null ? 0 : s_Due[i].area == StudioProbeArea.Bounds ? Mathf.Clamp(s_Due[i].samples, 2, 8) * Mathf.Clamp(s_Due[i].samples, 2, 8) : 1;
 
             // CopyTexture needs matching formats, so a format change also recreates the row.
             if (s_Row == null || s_Row.width < total || s_Row.graphicsFormat != map.graphicsFormat)
