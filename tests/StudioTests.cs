@@ -308,6 +308,10 @@ public sealed class StudioTests : IDisposable
         Assert.Equal(StudioOccluderShape.Footprint, crate.ShapeInUse);
         Assert.True(crate.StandsUp);
         Assert.Equal(0.25f, crate.TopRise, 4);   // (lift 0 + height 0.5) × cos 60°
+        // The trace pass tells the sprite's own material that it stands: flag, ground line, rise.
+        var block = new MaterialPropertyBlock();
+        crate.Target.GetPropertyBlock(block);
+        Near(new Vector4(1f, crate.FootLine, 0.25f, 0f), block.GetVector(Shader.PropertyToID("_LsSurface")));
         // The footprint is the band at the sprite's foot, footprintDepth deep, drawn from its mesh.
         var foot = crate.Shape(out var at).bounds;
         Assert.Equal(-0.5f, at.MultiplyPoint3x4(foot.min).y, 3);

@@ -276,6 +276,8 @@ namespace WelraRel.LightsStudio
 				{
 					continue;
 				}
+				// The sprite's own material learns whether it stands up.
+				occluder.TellSurface();
 				if (occluder.StandsUp)
 				{
 					s_Standing++;
