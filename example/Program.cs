@@ -92,10 +92,10 @@ namespace Example
         static void PrintHud()
         {
             foreach (var doc in UnityEngine.Object.FindObjectsByType<UIDocument>(FindObjectsSortMode.None))
-                Walk(doc.rootVisualElement, doc.name);
+                Walk(doc.rootVisualElement, doc.name, doc.name);
         }
 
-        static void Walk(VisualElement e, string path)
+        static void Walk(VisualElement e, string path, string document)
         {
             // What is hidden, or under something hidden, is not seen.
             if (e == null || e.resolvedStyle.display == DisplayStyle.None || !e.visible) return;
@@ -103,10 +103,10 @@ namespace Example
             if (e is TextElement t)
             {
                 s_Shown.TryGetValue(key, out string old);
-                if (old != t.text && !string.IsNullOrEmpty(t.text)) Console.WriteLine("[" + key + "] " + t.text);
+                if (old != t.text && !string.IsNullOrEmpty(t.text)) Console.WriteLine(document + ": " + t.text);
                 s_Shown[key] = t.text;
             }
-            for (int i = 0; i < e.childCount; i++) Walk(e[i], key + "#" + i);
+            for (int i = 0; i < e.childCount; i++) Walk(e[i], key + "#" + i, document);
         }
     }
 }
