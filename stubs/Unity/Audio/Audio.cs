@@ -42,8 +42,6 @@ namespace UnityEngine
         public bool loop { get; set; }
         public bool playOnAwake { get; set; } = true;
 
-        public bool isPlaying => (m_Playing && (loop || Time.time < m_End)) || Time.time < m_OneShotEnd;
-
         float End(AudioClip c) => Time.time + (pitch != 0f ? c.length / Math.Abs(pitch) : float.PositiveInfinity);
 
         public void Play()
@@ -60,7 +58,5 @@ namespace UnityEngine
             m_OneShotEnd = Math.Max(m_OneShotEnd, End(clip));
             Plays.Add((this, clip, volume * volumeScale, pitch, Time.time, true));
         }
-
-        public void Stop() { m_Playing = false; m_OneShotEnd = float.NegativeInfinity; }
     }
 }

@@ -18,7 +18,6 @@ namespace UnityEngine
 
         public GameObject gameObject => m_GameObject;
         public Transform transform => m_GameObject.transform;
-        public string tag { get => m_GameObject.tag; set => m_GameObject.tag = value; }
         public bool CompareTag(string tag) => m_GameObject.CompareTag(tag);
 
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
@@ -46,7 +45,6 @@ namespace UnityEngine
     {
         public Coroutine StartCoroutine(IEnumerator routine) => PlayerLoop.StartCoroutine(this, routine);
         public void StopCoroutine(Coroutine routine) => PlayerLoop.Stop(routine);
-        public void StopAllCoroutines() => PlayerLoop.StopAll(this);
     }
 
     public class ScriptableObject : Object

@@ -3,7 +3,7 @@ using System;
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid = 0, None = 0, Temp = 2, TempJob = 3, Persistent = 4 }
+    public enum Allocator { None = 0, Temp = 2, Persistent = 4 }
 
     public struct NativeArray<T> : IDisposable where T : struct
     {

@@ -7,8 +7,6 @@ namespace UnityEngine.InputSystem.Controls
         int m_PressFrame = -1, m_ReleaseFrame = -1;
         public bool isPressed => m_Pressed;
         public bool wasPressedThisFrame => m_Pressed && m_PressFrame == Time.frameCount;
-        public bool wasReleasedThisFrame => !m_Pressed && m_ReleaseFrame == Time.frameCount;
-        public float ReadValue() => m_Pressed ? 1f : 0f;
 
         // A change made between frames happens in the next frame: Time.frameCount + 1.
         internal void Set(bool down)

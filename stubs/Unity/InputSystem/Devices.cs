@@ -1,6 +1,5 @@
 // Stand-in for the Input System's devices (stubs/Unity): only the members this project calls; the host sets keys, mouse and pad state between frames.
 using UnityEngine.InputSystem.Controls;
-using UnityEngine.InputSystem.LowLevel;
 
 namespace UnityEngine.InputSystem
 {
@@ -80,17 +79,6 @@ namespace UnityEngine.InputSystem
         public ButtonControl buttonSouth { get; } = new ButtonControl();
         public ButtonControl buttonNorth { get; } = new ButtonControl();
         public ButtonControl buttonWest { get; } = new ButtonControl();
-        public ButtonControl buttonEast { get; } = new ButtonControl();
         public ButtonControl startButton { get; } = new ButtonControl();
-
-        public void SetLeftStick(Vector2 value) => leftStick.m_Value = value;
-        public void SetButton(GamepadButton button, bool down)
-            => (button == GamepadButton.South ? buttonSouth : button == GamepadButton.North ? buttonNorth
-                : button == GamepadButton.West ? buttonWest : button == GamepadButton.East ? buttonEast : startButton).Set(down);
     }
-}
-
-namespace UnityEngine.InputSystem.LowLevel
-{
-    public enum GamepadButton { DpadUp, DpadDown, DpadLeft, DpadRight, North, East, South, West, LeftStick, RightStick, LeftShoulder, RightShoulder, Start, Select }
 }

@@ -17,7 +17,6 @@ namespace UnityEngine
             set { m_Keys = (Keyframe[])(value ?? Array.Empty<Keyframe>()).Clone(); Array.Sort(m_Keys, (a, b) => a.time.CompareTo(b.time)); }
         }
         public int length => m_Keys.Length;
-        public Keyframe this[int index] => m_Keys[index];
 
         public static AnimationCurve Constant(float timeStart, float timeEnd, float value)
             => new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));

@@ -13,7 +13,6 @@ namespace UnityEngine
         public BoundsInt(int xMin, int yMin, int zMin, int sizeX, int sizeY, int sizeZ)
             : this(new Vector3Int(xMin, yMin, zMin), new Vector3Int(sizeX, sizeY, sizeZ)) { }
 
-        public Vector3Int position { get => m_Position; set => m_Position = value; }
         public Vector3Int size { get => m_Size; set => m_Size = value; }
         public Vector3Int min => m_Position;
         public Vector3Int max => m_Position + m_Size;

@@ -29,13 +29,6 @@ namespace UnityEngine
 
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (maxInclusive - minInclusive) * value;
 
-        public static int Range(int minInclusive, int maxExclusive)
-        {
-            if (minInclusive == maxExclusive) return minInclusive;
-            if (minInclusive > maxExclusive) return maxExclusive + 1 + (int)(Next() % (uint)(minInclusive - maxExclusive));
-            return minInclusive + (int)(Next() % (uint)(maxExclusive - minInclusive));
-        }
-
         public static Vector2 insideUnitCircle
         {
             get

@@ -14,7 +14,6 @@ namespace UnityEngine
         public int y { get => m_YMin; set => m_YMin = value; }
         public int width { get => m_Width; set => m_Width = value; }
         public int height { get => m_Height; set => m_Height = value; }
-        public Vector2Int position => new Vector2Int(m_XMin, m_YMin);
         public Vector2Int size => new Vector2Int(m_Width, m_Height);
         public int xMin => Math.Min(m_XMin, m_XMin + m_Width);
         public int yMin => Math.Min(m_YMin, m_YMin + m_Height);

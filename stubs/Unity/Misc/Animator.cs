@@ -3,11 +3,8 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class RuntimeAnimatorController : Object { }
-
     public class Animator : Behaviour
     {
-        public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         // Every Play call: state hash (0 = the current state), layer, normalized time.
         public readonly List<(int stateNameHash, int layer, float normalizedTime)> plays = new List<(int, int, float)>();
         public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity) => plays.Add((stateNameHash, layer, normalizedTime));

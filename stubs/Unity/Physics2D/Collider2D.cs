@@ -140,24 +140,12 @@ namespace UnityEngine
             get => m_Paths.Count;
             set { while (m_Paths.Count < value) m_Paths.Add(new Vector2[0]); if (m_Paths.Count > value) m_Paths.RemoveRange(value, m_Paths.Count - value); }
         }
-        public Vector2[] points { get => pathCount > 0 ? GetPath(0) : new Vector2[0]; set => SetPath(0, value); }
         public Vector2[] GetPath(int index) => (Vector2[])m_Paths[index].Clone();
-        public void SetPath(int index, Vector2[] points)
-        {
-            if (pathCount <= index) pathCount = index + 1;
-            m_Paths[index] = (Vector2[])points.Clone();
-        }
         internal override void LocalShapes(List<Shape2D> into)
         {
             foreach (var path in m_Paths)
                 if (path.Length > 0) into.Add(new Shape2D(Array.ConvertAll(path, q => q + offset), path.Length > 2, 0f));
         }
-    }
-
-    public class EdgeCollider2D : Collider2D
-    {
-        public Vector2[] points { get; set; } = { new Vector2(-0.5f, 0f), new Vector2(0.5f, 0f) };
-        internal override void LocalShapes(List<Shape2D> into) => into.Add(new Shape2D(Array.ConvertAll(points, q => q + offset), false, 0f));
     }
 
     // Takes the shapes of the colliders below it marked usedByComposite (they are not merged, only gathered).
@@ -170,8 +158,6 @@ namespace UnityEngine
                 if (c != this && c.usedByComposite && c.enabled) list.AddRange(c.Shapes());
             return list;
         }
-        public int pathCount => Shapes().Count;
-        public Vector2[] GetPath(int index) => Array.ConvertAll(Geo.Outline(Shapes()[index]) ?? Shapes()[index].p, q => (Vector2)transform.InverseTransformPoint(q));
     }
 
     internal static class Geo

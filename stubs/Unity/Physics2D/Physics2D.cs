@@ -22,7 +22,6 @@ namespace UnityEngine
     {
         public Collider2D collider { get; internal set; }
         public Vector2 relativeVelocity { get; internal set; }
-        public GameObject gameObject => collider != null ? collider.gameObject : null;
     }
 
     public static class Physics2D

@@ -42,7 +42,6 @@ namespace UnityEngine.UIElements
     public interface INotifyValueChanged<T>
     {
         T value { get; set; }
-        void SetValueWithoutNotify(T newValue);
     }
 
     public static class INotifyValueChangedExtensions

@@ -19,7 +19,6 @@ namespace UnityEngine.UIElements
         public virtual bool tricklesDown => true;
         // Pointer and click events skip disabled elements, as in Unity.
         internal virtual bool skipDisabled => false;
-        public void StopPropagation() => isPropagationStopped = true;
         public void StopImmediatePropagation() { isPropagationStopped = true; isImmediatePropagationStopped = true; }
     }
 
@@ -27,7 +26,6 @@ namespace UnityEngine.UIElements
 
     public interface IEventHandler
     {
-        void SendEvent(EventBase e);
     }
 
     public abstract class CallbackEventHandler : IEventHandler
@@ -41,9 +39,6 @@ namespace UnityEngine.UIElements
                 if (e.type == typeof(TEventType) && e.callback.Equals(callback) && e.phase == useTrickleDown) return;
             m_Callbacks.Add(new Entry { type = typeof(TEventType), callback = callback, invoke = evt => callback((TEventType)evt), phase = useTrickleDown });
         }
-
-        public void UnregisterCallback<TEventType>(EventCallback<TEventType> callback, TrickleDown useTrickleDown = TrickleDown.NoTrickleDown) where TEventType : EventBase
-            => m_Callbacks.RemoveAll(e => e.type == typeof(TEventType) && e.callback.Equals(callback) && e.phase == useTrickleDown);
 
         internal void Invoke(EventBase evt, bool trickle)
         {
@@ -89,18 +84,11 @@ namespace UnityEngine.UIElements
 
     public abstract class PointerEventBase<T> : EventBase<T> where T : PointerEventBase<T>, new()
     {
-        public int pointerId { get; set; }
-        public int button { get; set; }
-        public Vector3 position { get; set; }
-        public Vector3 localPosition { get; set; }
-        public Vector3 deltaPosition { get; set; }
         internal override bool skipDisabled => true;
-        public static T GetPooled(Vector3 position, int button = 0) => new T { position = position, localPosition = position, button = button };
     }
 
     public sealed class PointerDownEvent : PointerEventBase<PointerDownEvent> { }
     public sealed class PointerUpEvent : PointerEventBase<PointerUpEvent> { }
-    public sealed class PointerMoveEvent : PointerEventBase<PointerMoveEvent> { }
     public sealed class ClickEvent : PointerEventBase<ClickEvent> { }
     public sealed class PointerEnterEvent : PointerEventBase<PointerEnterEvent> { public override bool bubbles => false; }
     public sealed class PointerLeaveEvent : PointerEventBase<PointerLeaveEvent> { public override bool bubbles => false; }

@@ -6,7 +6,6 @@ namespace UnityEngine.UIElements
 {
     public interface IPanel
     {
-        VisualElement visualTree { get; }
         FocusController focusController { get; }
     }
 
@@ -75,7 +74,6 @@ namespace UnityEngine.UIElements
     }
 
     public class StyleSheet : ScriptableObject { }
-    public class VisualTreeAsset : ScriptableObject { }
     public class PanelSettings : ScriptableObject { }
 
     // rootVisualElement is made on first read and attached to the document's panel; LateUpdate repaints.
@@ -84,8 +82,6 @@ namespace UnityEngine.UIElements
         Panel m_Panel;
         VisualElement m_Root;
         public PanelSettings panelSettings;
-        public VisualTreeAsset visualTreeAsset;
-        public float sortingOrder;
 
         public VisualElement rootVisualElement
         {

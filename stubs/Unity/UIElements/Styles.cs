@@ -8,12 +8,12 @@ namespace UnityEngine
 
 namespace UnityEngine.UIElements
 {
-    public enum StyleKeyword { Undefined, Null, Auto, None, Initial }
+    public enum StyleKeyword { Undefined, Null, Auto, None }
     public enum LengthUnit { Pixel, Percent }
     public enum DisplayStyle { Flex, None }
     public enum PickingMode { Position, Ignore }
     public enum TrickleDown { NoTrickleDown, TrickleDown }
-    public enum ScrollViewMode { Vertical, Horizontal, VerticalAndHorizontal }
+    public enum ScrollViewMode { Vertical }
 
     public struct Length
     {
@@ -54,10 +54,8 @@ namespace UnityEngine.UIElements
         public Length value;
         public StyleKeyword keyword;
         public StyleLength(float v) { value = new Length(v); keyword = StyleKeyword.Undefined; }
-        public StyleLength(Length v) { value = v; keyword = StyleKeyword.Undefined; }
         public StyleLength(StyleKeyword k) { value = default; keyword = k; }
         public static implicit operator StyleLength(float v) => new StyleLength(v);
-        public static implicit operator StyleLength(Length v) => new StyleLength(v);
         public static implicit operator StyleLength(StyleKeyword k) => new StyleLength(k);
         public override string ToString() => keyword == StyleKeyword.Undefined ? value.ToString() : keyword.ToString();
     }

@@ -6,9 +6,7 @@ namespace UnityEngine.UIElements
 {
     public abstract class Focusable : CallbackEventHandler
     {
-        public bool focusable { get; set; }
         public virtual FocusController focusController => (this as VisualElement)?.panel?.focusController;
-        public void Focus() { if (focusController != null) focusController.focusedElement = this; }
     }
 
     public class VisualElement : Focusable
@@ -23,7 +21,6 @@ namespace UnityEngine.UIElements
         public VisualElement() { m_Style = new InlineStyle(this); }
 
         public string name { get; set; }
-        public object userData { get; set; }
         public string tooltip { get; set; }
         public PickingMode pickingMode { get; set; }
         public bool visible { get; set; } = true;
@@ -37,15 +34,12 @@ namespace UnityEngine.UIElements
         public virtual VisualElement contentContainer => this;
         public int childCount => contentContainer.m_Children.Count;
         public VisualElement this[int index] => contentContainer.m_Children[index];
-        public VisualElement ElementAt(int index) => this[index];
         public IEnumerable<VisualElement> Children() => contentContainer.m_Children.ToArray();
         public void Add(VisualElement child) => contentContainer.HierarchyInsert(contentContainer.m_Children.Count, child);
-        public void Insert(int index, VisualElement child) => contentContainer.HierarchyInsert(index, child);
         public void Remove(VisualElement child) { if (child?.hierarchyParent != null) child.hierarchyParent.HierarchyRemove(child); }
         public void RemoveAt(int index) => Remove(this[index]);
         public void Clear() { foreach (var c in contentContainer.m_Children.ToArray()) Remove(c); }
         public void RemoveFromHierarchy() => hierarchyParent?.HierarchyRemove(this);
-        public void BringToFront() { var p = hierarchyParent; if (p == null) return; p.m_Children.Remove(this); p.m_Children.Add(this); }
         // Physical children, including the inner parts of ScrollView and Foldout.
         public IReadOnlyList<VisualElement> hierarchyChildren => m_Children;
 
@@ -65,7 +59,6 @@ namespace UnityEngine.UIElements
         public void RemoveFromClassList(string className) => m_Classes.Remove(className);
         public void EnableInClassList(string className, bool enable) { if (enable) AddToClassList(className); else RemoveFromClassList(className); }
         public bool ClassListContains(string cls) => m_Classes.Contains(cls);
-        public IEnumerable<string> GetClasses() => m_Classes.ToArray();
 
         // Enabled state
         public bool enabledSelf { get; private set; } = true;
@@ -100,7 +93,6 @@ namespace UnityEngine.UIElements
         }
         public VisualElement Q(string name = null, string className = null) => Q<VisualElement>(name, className);
         public UQueryBuilder<T> Query<T>(string name = null, string className = null) where T : VisualElement => new UQueryBuilder<T>(this, name, className);
-        public UQueryBuilder<VisualElement> Query(string name = null, string className = null) => Query<VisualElement>(name, className);
 
         public override string ToString() => GetType().Name + (string.IsNullOrEmpty(name) ? "" : " #" + name);
     }
@@ -122,8 +114,6 @@ namespace UnityEngine.UIElements
             Walk(m_Root);
             return list;
         }
-        public T First() { var l = ToList(); return l.Count > 0 ? l[0] : null; }
-        public void ForEach(Action<T> action) { foreach (var e in ToList()) action(e); }
     }
 
     public struct VisualElementStyleSheetSet

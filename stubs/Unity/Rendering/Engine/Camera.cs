@@ -14,12 +14,6 @@ namespace UnityEngine
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
         public float depth { get; set; }
-        public int cullingMask { get; set; } = -1;
-        public Color backgroundColor { get; set; } = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
-        public CameraType cameraType { get; set; } = CameraType.Game;
-        public bool allowHDR { get; set; } = true;
-        public bool allowMSAA { get; set; } = true;
         public RenderTexture targetTexture { get; set; }
         // Normalized viewport rect, kept within 0..1 as Unity keeps it.
         Rect m_Rect = new Rect(0f, 0f, 1f, 1f);
@@ -40,10 +34,7 @@ namespace UnityEngine
         }
         public int pixelWidth => (int)Math.Round(pixelRect.width);
         public int pixelHeight => (int)Math.Round(pixelRect.height);
-        public int scaledPixelWidth => pixelWidth;
-        public int scaledPixelHeight => pixelHeight;
         public float aspect { get => m_Aspect > 0f ? m_Aspect : pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f; set => m_Aspect = value; }
-        public void ResetAspect() => m_Aspect = -1f;
 
         public static Camera main
         {
@@ -62,7 +53,6 @@ namespace UnityEngine
                 return live.ToArray();
             }
         }
-        public static int allCamerasCount => allCameras.Length;
 
         // OpenGL conventions, as Unity reports them: the camera looks down its -z in view space.
         public Matrix4x4 worldToCameraMatrix
@@ -117,17 +107,6 @@ namespace UnityEngine
             float halfH = orthographic ? orthographicSize : position.z * (float)Math.Tan(fieldOfView * Math.PI / 360.0);
             var view = new Vector3(nx * halfH * aspect, ny * halfH, -position.z);
             return cameraToWorldMatrix.MultiplyPoint3x4(view);
-        }
-        public Vector3 WorldToViewportPoint(Vector3 position)
-        {
-            var s = WorldToScreenPoint(position);
-            var r = pixelRect;
-            return new Vector3((s.x - r.x) / r.width, (s.y - r.y) / r.height, s.z);
-        }
-        public Vector3 ViewportToWorldPoint(Vector3 position)
-        {
-            var r = pixelRect;
-            return ScreenToWorldPoint(new Vector3(r.x + position.x * r.width, r.y + position.y * r.height, position.z));
         }
 
         public void Render() => Rendering.Universal.UniversalRenderPipeline.Render(this);

@@ -4,29 +4,28 @@ using System;
 namespace UnityEngine
 {
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, R16 = 9, BGRA32 = 14, RHalf = 15, RGHalf = 16, RGBAHalf = 17, RFloat = 18, RGFloat = 19, RGBAFloat = 20, RG16 = 62, R8 = 63 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, DefaultHDR = 9, ARGBFloat = 11, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16, BGRA32 = 20, RG16 = 25 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, DefaultHDR = 9, ARGBFloat = 11, RGFloat = 12, RGHalf = 13, RFloat = 14, RHalf = 15, R8 = 16, RG16 = 25 }
+    public enum RenderTextureReadWrite { Default, Linear }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Repeat, Clamp }
     public enum SpriteDrawMode { Simple, Sliced, Tiled }
     public enum SpritePackingMode { Tight, Rectangle }
-    public enum SpritePackingRotation { None = 0, FlipHorizontal = 1, FlipVertical = 2, Rotate180 = 3, Any = 15 }
+    public enum SpritePackingRotation { None = 0 }
     public enum SpriteMeshType { FullRect, Tight }
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum CameraType { Game = 1, SceneView = 2, Preview = 4, VR = 8, Reflection = 16 }
-    public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
+    public enum MeshTopology { Triangles = 0, Points = 5 }
+    public enum CameraClearFlags { Color = 2 }
+    public enum ColorSpace { Linear = 1 }
+    public enum RenderMode { ScreenSpaceOverlay }
+    public enum ParticleSystemSimulationSpace { Local }
 }
 
 namespace UnityEngine.Rendering
 {
     [Flags] public enum CopyTextureSupport { None = 0, Basic = 1, Copy3D = 2, DifferentTypes = 4, TextureToRT = 8, RTToTexture = 16 }
-    public enum GraphicsDeviceType { Direct3D11 = 2, Null = 4, OpenGLES3 = 11, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21 }
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum LightProbeUsage { Off = 0, BlendProbes = 1, UseProxyVolume = 2, CustomProvided = 4 }
-    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
+    public enum GraphicsDeviceType { Null = 4 }
+    public enum ShadowCastingMode { Off, On }
+    public enum LightProbeUsage { Off = 0, BlendProbes = 1 }
+    public enum ReflectionProbeUsage { Off, BlendProbes }
 }
 
 namespace UnityEngine.Experimental.Rendering
@@ -34,13 +33,13 @@ namespace UnityEngine.Experimental.Rendering
     public enum GraphicsFormat
     {
         None = 0, R8_SRGB = 1, R8G8_SRGB = 2, R8G8B8_SRGB = 3, R8G8B8A8_SRGB = 4, R8_UNorm = 5, R8G8_UNorm = 6, R8G8B8_UNorm = 7, R8G8B8A8_UNorm = 8,
-        R16_SFloat = 45, R16G16_SFloat = 46, R16G16B16_SFloat = 47, R16G16B16A16_SFloat = 48,
-        R32_SFloat = 49, R32G32_SFloat = 50, R32G32B32_SFloat = 51, R32G32B32A32_SFloat = 52,
-        B10G11R11_UFloatPack32 = 74, D16_UNorm = 90, D24_UNorm_S8_UInt = 92, D32_SFloat = 93,
+        R16_SFloat = 45, R16G16_SFloat = 46, R16G16B16A16_SFloat = 48,
+        R32_SFloat = 49, R32G32_SFloat = 50, R32G32B32A32_SFloat = 52,
+        D24_UNorm_S8_UInt = 92,
     }
 
     [Flags]
-    public enum GraphicsFormatUsage { None = 0, Sample = 1, Linear = 2, Render = 16, Blend = 32, GetPixels = 64, SetPixels = 128, ReadPixels = 512, LoadStore = 1024 }
+    public enum GraphicsFormatUsage { None = 0, Linear = 2, Render = 16, Blend = 32 }
 
     public static class GraphicsFormatUtility
     {
@@ -75,21 +74,5 @@ namespace UnityEngine.Experimental.Rendering
                 _ => srgb ? GraphicsFormat.R8G8B8A8_SRGB : GraphicsFormat.R8G8B8A8_UNorm,
             };
         }
-
-        public static RenderTextureFormat GetRenderTextureFormat(GraphicsFormat format) => format switch
-        {
-            GraphicsFormat.R8_UNorm or GraphicsFormat.R8_SRGB => RenderTextureFormat.R8,
-            GraphicsFormat.R8G8_UNorm or GraphicsFormat.R8G8_SRGB => RenderTextureFormat.RG16,
-            GraphicsFormat.R16_SFloat => RenderTextureFormat.RHalf,
-            GraphicsFormat.R16G16_SFloat => RenderTextureFormat.RGHalf,
-            GraphicsFormat.R16G16B16A16_SFloat => RenderTextureFormat.ARGBHalf,
-            GraphicsFormat.R32_SFloat => RenderTextureFormat.RFloat,
-            GraphicsFormat.R32G32_SFloat => RenderTextureFormat.RGFloat,
-            GraphicsFormat.R32G32B32A32_SFloat => RenderTextureFormat.ARGBFloat,
-            GraphicsFormat.None => RenderTextureFormat.Depth,
-            _ => RenderTextureFormat.ARGB32,
-        };
-
-        public static bool IsSRGBFormat(GraphicsFormat format) => format.ToString().EndsWith("_SRGB");
     }
 }

@@ -37,7 +37,7 @@ namespace UnityEngine
 
     public static class GL
     {
-        public const int TRIANGLES = 4, TRIANGLE_STRIP = 5, QUADS = 7, LINES = 1, LINE_STRIP = 2;
+        public const int LINES = 1;
 
         // One Begin..End: its vertices with their colours, and the state they were drawn with.
         public sealed class Batch
@@ -81,7 +81,6 @@ namespace UnityEngine
         }
         public static void Color(Color c) => s_Color = c;
         public static void Vertex(Vector3 v) { s_Open?.vertices.Add(v); s_Open?.colors.Add(s_Color); }
-        public static void Vertex3(float x, float y, float z) => Vertex(new Vector3(x, y, z));
         public static void End() { if (s_Open != null) Recorded.Add(s_Open); s_Open = null; }
 
         // Clears the active render texture's stored pixels; the screen is not kept.
@@ -102,7 +101,6 @@ namespace UnityEngine
             Recorded.Add((shape, a, b, color));
         }
         public static Color color { get; set; } = Color.white;
-        public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static void DrawLine(Vector3 from, Vector3 to) => Record("Line", from, to);
         public static void DrawWireCube(Vector3 center, Vector3 size) => Record("WireCube", center, size);
     }

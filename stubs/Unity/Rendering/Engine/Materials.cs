@@ -39,34 +39,13 @@ namespace UnityEngine
             return s_Found[name] = new Shader(name) { hideFlags = HideFlags.HideAndDontSave };
         }
 
-        public bool isSupported => true;
-        public int passCount => 1;
-        public int renderQueue => 2000;
-
-        // Values set for every material: what a test reads of the globals the passes set.
-        public static IReadOnlyDictionary<int, object> globalValues => s_Globals.values;
-
         public static void SetGlobalFloat(int nameID, float value) => s_Globals.Set(nameID, value);
-        public static void SetGlobalFloat(string name, float value) => SetGlobalFloat(PropertyToID(name), value);
-        public static void SetGlobalInt(int nameID, int value) => s_Globals.Set(nameID, (float)value);
         public static void SetGlobalVector(int nameID, Vector4 value) => s_Globals.Set(nameID, value);
-        public static void SetGlobalVector(string name, Vector4 value) => SetGlobalVector(PropertyToID(name), value);
-        public static void SetGlobalColor(int nameID, Color value) => s_Globals.Set(nameID, (Vector4)value);
         public static void SetGlobalTexture(int nameID, Texture value) => s_Globals.Set(nameID, value);
-        public static void SetGlobalTexture(string name, Texture value) => SetGlobalTexture(PropertyToID(name), value);
-        public static void SetGlobalMatrix(int nameID, Matrix4x4 value) => s_Globals.Set(nameID, value);
-        public static void SetGlobalFloatArray(int nameID, float[] values) => s_Globals.Set(nameID, values.Clone());
-        public static void SetGlobalVectorArray(int nameID, Vector4[] values) => s_Globals.Set(nameID, values.Clone());
         public static float GetGlobalFloat(int nameID) => s_Globals.Get<float>(nameID);
-        public static int GetGlobalInt(int nameID) => (int)s_Globals.Get<float>(nameID);
         public static Vector4 GetGlobalVector(int nameID) => s_Globals.Get<Vector4>(nameID);
-        public static Color GetGlobalColor(int nameID) => s_Globals.Get<Vector4>(nameID);
         public static Texture GetGlobalTexture(int nameID) => s_Globals.Get<Texture>(nameID);
         public static Texture GetGlobalTexture(string name) => GetGlobalTexture(PropertyToID(name));
-        public static Matrix4x4 GetGlobalMatrix(int nameID) => s_Globals.Get(nameID, Matrix4x4.identity);
-        public static void EnableKeyword(string keyword) => s_Globals.keywords.Add(keyword);
-        public static void DisableKeyword(string keyword) => s_Globals.keywords.Remove(keyword);
-        public static bool IsKeywordEnabled(string keyword) => s_Globals.keywords.Contains(keyword);
     }
 
     public class Material : Object
@@ -88,44 +67,20 @@ namespace UnityEngine
         // The last pass made current with SetPass (GL draws record it).
         internal int m_Pass = -1;
 
-        // What a test reads of the values set on this material.
-        public IReadOnlyDictionary<int, object> values => m_Sheet.values;
-
         public Texture mainTexture { get => GetTexture(s_MainTex); set => SetTexture(s_MainTex, value); }
         public Color color { get => GetColor(s_Color); set => SetColor(s_Color, value); }
 
         // A value set on the material is a property it has; the stand-in knows no shader's declared list.
         public bool HasProperty(int nameID) => m_Sheet.values.ContainsKey(nameID);
-        public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
 
         public void SetFloat(int nameID, float value) => m_Sheet.Set(nameID, value);
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public void SetInt(int nameID, int value) => m_Sheet.Set(nameID, (float)value);
-        public void SetInteger(int nameID, int value) => m_Sheet.Set(nameID, (float)value);
-        public void SetVector(int nameID, Vector4 value) => m_Sheet.Set(nameID, value);
-        public void SetVector(string name, Vector4 value) => SetVector(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => m_Sheet.Set(nameID, (Vector4)value);
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => m_Sheet.Set(nameID, value);
-        public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
-        public void SetMatrix(int nameID, Matrix4x4 value) => m_Sheet.Set(nameID, value);
-        public void SetFloatArray(int nameID, float[] values) => m_Sheet.Set(nameID, values.Clone());
-        public void SetVectorArray(int nameID, Vector4[] values) => m_Sheet.Set(nameID, values.Clone());
         public float GetFloat(int nameID) => m_Sheet.Get<float>(nameID);
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public int GetInt(int nameID) => (int)m_Sheet.Get<float>(nameID);
         public Vector4 GetVector(int nameID) => m_Sheet.Get<Vector4>(nameID);
         public Color GetColor(int nameID) => m_Sheet.Get<Vector4>(nameID);
         public Texture GetTexture(int nameID) => m_Sheet.Get<Texture>(nameID);
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
-        public Matrix4x4 GetMatrix(int nameID) => m_Sheet.Get(nameID, Matrix4x4.identity);
-        public float[] GetFloatArray(int nameID) => m_Sheet.Get<float[]>(nameID);
-        public Vector4[] GetVectorArray(int nameID) => m_Sheet.Get<Vector4[]>(nameID);
-
-        public void EnableKeyword(string keyword) => m_Sheet.keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => m_Sheet.keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_Sheet.keywords.Contains(keyword);
-        public string[] shaderKeywords { get => new List<string>(m_Sheet.keywords).ToArray(); set { m_Sheet.keywords.Clear(); m_Sheet.keywords.UnionWith(value); } }
 
         public bool SetPass(int pass) { m_Pass = pass; GL.s_Material = this; return true; }
     }
@@ -134,29 +89,16 @@ namespace UnityEngine
     {
         internal readonly PropertySheet m_Sheet = new PropertySheet();
 
-        public bool isEmpty => m_Sheet.values.Count == 0;
         public IReadOnlyDictionary<int, object> values => m_Sheet.values;
         public void Clear() => m_Sheet.values.Clear();
-        // Used by the pipeline's draw recorder.
-        internal void CopyTo(Dictionary<int, object> into) { foreach (var kv in m_Sheet.values) into[kv.Key] = kv.Value; }
 
         public void SetFloat(int nameID, float value) => m_Sheet.Set(nameID, value);
-        public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-        public void SetInt(int nameID, int value) => m_Sheet.Set(nameID, (float)value);
         public void SetVector(int nameID, Vector4 value) => m_Sheet.Set(nameID, value);
         public void SetColor(int nameID, Color value) => m_Sheet.Set(nameID, (Vector4)value);
         public void SetTexture(int nameID, Texture value) => m_Sheet.Set(nameID, value);
-        public void SetMatrix(int nameID, Matrix4x4 value) => m_Sheet.Set(nameID, value);
         public void SetFloatArray(int nameID, float[] values) => m_Sheet.Set(nameID, values.Clone());
         public void SetVectorArray(int nameID, Vector4[] values) => m_Sheet.Set(nameID, values.Clone());
         public float GetFloat(int nameID) => m_Sheet.Get<float>(nameID);
-        public int GetInt(int nameID) => (int)m_Sheet.Get<float>(nameID);
         public Vector4 GetVector(int nameID) => m_Sheet.Get<Vector4>(nameID);
-        public Color GetColor(int nameID) => m_Sheet.Get<Vector4>(nameID);
-        public Texture GetTexture(int nameID) => m_Sheet.Get<Texture>(nameID);
-        public Matrix4x4 GetMatrix(int nameID) => m_Sheet.Get(nameID, Matrix4x4.identity);
-        public float[] GetFloatArray(int nameID) => m_Sheet.Get<float[]>(nameID);
-        public Vector4[] GetVectorArray(int nameID) => m_Sheet.Get<Vector4[]>(nameID);
-        public bool HasProperty(int nameID) => m_Sheet.values.ContainsKey(nameID);
     }
 }

@@ -17,7 +17,6 @@ namespace UnityEngine
         public bool isDynamic { get; private set; }
         public Bounds bounds { get; set; }
         public int vertexCount => m_Vertices.Length;
-        public int subMeshCount => m_Indices.Count;
 
         public Vector3[] vertices { get => (Vector3[])m_Vertices.Clone(); set => m_Vertices = (Vector3[])value.Clone(); }
         public Vector2[] uv { get => (Vector2[])m_Uv.Clone(); set => m_Uv = (Vector2[])value.Clone(); }
@@ -45,18 +44,13 @@ namespace UnityEngine
         public void SetVertices(Vector3[] inVertices) => vertices = inVertices;
         public void SetVertices(List<Vector3> inVertices) => m_Vertices = inVertices.ToArray();
         public void SetColors(List<Color> inColors) => m_Colors = inColors.ToArray();
-        public void SetColors(Color[] inColors) => colors = inColors;
         public void SetUVs(int channel, List<Vector2> uvs)
         {
             if (channel == 0) m_Uv = uvs.ToArray();
             else if (channel == 1) m_Uv2 = uvs.ToArray();
         }
-        public void SetUVs(int channel, Vector2[] uvs) => SetUVs(channel, new List<Vector2>(uvs));
-        public void GetVertices(List<Vector3> into) { into.Clear(); into.AddRange(m_Vertices); }
-        public void GetUVs(int channel, List<Vector2> into) { into.Clear(); into.AddRange(channel == 0 ? m_Uv : channel == 1 ? m_Uv2 : Array.Empty<Vector2>()); }
 
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds = true) => SetIndices(triangles.ToArray(), MeshTopology.Triangles, submesh, calculateBounds);
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds = true) => SetIndices(triangles, MeshTopology.Triangles, submesh, calculateBounds);
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds = true)
         {
             while (m_Indices.Count <= submesh) { m_Indices.Add(Array.Empty<int>()); m_Topology.Add(MeshTopology.Triangles); }
@@ -64,10 +58,6 @@ namespace UnityEngine
             m_Topology[submesh] = topology;
             if (calculateBounds) RecalculateBounds();
         }
-        public void SetIndices(List<int> indices, MeshTopology topology, int submesh, bool calculateBounds = true) => SetIndices(indices.ToArray(), topology, submesh, calculateBounds);
-        public int[] GetTriangles(int submesh) => m_Topology[submesh] == MeshTopology.Triangles ? (int[])m_Indices[submesh].Clone() : Array.Empty<int>();
-        public int[] GetIndices(int submesh) => (int[])m_Indices[submesh].Clone();
-        public MeshTopology GetTopology(int submesh) => m_Topology[submesh];
 
         public void RecalculateBounds()
         {

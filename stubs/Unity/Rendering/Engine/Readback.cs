@@ -12,13 +12,9 @@ namespace UnityEngine.Rendering
 
         internal AsyncGPUReadbackRequest(byte[] data, int width, int height) { m_Data = data; this.width = width; this.height = height; }
 
-        public bool done => true;
         public bool hasError => m_Data == null;
         public int width { get; }
         public int height { get; }
-        public int depth => 1;
-        public int layerCount => 1;
-        public int layerDataSize => m_Data?.Length ?? 0;
         public void Update() { }
         public void WaitForCompletion() { }
         public NativeArray<T> GetData<T>(int layer = 0) where T : struct =>
@@ -28,14 +24,8 @@ namespace UnityEngine.Rendering
     // Each request reads the texture's stored pixels at once and calls back before returning.
     public static class AsyncGPUReadback
     {
-        public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex = 0, Action<AsyncGPUReadbackRequest> callback = null) =>
-            Read(src, 0, src != null ? src.width : 0, 0, src != null ? src.height : 0, src != null ? Texels.Layout(src.graphicsFormat) : default, callback);
         public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex, TextureFormat dstFormat, Action<AsyncGPUReadbackRequest> callback = null) =>
             Read(src, 0, src != null ? src.width : 0, 0, src != null ? src.height : 0, Texels.Layout(dstFormat), callback);
-        public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex, GraphicsFormat dstFormat, Action<AsyncGPUReadbackRequest> callback = null) =>
-            Read(src, 0, src != null ? src.width : 0, 0, src != null ? src.height : 0, Texels.Layout(dstFormat), callback);
-        public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex, int x, int width, int y, int height, int z, int depth,
-            TextureFormat dstFormat, Action<AsyncGPUReadbackRequest> callback = null) => Read(src, x, width, y, height, Texels.Layout(dstFormat), callback);
         public static AsyncGPUReadbackRequest Request(Texture src, int mipIndex, int x, int width, int y, int height, int z, int depth,
             GraphicsFormat dstFormat, Action<AsyncGPUReadbackRequest> callback = null) => Read(src, x, width, y, height, Texels.Layout(dstFormat), callback);
 
@@ -68,12 +58,9 @@ namespace UnityEngine
         public static GraphicsDeviceType graphicsDeviceType { get; set; } = GraphicsDeviceType.Null;
         public static string graphicsDeviceName { get; set; } = "Stand-in (no GPU)";
         public static bool supportsGpuRecorder { get; set; }
-        public static bool supportsComputeShaders { get; set; }
-        public static int maxTextureSize { get; set; } = 16384;
         public static int graphicsMemorySize { get; set; } = 4096;
         // Every format but None works here.
         public static bool IsFormatSupported(GraphicsFormat format, GraphicsFormatUsage usage) => format != GraphicsFormat.None;
-        public static GraphicsFormat GetCompatibleFormat(GraphicsFormat format, GraphicsFormatUsage usage) => format;
     }
 
     public static class QualitySettings

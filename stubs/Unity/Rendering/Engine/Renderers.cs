@@ -11,18 +11,14 @@ namespace UnityEngine
         MaterialPropertyBlock m_Block;
 
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
         public int sortingLayerID { get; set; }
-        public string sortingLayerName { get => SortingLayer.IDToName(sortingLayerID); set => sortingLayerID = SortingLayer.NameToID(value); }
         public int sortingOrder { get; set; }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
-        public uint renderingLayerMask { get; set; } = 1;
 
         public Material sharedMaterial { get => m_Materials.Length > 0 ? m_Materials[0] : null; set { m_Materials = new[] { value }; m_Instanced = false; } }
-        public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set { m_Materials = (Material[])value.Clone(); m_Instanced = false; } }
         // The first read makes this renderer its own copy of the shared material, as Unity does.
         public Material material
         {
@@ -40,7 +36,6 @@ namespace UnityEngine
         }
 
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
-        public Matrix4x4 worldToLocalMatrix => transform.localToWorldMatrix.inverse;
         public virtual Bounds localBounds => default;
         public virtual Bounds bounds => Transformed(localBounds, localToWorldMatrix);
 
@@ -55,7 +50,6 @@ namespace UnityEngine
             m_Block = properties == null ? null : new MaterialPropertyBlock();
             if (properties != null) m_Block.m_Sheet.CopyFrom(properties.m_Sheet);
         }
-        public bool HasPropertyBlock() => m_Block != null && !m_Block.isEmpty;
 
         // The box round the local box's eight corners once moved into the world.
         internal static Bounds Transformed(Bounds b, Matrix4x4 m)
@@ -113,7 +107,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public sealed class MeshRenderer : Renderer
@@ -147,10 +140,6 @@ namespace UnityEngine
             Array.Copy(m_Particles, particles, n);
             return n;
         }
-        public int GetParticles(Particle[] particles) => GetParticles(particles, particles.Length);
-        public void SetParticles(Particle[] particles, int size) => m_Particles = particles.AsSpan(0, size).ToArray();
-        public void SetParticles(Particle[] particles) => SetParticles(particles, particles.Length);
-        public void Clear() => m_Particles = Array.Empty<Particle>();
 
         public struct MainModule
         {
@@ -164,7 +153,6 @@ namespace UnityEngine
             public Vector3 position { get; set; }
             public float rotation { get; set; }
             public Vector3 startSize3D { get; set; }
-            public float startSize { get => startSize3D.x; set => startSize3D = new Vector3(value, value, value); }
             public Color32 startColor { get; set; }
             public Vector3 GetCurrentSize3D(ParticleSystem system) => startSize3D;
             public Color32 GetCurrentColor(ParticleSystem system) => startColor;

@@ -28,7 +28,6 @@ namespace UnityEngine
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Rect textureRect => rect;
-        public Vector2 textureRectOffset => Vector2.zero;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
         public Vector4 border { get; private set; }
@@ -53,38 +52,14 @@ namespace UnityEngine
             }
         }
         public ushort[] triangles => m_Triangles != null ? (ushort[])m_Triangles.Clone() : new ushort[] { 0, 1, 2, 2, 3, 0 };
-        public Vector2[] uv
-        {
-            get
-            {
-                var v = vertices;
-                var uv = new Vector2[v.Length];
-                for (int i = 0; i < v.Length; i++)
-                    uv[i] = new Vector2((rect.x + pivot.x + v[i].x * pixelsPerUnit) / texture.width, (rect.y + pivot.y + v[i].y * pixelsPerUnit) / texture.height);
-                return uv;
-            }
-        }
-
-        // Unity's way to give a sprite its own mesh: vertices in pixels of the rect, from its bottom-left corner.
-        public void OverrideGeometry(Vector2[] vertices, ushort[] triangles)
-        {
-            m_Vertices = Array.ConvertAll(vertices, p => new Vector2((p.x - pivot.x) / pixelsPerUnit, (p.y - pivot.y) / pixelsPerUnit));
-            m_Triangles = (ushort[])triangles.Clone();
-        }
 
         // Physics shapes are in local units, as Unity reads them back.
         public int GetPhysicsShapeCount() => m_PhysicsShapes.Count;
-        public int GetPhysicsShapePointCount(int shapeIdx) => m_PhysicsShapes[shapeIdx].Length;
         public int GetPhysicsShape(int shapeIdx, List<Vector2> physicsShape)
         {
             physicsShape.Clear();
             physicsShape.AddRange(m_PhysicsShapes[shapeIdx]);
             return physicsShape.Count;
-        }
-        public void OverridePhysicsShape(IList<Vector2[]> physicsShapes)
-        {
-            m_PhysicsShapes.Clear();
-            foreach (var shape in physicsShapes) m_PhysicsShapes.Add((Vector2[])shape.Clone());
         }
     }
 
@@ -96,23 +71,9 @@ namespace UnityEngine
         public string name { get; private set; }
         public int value => GetLayerValueFromID(id);
 
-        public static SortingLayer[] layers => s_Layers.ToArray();
-
-        // A name not met before becomes a new layer after the others, as if the project had defined it.
-        public static int NameToID(string name)
-        {
-            int at = s_Layers.FindIndex(l => l.name == name);
-            if (at >= 0) return s_Layers[at].id;
-            int id = s_Layers.Count;
-            while (IsValid(id)) id++;
-            s_Layers.Add(new SortingLayer { id = id, name = name });
-            return id;
-        }
-        public static string IDToName(int id) { int at = s_Layers.FindIndex(l => l.id == id); return at >= 0 ? s_Layers[at].name : ""; }
         public static bool IsValid(int id) => s_Layers.Exists(l => l.id == id);
         // An unknown id sorts as the default layer.
         public static int GetLayerValueFromID(int id) => Math.Max(s_Layers.FindIndex(l => l.id == id), 0);
-        public static int GetLayerValueFromName(string name) => Math.Max(s_Layers.FindIndex(l => l.name == name), 0);
     }
 }
 
@@ -120,8 +81,6 @@ namespace UnityEngine.U2D
 {
     public struct SpriteBone
     {
-        public string name { get; set; }
-        public int parentId { get; set; }
     }
 
     public static class SpriteDataAccessExtensions

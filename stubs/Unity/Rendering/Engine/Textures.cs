@@ -22,8 +22,6 @@ namespace UnityEngine
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
         public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
-        public Vector2 texelSize => new Vector2(1f / width, 1f / height);
 
         protected Texture() { name = ""; }
 
@@ -114,7 +112,7 @@ namespace UnityEngine
         public override GraphicsFormat graphicsFormat =>
             GraphicsFormatUtility.GetGraphicsFormat(format, !m_Linear && QualitySettings.activeColorSpace == ColorSpace.Linear);
 
-        static Texture2D s_White, s_Black, s_Gray;
+        static Texture2D s_White, s_Black;
         static Texture2D Builtin(ref Texture2D cache, string name, Color color)
         {
             if (cache != null) return cache;
@@ -124,9 +122,7 @@ namespace UnityEngine
         }
         public static Texture2D whiteTexture => Builtin(ref s_White, "UnityWhite", Color.white);
         public static Texture2D blackTexture => Builtin(ref s_Black, "UnityBlack", Color.clear);
-        public static Texture2D grayTexture => Builtin(ref s_Gray, "UnityGrey", new Color(0.5f, 0.5f, 0.5f, 0.5f));
 
-        public bool Reinitialize(int width, int height) => Reinitialize(width, height, format, mipmapCount > 1);
         public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
         {
             this.width = width;
@@ -139,27 +135,16 @@ namespace UnityEngine
 
         public void SetPixel(int x, int y, Color color) => Pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)] = color;
         public void SetPixels(Color[] colors, int miplevel = 0) => Array.Copy(colors, Pixels, Math.Min(colors.Length, Pixels.Length));
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors, int miplevel = 0)
-        {
-            for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++)
-                    Pixels[(y + j) * width + x + i] = colors[j * blockWidth + i];
-        }
         public void SetPixels32(Color32[] colors, int miplevel = 0)
         {
             var to = Pixels;
             for (int i = 0; i < Math.Min(colors.Length, to.Length); i++) to[i] = colors[i];
         }
         public Color GetPixel(int x, int y) => Texel(x, y, wrapMode);
-        public Color GetPixelBilinear(float u, float v) => Sample(u, v, true, wrapMode);
-        public Color[] GetPixels(int miplevel = 0) => (Color[])Pixels.Clone();
         public Color32[] GetPixels32(int miplevel = 0) => Array.ConvertAll(Pixels, c => (Color32)c);
 
         public void SetPixelData<T>(T[] data, int mipLevel, int sourceDataStartIndex = 0) where T : struct =>
             Texels.Decode(MemoryMarshal.AsBytes(data.AsSpan(sourceDataStartIndex)), Texels.Layout(format), Pixels);
-        public void LoadRawTextureData(byte[] data) => Texels.Decode(data, Texels.Layout(format), Pixels);
-        public byte[] GetRawTextureData() => Texels.Encode(Pixels, Texels.Layout(format));
-        public NativeArray<T> GetRawTextureData<T>() where T : struct => Texels.ToNative<T>(GetRawTextureData());
 
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) isReadable = false; }
 
@@ -182,21 +167,8 @@ namespace UnityEngine
         public GraphicsFormat graphicsFormat { get; set; }
         public GraphicsFormat depthStencilFormat { get; set; }
         public int depthBufferBits { get; set; }
-        public bool useMipMap { get; set; }
         public bool autoGenerateMips { get; set; }
-        public bool enableRandomWrite { get; set; }
-        public bool bindMS { get; set; }
-        public bool useDynamicScale { get; set; }
-        public bool sRGB => GraphicsFormatUtility.IsSRGBFormat(graphicsFormat);
-        public RenderTextureFormat colorFormat
-        {
-            get => GraphicsFormatUtility.GetRenderTextureFormat(graphicsFormat);
-            set => graphicsFormat = GraphicsFormatUtility.GetGraphicsFormat(value, RenderTextureReadWrite.Default);
-        }
 
-        public RenderTextureDescriptor(int width, int height) : this(width, height, RenderTextureFormat.Default, 0) { }
-        public RenderTextureDescriptor(int width, int height, RenderTextureFormat colorFormat, int depthBufferBits)
-            : this(width, height, GraphicsFormatUtility.GetGraphicsFormat(colorFormat, RenderTextureReadWrite.Default), depthBufferBits) { }
         public RenderTextureDescriptor(int width, int height, GraphicsFormat colorFormat, int depthBufferBits)
         {
             this.width = width;
@@ -216,7 +188,6 @@ namespace UnityEngine
         RenderTextureDescriptor m_Desc;
         bool m_Created;
 
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth, format, RenderTextureReadWrite.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format, RenderTextureReadWrite readWrite)
             : this(new RenderTextureDescriptor(width, height, GraphicsFormatUtility.GetGraphicsFormat(format, readWrite), depth)) { }
@@ -228,32 +199,15 @@ namespace UnityEngine
         public override int width { get => m_Desc.width; set => m_Desc.width = value; }
         public override int height { get => m_Desc.height; set => m_Desc.height = value; }
         public override GraphicsFormat graphicsFormat { get => m_Desc.graphicsFormat; set => m_Desc.graphicsFormat = value; }
-        public RenderTextureDescriptor descriptor { get => m_Desc; set => m_Desc = value; }
-        public RenderTextureFormat format { get => m_Desc.colorFormat; set { var d = m_Desc; d.colorFormat = value; m_Desc = d; } }
-        public int depth { get => m_Desc.depthBufferBits; set => m_Desc.depthBufferBits = value; }
-        public int antiAliasing { get => m_Desc.msaaSamples; set => m_Desc.msaaSamples = value; }
-        public bool useMipMap { get => m_Desc.useMipMap; set => m_Desc.useMipMap = value; }
 
         public bool Create() { m_Created = true; _ = Pixels; return true; }
         public void Release() { m_Created = false; m_Pixels = null; m_Uniform = default; }
         public bool IsCreated() => m_Created;
-
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default,
-            RenderTextureReadWrite readWrite = RenderTextureReadWrite.Default, int antiAliasing = 1)
-        {
-            var rt = new RenderTexture(width, height, depthBuffer, format, readWrite) { antiAliasing = antiAliasing };
-            rt.Create();
-            return rt;
-        }
-        public static RenderTexture GetTemporary(RenderTextureDescriptor desc) { var rt = new RenderTexture(desc); rt.Create(); return rt; }
-        public static void ReleaseTemporary(RenderTexture temp) { if (temp == null) return; temp.Release(); Destroy(temp); }
     }
 
     public static class ImageConversion
     {
-        public static byte[] EncodeToPNG(this Texture2D tex) => Encode(tex, false, 0);
         public static byte[] EncodeToJPG(this Texture2D tex, int quality) => Encode(tex, true, quality);
-        public static byte[] EncodeToJPG(this Texture2D tex) => Encode(tex, true, 75);
 
         // Image files run top row first, textures bottom row first.
         static byte[] Encode(Texture2D tex, bool jpg, int quality)

@@ -18,7 +18,6 @@ namespace UnityEngine
         public Vector3 CellToWorld(Vector3Int cell) => transform.TransformPoint(CellToLocal(cell));
         public Vector3Int WorldToCell(Vector3 world) => LocalToCell(transform.InverseTransformPoint(world));
         public Vector3 GetCellCenterLocal(Vector3Int cell) => CellToLocal(cell) + new Vector3(cellSize.x * 0.5f, cellSize.y * 0.5f, 0f);
-        public Vector3 GetCellCenterWorld(Vector3Int cell) => transform.TransformPoint(GetCellCenterLocal(cell));
     }
 
     public sealed class Grid : GridLayout { }
@@ -26,14 +25,13 @@ namespace UnityEngine
 
 namespace UnityEngine.Tilemaps
 {
-    [Flags] public enum TileFlags { None = 0, LockColor = 1, LockTransform = 2, InstantiateGameObjectRuntimeOnly = 4, LockAll = LockColor | LockTransform }
+    [Flags] public enum TileFlags { None = 0, LockColor = 1, LockTransform = 2 }
 
     public struct TileData
     {
         public Sprite sprite { get; set; }
         public Color color { get; set; }
         public Matrix4x4 transform { get; set; }
-        public GameObject gameObject { get; set; }
         public TileFlags flags { get; set; }
         public Tile.ColliderType colliderType { get; set; }
     }
@@ -42,17 +40,11 @@ namespace UnityEngine.Tilemaps
     public class ITilemap
     {
         internal Tilemap m_Tilemap;
-        public BoundsInt cellBounds => m_Tilemap.cellBounds;
-        public TileBase GetTile(Vector3Int position) => m_Tilemap.GetTile(position);
-        public T GetTile<T>(Vector3Int position) where T : TileBase => m_Tilemap.GetTile(position) as T;
-        public Sprite GetSprite(Vector3Int position) => m_Tilemap.GetSprite(position);
-        public void RefreshTile(Vector3Int position) { }
     }
 
     public abstract class TileBase : ScriptableObject
     {
         public virtual void GetTileData(Vector3Int position, ITilemap tilemap, ref TileData tileData) { }
-        public virtual void RefreshTile(Vector3Int position, ITilemap tilemap) => tilemap.RefreshTile(position);
     }
 
     public class Tile : TileBase
@@ -86,7 +78,6 @@ namespace UnityEngine.Tilemaps
         ITilemap m_View;
 
         public Color color { get; set; } = Color.white;
-        public Vector3 tileAnchor { get; set; } = new Vector3(0.5f, 0.5f, 0f);
         // The cell size of the Grid above, as in Unity.
         public override Vector3 cellSize { get { var grid = GetComponentInParent<Grid>(); return grid != null ? grid.cellSize : base.cellSize; } }
 
@@ -105,12 +96,10 @@ namespace UnityEngine.Tilemaps
                 return new BoundsInt(min.x, min.y, min.z, max.x - min.x + 1, max.y - min.y + 1, max.z - min.z + 1);
             }
         }
-        public Vector3Int origin => cellBounds.position;
         public Vector3Int size => cellBounds.size;
 
         public bool HasTile(Vector3Int position) => m_Tiles.ContainsKey(position);
         public TileBase GetTile(Vector3Int position) => m_Tiles.TryGetValue(position, out var tile) ? tile : null;
-        public T GetTile<T>(Vector3Int position) where T : TileBase => GetTile(position) as T;
 
         public void SetTile(Vector3Int position, TileBase tile)
         {
@@ -127,11 +116,6 @@ namespace UnityEngine.Tilemaps
         }
 
         public Sprite GetSprite(Vector3Int position) => Data(position, GetTile(position)).sprite;
-        public Color GetColor(Vector3Int position) => Data(position, GetTile(position)).color;
-
-        // Nothing is cached, so a refresh has nothing to redo.
-        public void RefreshTile(Vector3Int position) { }
-        public void RefreshAllTiles() { }
 
         TileData Data(Vector3Int position, TileBase tile)
         {

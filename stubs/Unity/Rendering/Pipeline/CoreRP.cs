@@ -11,7 +11,6 @@ namespace UnityEngine.Rendering
         internal string m_Name = "";
         internal bool m_Owned;
         public RenderTexture rt => m_RT;
-        public Texture externalTexture => m_External;
         public string name => m_Name;
 
         public void Release()
@@ -23,7 +22,6 @@ namespace UnityEngine.Rendering
         }
 
         public static implicit operator Texture(RTHandle handle) => handle == null ? null : handle.m_RT != null ? handle.m_RT : handle.m_External;
-        public static implicit operator RenderTexture(RTHandle handle) => handle?.m_RT;
         public override string ToString() => m_Name;
     }
 
@@ -56,8 +54,6 @@ namespace UnityEngine.Rendering
         public bool enableRecording { get; set; }
         internal long m_Nanoseconds;
         public ProfilingSampler(string name) { this.name = name; }
-        // CPU time of the last rendered frame's passes that ran under this sampler; there is no GPU here.
-        public float cpuElapsedTime => m_Nanoseconds / 1e6f;
         public float gpuElapsedTime => 0f;
     }
 

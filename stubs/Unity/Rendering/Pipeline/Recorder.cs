@@ -18,11 +18,8 @@ namespace UnityEngine.Profiling
         }
 
         public bool enabled { get; set; }
-        public bool isValid => true;
         public long elapsedNanoseconds => m_Nanoseconds;
         public long gpuElapsedNanoseconds => 0;
-        public int sampleBlockCount => m_Count;
-        public int gpuSampleBlockCount => 0;
 
         // Called at the start of each rendered frame: the values then describe that frame.
         internal static void BeginFrame()

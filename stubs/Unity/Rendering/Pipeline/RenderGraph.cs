@@ -6,7 +6,7 @@ using UnityEngine.Experimental.Rendering;
 
 namespace UnityEngine.Rendering.RenderGraphModule
 {
-    [Flags] public enum AccessFlags { None = 0, Read = 1, Write = 2, Discard = 4, WriteAll = Write | Discard, ReadWrite = Read | Write }
+    [Flags] public enum AccessFlags { None = 0, Read = 1, Write = 2 }
 
     public delegate void BaseRenderFunc<PassData, RenderGraphContext>(PassData data, RenderGraphContext renderGraphContext) where PassData : class, new();
 
@@ -56,9 +56,8 @@ namespace UnityEngine.Rendering.RenderGraphModule
     public class RenderGraphDefaultResources
     {
         internal RenderGraph graph;
-        static RTHandle s_White, s_Black;
+        static RTHandle s_White;
         public TextureHandle whiteTexture => graph.ImportTexture(s_White ??= RTHandles.Alloc(Texture2D.whiteTexture));
-        public TextureHandle blackTexture => graph.ImportTexture(s_Black ??= RTHandles.Alloc(Texture2D.blackTexture));
     }
 
     public interface IBaseRenderGraphBuilder : IDisposable

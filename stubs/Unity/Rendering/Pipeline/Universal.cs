@@ -7,14 +7,10 @@ namespace UnityEngine.Rendering.Universal
 {
     public enum RenderPassEvent
     {
-        BeforeRendering = 0, BeforeRenderingShadows = 50, AfterRenderingShadows = 100, BeforeRenderingPrePasses = 150,
-        AfterRenderingPrePasses = 200, BeforeRenderingGbuffer = 210, AfterRenderingGbuffer = 220, BeforeRenderingDeferredLights = 230,
-        AfterRenderingDeferredLights = 240, BeforeRenderingOpaques = 250, AfterRenderingOpaques = 300, BeforeRenderingSkybox = 350,
-        AfterRenderingSkybox = 400, BeforeRenderingTransparents = 450, AfterRenderingTransparents = 500,
-        BeforeRenderingPostProcessing = 550, AfterRenderingPostProcessing = 600, AfterRendering = 1000,
+        AfterRenderingOpaques = 300, BeforeRenderingTransparents = 450, BeforeRenderingPostProcessing = 550,
     }
 
-    [Flags] public enum ScriptableRenderPassInput { None = 0, Depth = 1, Normal = 2, Color = 4, Motion = 8 }
+    [Flags] public enum ScriptableRenderPassInput { None = 0, Color = 4 }
 
     public abstract class ScriptableRendererFeature : ScriptableObject, IDisposable
     {
@@ -31,11 +27,8 @@ namespace UnityEngine.Rendering.Universal
     public abstract class ScriptableRenderPass
     {
         public RenderPassEvent renderPassEvent { get; set; } = RenderPassEvent.AfterRenderingOpaques;
-        public bool requiresIntermediateTexture { get; set; }
-        public ScriptableRenderPassInput input { get; private set; }
         protected internal ProfilingSampler profilingSampler { get; set; }
         protected ScriptableRenderPass() { profilingSampler = new ProfilingSampler(GetType().Name); }
-        public void ConfigureInput(ScriptableRenderPassInput passInput) => input = passInput;
         public virtual void Execute(ScriptableRenderContext context, ref RenderingData renderingData) { }
         public virtual void RecordRenderGraph(RenderGraph renderGraph, ContextContainer frameData) { }
     }
@@ -70,8 +63,6 @@ namespace UnityEngine.Rendering.Universal
     {
         public Camera camera;
         public RenderTextureDescriptor cameraTargetDescriptor;
-        public float renderScale = 1f;
-        public bool isSceneViewCamera;
         public Rect pixelRect;
         public int pixelWidth, pixelHeight;
         public ScriptableRenderer renderer;
@@ -104,7 +95,7 @@ namespace UnityEngine.Rendering.Universal
     public class PixelPerfectCamera : MonoBehaviour
     {
         public enum GridSnapping { None, PixelSnapping, UpscaleRenderTexture }
-        public enum CropFrame { None, Pillarbox, Letterbox, Windowbox, StretchFill }
+        public enum CropFrame { None }
         public int assetsPPU { get; set; } = 100;
         public int refResolutionX { get; set; } = 320;
         public int refResolutionY { get; set; } = 180;
