@@ -365,10 +365,10 @@ namespace WelraRel.LightsStudio
 		{
 			switch (shadowQuality)
 			{
-				case StudioShadowQuality.Low: return 1;
-				case StudioShadowQuality.Medium: return 4;
-				case StudioShadowQuality.High: return 8;
-				case StudioShadowQuality.Ultra: return 12;
+				case StudioShadowQuality.Low: return StudioQualitySettings.Preset(StudioQuality.Low).ShadowRays;
+				case StudioShadowQuality.Medium: return StudioQualitySettings.Preset(StudioQuality.Medium).ShadowRays;
+				case StudioShadowQuality.High: return StudioQualitySettings.Preset(StudioQuality.High).ShadowRays;
+				case StudioShadowQuality.Ultra: return StudioQualitySettings.Preset(StudioQuality.Ultra).ShadowRays;
 				default: return rendererRays;
 			}
 		}
