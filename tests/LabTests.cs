@@ -85,6 +85,9 @@ public sealed class LabTests : IDisposable
         Lab(null);
         Assert.False(Game.Playing);
         Assert.True(Hud.Covers(new Vector2(640, 360)));
+        // Built again while the card is up: once the new card is down, the dropped one covers nothing.
+        Hud.enabled = false;
+        Hud.enabled = true;
         var at = Game.player.Position;
         Press(Key.D, 5);
         Assert.Equal(at, Game.player.Position);
@@ -196,6 +199,7 @@ public sealed class LabTests : IDisposable
     {
         Lab();
         var crate = In<LabCarry>(1);
+        crate.sprite.sortingLayerID = 7;
         Stand(1, Local(1, crate) + new Vector2(0f, -0.8f));
         Assert.Equal("E  pick up", Text("lab-hint"));
         Press(Key.E);
@@ -211,7 +215,7 @@ public sealed class LabTests : IDisposable
         Assert.Null(Game.player.Carried);
         Assert.Same(Room(1).transform, crate.transform.parent);
         Assert.True(crate.GetComponent<Rigidbody2D>().simulated);
-        Assert.Equal(20, crate.sprite.sortingOrder);
+        Assert.Equal((20, 7), (crate.sprite.sortingOrder, crate.sprite.sortingLayerID));
         Assert.Equal(0f, Local(1, crate).x, 1);
         Assert.Equal(0.3f, Local(1, crate).y, 1);
     }
@@ -279,6 +283,7 @@ public sealed class LabTests : IDisposable
         Go(3);
         var sensor = In<LabSensor>(3);
         Frames(1);
+        float glowBase = sensor.glow.intensity;
         Assert.Contains("LIGHT SENSOR · light 0% · shine your lamp on it (F)", Root.Query<Label>(className: "lab-tag").ToList().Select(l => l.text));
         Assert.StartsWith("Light the sensor", Text("lab-objective"));
 
@@ -292,6 +297,11 @@ public sealed class LabTests : IDisposable
         Assert.Contains("LIGHT SENSOR · lit, door open", Root.Query<Label>(className: "lab-tag").ToList().Select(l => l.text));
         Assert.Same(sensor.states.on, sensor.states.target.sprite);
         Assert.Equal(0.45f, sensor.glow.color.r, 3);
+        // Left mid-burst and entered again, the glow settles back to its own base.
+        Go(1);
+        Go(3);
+        Frames(100);
+        Assert.Equal(glowBase, sensor.glow.intensity, 3);
     }
 
     // ---- Security: camera, laser, hiding, the alarm

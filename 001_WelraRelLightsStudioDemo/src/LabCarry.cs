@@ -18,6 +18,7 @@ namespace WelraRel.LightsStudio.Demo
         Rigidbody2D m_Body;
         Collider2D[] m_Colliders;
         int m_Order;                      // the sprite's order before it was carried
+        int m_Layer;                      // and its sorting layer
         Transform m_HomeParent;
         Vector3 m_Home;
 
@@ -61,6 +62,7 @@ namespace WelraRel.LightsStudio.Demo
                 // Saved before the carried order overwrites it, so Drop and Return can put it
                 // back.
                 m_Order = sprite.sortingOrder;
+                m_Layer = sprite.sortingLayerID;
                 sprite.sortingLayerID = player.GetComponent<SpriteRenderer>().sortingLayerID;
                 sprite.sortingOrder = CarriedOrder;
             }
@@ -72,12 +74,12 @@ namespace WelraRel.LightsStudio.Demo
             transform.SetParent(room, worldPositionStays: true);
             transform.position = at;
             Physics(true);
-            if (sprite != null) sprite.sortingOrder = m_Order;
+            if (sprite != null) { sprite.sortingOrder = m_Order; sprite.sortingLayerID = m_Layer; }
         }
 
         public void Return()
         {
-            if (sprite != null && transform.parent != m_HomeParent) sprite.sortingOrder = m_Order;
+            if (sprite != null && transform.parent != m_HomeParent) { sprite.sortingOrder = m_Order; sprite.sortingLayerID = m_Layer; }
             transform.SetParent(m_HomeParent, worldPositionStays: true);
             transform.position = m_Home;
             Physics(true);

@@ -91,6 +91,8 @@ namespace WelraRel.LightsStudio.Demo
         {
             m_Root = GetComponent<UIDocument>().rootVisualElement;
             m_Root.Clear();
+            m_Blocking.Clear();
+            m_Refresh.Clear();
             if (style != null) m_Root.styleSheets.Add(style);
             if (labStyle != null) m_Root.styleSheets.Add(labStyle);
             m_Root.AddToClassList("sg-root");

@@ -29,11 +29,15 @@ namespace WelraRel.LightsStudio.Demo
         private static readonly Color SeeingGlow = new Color(0.45f, 1f, 0.5f);
         private float m_GlowBase = 2.2f;
 
+        private void Awake()
+        {
+            // The inspector's intensity becomes the base, once: Update overwrites glow.intensity
+            // every frame, and the room may be left and entered again mid-burst.
+            if (glow != null) m_GlowBase = glow.intensity;
+        }
+
         private void OnEnable()
         {
-            // The inspector's intensity becomes the base, because Update overwrites glow.intensity
-            // every frame.
-            if (glow != null) m_GlowBase = glow.intensity;
             // The knock comes from Studio Probe's On Lit.
             if (probe != null) probe.onLit.AddListener(Lit);
         }
