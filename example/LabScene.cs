@@ -43,17 +43,6 @@ namespace Example
             (6, LabSide.West, 5, "", 0f), (7, LabSide.West, 3, "3-7", 0f),
         };
 
-        /// <summary>A blank placeholder sprite of a size in units (16 pixels a unit).</summary>
-        public static Sprite Blank(float width, float height)
-        {
-            var texture = new Texture2D(Mathf.Max(1, (int)(width * 16)), Mathf.Max(1, (int)(height * 16)));
-            var pixels = new Color[texture.width * texture.height];
-            Array.Fill(pixels, Color.white);
-            texture.SetPixels(pixels);
-            texture.Apply();
-            return Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2(0.5f, 0.5f), 16f);
-        }
-
         /// <summary>A new object under a parent, at a place local to it.</summary>
         static GameObject Put(string name, Transform parent, Vector2 at)
         {
@@ -68,7 +57,7 @@ namespace Example
         {
             var sr = go.GetComponent<SpriteRenderer>();
             if (sr == null) sr = go.AddComponent<SpriteRenderer>();
-            sr.sprite = Blank(w, h);
+            sr.sprite = StudioScene.Blank(w, h);
             sr.color = tint;
             sr.sortingOrder = order;
             return sr;
@@ -204,7 +193,7 @@ namespace Example
                     var face = Art(plate, 1.2f, 1.2f, new Color(1f, 0.55f, 0.15f), 2);
                     var lab = plate.AddComponent<LabPlate>();
                     lab.door = "1-2";
-                    lab.states = new LabStates { target = face, off = face.sprite, on = Blank(1.2f, 1.2f) };
+                    lab.states = new LabStates { target = face, off = face.sprite, on = StudioScene.Blank(1.2f, 1.2f) };
                     Named(lab, "Plate", "Holds its door open while something heavy stands on it.");
                     Carry(t, "Crate", new Vector2(-2f, 2f), false);
                     Door(t, "1-2", new Vector2(8.25f, 0f));
@@ -218,7 +207,7 @@ namespace Example
                     var face = Art(lever, 0.5f, 1f, new Color(0.9f, 0.5f, 0.2f));
                     var pull = lever.AddComponent<LabLever>();
                     pull.verb = "Pull the lever";
-                    pull.states = new LabStates { target = face, off = face.sprite, on = Blank(0.5f, 1f) };
+                    pull.states = new LabStates { target = face, off = face.sprite, on = StudioScene.Blank(0.5f, 1f) };
                     pull.flickers = new[] { flicker };
                     Named(pull, "Lever", "Stops the tube's flicker.");
                     var strip = Put("Power Strip", t, new Vector2(3f, 2f));
@@ -246,7 +235,7 @@ namespace Example
                     var face = Art(sensor, 0.8f, 0.8f, new Color(0.4f, 0.4f, 0.45f));
                     var lab = sensor.AddComponent<LabSensor>();
                     lab.door = "3-7";
-                    lab.states = new LabStates { target = face, off = face.sprite, on = Blank(0.8f, 0.8f) };
+                    lab.states = new LabStates { target = face, off = face.sprite, on = StudioScene.Blank(0.8f, 0.8f) };
                     lab.probe = Put("Probe Cell", sensor.transform, Vector2.zero).AddComponent<StudioProbe>();
                     lab.glow = Light(sensor.transform, "Sensor Lamp", new Vector2(0f, 0.7f), new Color(1f, 0.3f, 0.22f), 2.2f, 1.5f);
                     Named(lab, "Light Sensor", "A Studio Probe: On Lit opens the reactor door.");

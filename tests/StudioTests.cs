@@ -736,14 +736,21 @@ public sealed class StudioTests : IDisposable
     public void ProbeLitHasHysteresis(bool was, float brightness, bool expected) =>
         Assert.Equal(expected, StudioProbe.NowLit(was, brightness, 0.5f, 0.25f));
 
-    [Fact]
-    public void BoundsProbeReadsAGridAndJudgesTheShareLit()
+    /// <summary>An 8×8 light map over 0..8 world units, where the probes read it.</summary>
+    static RenderTexture ProbeMap()
     {
-        // An 8×8 map over 0..8 world units: texel = floor(world).
         var map = new RenderTexture(8, 8, 0, GraphicsFormat.R32G32B32A32_SFloat);
         map.Create();
         Shader.SetGlobalTexture(StudioIds.Map, map);
         Shader.SetGlobalVector(StudioIds.WorldToMap, new Vector4(1f / 8f, 1f / 8f, 0f, 0f));
+        return map;
+    }
+
+    [Fact]
+    public void BoundsProbeReadsAGridAndJudgesTheShareLit()
+    {
+        // An 8×8 map over 0..8 world units: texel = floor(world).
+        var map = ProbeMap();
         var probe = Sprite<StudioProbe>("Crate", new Vector2(1.5f, 1.5f), 3f, 3f);
         probe.area = StudioProbeArea.Bounds;
         probe.interval = 0f;
@@ -774,10 +781,7 @@ public sealed class StudioTests : IDisposable
     [Fact]
     public void BoundsProbesWithTooFewSamplesShareTheRow()
     {
-        var map = new RenderTexture(8, 8, 0, GraphicsFormat.R32G32B32A32_SFloat);
-        map.Create();
-        Shader.SetGlobalTexture(StudioIds.Map, map);
-        Shader.SetGlobalVector(StudioIds.WorldToMap, new Vector4(1f / 8f, 1f / 8f, 0f, 0f));
+        var map = ProbeMap();
         // Five probes set to one sample from code read 2×2 each: 20 texels in the shared row.
         var probes = Enumerable.Range(0, 5).Select(i =>
         {
