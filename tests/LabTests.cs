@@ -17,8 +17,8 @@ public sealed class LabTests : IDisposable
 {
     public LabTests()
     {
-        PlayerLoop.Reset();
         UniversalRenderPipeline.Clear();
+        PlayerLoop.Reset();
         AudioSource.Plays.Clear();
         Application.absoluteURL = "";
         new Keyboard().MakeCurrent();

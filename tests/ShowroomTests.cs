@@ -22,8 +22,8 @@ public sealed class ShowroomTests : IDisposable
 
     public ShowroomTests()
     {
-        PlayerLoop.Reset();
         UniversalRenderPipeline.Clear();
+        PlayerLoop.Reset();
         Application.absoluteURL = "";
         GUIUtility.systemCopyBuffer = "";
         new Keyboard().MakeCurrent();

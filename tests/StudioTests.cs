@@ -17,8 +17,8 @@ public sealed class StudioTests : IDisposable
 {
     public StudioTests()
     {
-        PlayerLoop.Reset();
         UniversalRenderPipeline.Clear();
+        PlayerLoop.Reset();
         PlayerLoop.Boot();
     }
 
@@ -402,6 +402,8 @@ public sealed class StudioTests : IDisposable
         Stage();
         Lamp(Vector2.zero);
         var sign = Sprite<StudioUnlit>("Sign", new Vector2(1f, 1f));
+        var letter = StudioScene.Add<SpriteRenderer>("Letter", new Vector2(1f, 1f));
+        letter.transform.SetParent(sign.transform);
         sign.amount = 0.75f;
         sign.Refresh();
         Frames(2);
@@ -410,6 +412,12 @@ public sealed class StudioTests : IDisposable
         renderer.GetPropertyBlock(block);
         Assert.Equal(0.75f, block.GetFloat(Shader.PropertyToID("_LsUnlit")));
         Assert.Contains(Draws("Studio Solids"), d => d.shaderPass == StudioIds.PassUnlit && d.renderer == renderer);
+
+        // A child left out of the targets goes back to the light.
+        sign.includeChildren = false;
+        sign.Refresh();
+        letter.GetPropertyBlock(block);
+        Assert.Equal(0f, block.GetFloat(Shader.PropertyToID("_LsUnlit")));
 
         sign.enabled = false;
         renderer.GetPropertyBlock(block);
@@ -436,13 +444,18 @@ public sealed class StudioTests : IDisposable
     }
 
     [Fact]
-    public void GroupedEmitterGetsASolveOfItsOwn()
+    public void EmitterTakesTheSharedLightsShadowsOrItsGroupsOwnSolve()
     {
-        Stage();
+        var feature = Stage();
         Lamp(Vector2.zero);
         var glow = Sprite<StudioEmitter>("Glow", new Vector2(2f, 0f));
         Frames(2);
         Assert.Equal(0, StudioTracePass.OwnPasses);
+        // Together, its cascades let through what the feature's Shared Light strength leaves.
+        feature.sharedShadowStrength = 0.25f;
+        feature.sharedShadowColor = new Color(1f, 0f, 0f);
+        Frames(1);
+        Assert.Contains(Draws("Studio Cascade"), d => (Vector4)d.Get("_LsCascadeThrough") == new Vector4(0.75f, 0f, 0f, 0.75f));
 
         var group = glow.gameObject.AddComponent<StudioGroup>();
         group.profile = ScriptableObject.CreateInstance<StudioGroupProfile>();
@@ -566,7 +579,7 @@ public sealed class StudioTests : IDisposable
     public void ShadowCacheCastsStillLightsOnceAndRecastsWhatMoved()
     {
         Stage();
-        Lamp(new Vector2(-2f, 0f));
+        var lamp = Lamp(new Vector2(-2f, 0f));
         var crate = Sprite<StudioOccluder>("Crate", Vector2.zero);
         Frames(1);
         Assert.Equal(0, StudioTracePass.LightsKept);
@@ -580,6 +593,11 @@ public sealed class StudioTests : IDisposable
         var tiles = Draws("Studio Shadow Cache");
         Assert.NotEmpty(tiles);
         Assert.All(tiles, d => Assert.Equal(31, d.shaderPass));
+
+        // A frame with nothing to light counts no lights.
+        lamp.enabled = false;
+        Frames(1);
+        Assert.Equal((0, 0, 0L), (StudioTracePass.LightsDrawn, StudioTracePass.LightsKept, StudioTracePass.LightTexels));
     }
 
     // ---- Rules: flicker
@@ -930,6 +948,31 @@ public sealed class StudioTests : IDisposable
         caster.offset = Vector2.zero;
         caster.Refresh();
         Assert.False(caster.IsDrawn);
+    }
+
+    [Fact]
+    public void FlippedArtIsShadowedAndStampedWhereItIsDrawn()
+    {
+        // Art 2 wide with its pivot at its left edge: flipX draws it left of the pivot, from -2 to 0.
+        var wide = UnityEngine.Sprite.Create(new Texture2D(32, 16), new Rect(0f, 0f, 32f, 16f), new Vector2(0f, 0.5f), 16f);
+        var caster = StudioScene.Add<SpriteRenderer>("Sign", Vector2.zero);
+        caster.sprite = wide;
+        caster.flipX = true;
+        var shadow = caster.gameObject.AddComponent<StudioDropShadow>();
+        shadow.shape = StudioDropShadowShape.Shift;
+        shadow.Refresh();
+        var v = shadow.Shadow.GetComponent<MeshFilter>().sharedMesh.vertices;
+        Near((v[0] + v[2]) * 0.5f, new Vector3(-1f, 0f, 0f) + (Vector3)shadow.offset);
+
+        // Art 2 high with its pivot at its bottom, at (3, 3): flipY draws it from 1 to 3.
+        var tall = UnityEngine.Sprite.Create(new Texture2D(16, 32), new Rect(0f, 0f, 16f, 32f), new Vector2(0.5f, 0f), 16f);
+        var sr = StudioScene.Add<SpriteRenderer>("Spark", new Vector2(3f, 3f));
+        sr.sprite = tall;
+        sr.flipY = true;
+        var stamp = sr.gameObject.AddComponent<StudioStamp>();
+        stamp.useSpriteRenderer = true;
+        Assert.True(stamp.Prepare(out var box, out _));
+        Assert.Equal(new Vector3(3f, 2f, 0f), box.center);
     }
 
     // ---- Rules: stamps, surfaces

@@ -24,8 +24,8 @@ namespace Tests
 
         public ToolsTests()
         {
-            PlayerLoop.Reset();
             UniversalRenderPipeline.Clear();
+            PlayerLoop.Reset();
             // The tools write relative to the working folder (Recordings/Takes, pass_timing.txt): a fresh one each test.
             Directory.CreateDirectory(m_Folder);
             Directory.SetCurrentDirectory(m_Folder);

@@ -236,8 +236,8 @@ namespace WelraRel.LightsStudio {
                 s_Corners[2] = Place(at + across + cast, z);
                 s_Corners[3] = Place(at - across + cast, z);
             } else {
-                // The silhouette is drawn aside by the cast, around the middle of the sprite's art and turned as the sprite is.
-                var mid = transform.TransformPoint(bounds.center) + (Vector3)cast;
+                // The silhouette is drawn aside by the cast, around the middle of the sprite's art (mirrored about the pivot as Foot's) and turned as the sprite is.
+                var mid = transform.TransformPoint(new Vector3(m_Sprite.flipX ? -bounds.center.x : bounds.center.x, m_Sprite.flipY ? -bounds.center.y : bounds.center.y, 0f)) + (Vector3)cast;
                 var width = transform.right * half;
                 var depth = transform.up * (bounds.extents.y * Mathf.Abs(sprScale.y));
                 s_Corners[0] = mid - width - depth;

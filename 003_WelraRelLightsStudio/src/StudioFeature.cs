@@ -26,9 +26,19 @@ namespace WelraRel.LightsStudio
             "stay live, over bakes that hold the indirect light.")]
         public StudioLighting lighting = StudioLighting.Realtime;
 
-        [Tooltip("Together: emitters with no Group share one solve, and their shadows are full. Each Alone: every such " +
-            "emitter is solved on its own, with its own Shadow Strength and Shadow Color; costs one solve each.")]
+        [Tooltip("Together: emitters with no Group share one solve, the shared light, with the Shared Light settings. " +
+            "Each Alone: every such emitter is solved on its own, with its own Shadow Strength and Shadow Color; costs " +
+            "one solve each.")]
         public StudioEmitterSolve emitters = StudioEmitterSolve.Together;
+
+        [Tooltip("Shared Light: how dark the shared light's shadows are. 0 lets its light shine through everything.")]
+        [Range(0f, 1f)]
+        public float sharedShadowStrength = 1f;
+
+        [Tooltip("Shared Light: the colour of the light let into the shared light's shadows, as a Shadow Strength " +
+            "under 1 lets some in. White keeps the light's own colour.")]
+        [ColorUsage(false)]
+        public Color sharedShadowColor = Color.white;
 
         [Tooltip("Light the sprites' normal maps: light then has a direction at every point of the map. Off saves a " +
             "map and its pass.")]
@@ -175,6 +185,7 @@ namespace WelraRel.LightsStudio
             m_Trace.ReuseStill = reuseStillFrames;
             m_Trace.Hybrid = lighting == StudioLighting.Hybrid;
             m_Trace.EmittersEachAlone = emitters == StudioEmitterSolve.EachAlone;
+            m_Trace.SharedThrough = StudioTracePass.Through(sharedShadowStrength, sharedShadowColor);
             m_Trace.Lifted = m_Lifted;
 
             // What the shaders read besides the pass's own values.

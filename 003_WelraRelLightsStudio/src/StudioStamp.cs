@@ -133,10 +133,12 @@ namespace WelraRel.LightsStudio
                 uv = new Rect(r.x / sheet.width, r.y / sheet.height, r.width / sheet.width, r.height / sheet.height);
                 half = 0.5f * (Vector2)sprite.bounds.size;
                 // The bounds centre includes the pivot offset, so an off-centre pivot still stamps
-                // over what the sprite draws.
-                local = sprite.bounds.center;
+                // over what the sprite draws; a flip mirrors it about the pivot.
                 flipX = sr.flipX;
                 flipY = sr.flipY;
+                local = sprite.bounds.center;
+                if (flipX) local.x = -local.x;
+                if (flipY) local.y = -local.y;
                 tint = Tinted(tint, sr.color);
             }
 

@@ -291,7 +291,7 @@ namespace WelraRel.LightsStudio
         }
 
         // What a solve's shadows let through, tinted by their colour.
-        static Vector4 Through(float strength, Color color)
+        internal static Vector4 Through(float strength, Color color)
         {
             // What the shadow lets through: strength 0.25 with white gives (0.75, 0.75, 0.75,
             // 0.75), and strength 1 lets nothing through.

@@ -316,6 +316,9 @@ namespace WelraRel.LightsStudio
                 Blit(renderGraph, "Studio Clear", 14, showing, default(Textures), default(Params), default, null);
                 DrawStamps(renderGraph, showing, directions);
                 if (m_Debug != null) Blit(renderGraph, "Studio Clear Debug", 14, renderGraph.ImportTexture(m_Debug), default(Textures), default(Params), default, null);
+                // No light is drawn, so the figures read none rather than the last frame's.
+                LightsDrawn = LightsKept = 0;
+                LightTexels = 0;
                 return;
             }
             s_EachAlone = EmittersEachAlone;

@@ -133,6 +133,8 @@ namespace WelraRel.LightsStudio
 
         public void Refresh()
         {
+            // Renderers that leave the targets go back to the light, so the old ones are cleared first.
+            Tell(0f);
             // Inactive children are included, so turning them on later needs no refresh.
             Targets = includeChildren ? GetComponentsInChildren<Renderer>(true) : GetComponents<Renderer>();
             if (TargetIsText.Length != Targets.Length)
