@@ -778,12 +778,14 @@ public sealed class ShowroomTests : IDisposable
 
         var reveal = Get<StandMaterialSwitch>();
         var material = reveal.revealed.material;
-        Assert.True(reveal.reveal); // Start applies revealOnStart
+        Assert.True(reveal.reveal); // Awake applies revealOnStart
         Assert.Equal((0.25f, 0.55f), (material.GetFloat("_RevealHidden"), material.GetFloat("_RevealShown")));
         Field<Toggle>("Reveal").value = false;
         Assert.Equal((0f, 0f), (material.GetFloat("_RevealHidden"), material.GetFloat("_RevealShown")));
         Field<Toggle>("GI").value = true;
         Assert.Equal(1f, material.GetFloat("_UseGI"));
+        Press(Key.R); // the row's default was recorded after revealOnStart was applied
+        Assert.Equal((0.25f, 0.55f), (material.GetFloat("_RevealHidden"), material.GetFloat("_RevealShown")));
 
         Press(Key.G);
         Assert.Contains(new Vector3(118f, -3f, 0f), GL.Recorded.SelectMany(b => b.vertices));

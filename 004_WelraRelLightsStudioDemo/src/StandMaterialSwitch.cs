@@ -21,9 +21,9 @@ namespace WelraRel.LightsStudio.Demo
         public bool revealOnStart = true;
 
         /// <summary>
-        /// Applied once, when the stand opens.
+        /// Applied once, when the stand opens, before the stand records its defaults.
         /// </summary>
-        private void Start() => reveal = revealOnStart;
+        private void Awake() => reveal = revealOnStart;
 
         /// <summary>The reveal switch's action.</summary>
         public bool reveal
