@@ -179,12 +179,13 @@ namespace Example
             var blend = moodVolume.gameObject.AddComponent<StandLookBlend>();
             var dusk = ScriptableObject.CreateInstance<VolumeProfile>();
             dusk.name = "Dusk";
-            dusk.Add<StudioLook>(true).exposure.Override(0.5f);
+            dusk.Add<StudioLook>().exposure.Override(0.5f);
             blend.looks = new[] { dusk };
             blend.names = new[] { "Dusk" };
             blend.seconds = 0.5f;
             var day = Put("Day", stand.transform, 0f, 0f).AddComponent<StudioDayNight>();
             day.dayLength = 0f;
+            day.exposure = null;
             var lamps = day.gameObject.AddComponent<StandNightLamps>();
             lamps.dayNight = day;
             lamps.lamps = new[] { Lamp(stand.transform, "Stall Lamp", -2f, 1f, new Color(1f, 0.7f, 0.4f)), Lamp(stand.transform, "Gate Lamp", 2f, 1f, new Color(1f, 0.7f, 0.4f)) };

@@ -584,6 +584,20 @@ public sealed class ShowroomTests : IDisposable
     }
 
     [Fact]
+    public void Market_RowsAndMoodsReachTheLookTheCameraSees()
+    {
+        Open("market");
+        var seen = VolumeManager.instance.stack.GetComponent<StudioLook>();
+        Field<Slider>("Exposure").value = 1.6f;
+        Field<DropdownField>("View").value = "Pixel Art";
+        Frames(1);
+        Assert.Equal(1.6f, seen.exposure.value, 3); // the day's volume drives no exposure
+        Field<DropdownField>("Mood").value = "Dusk";
+        Frames(5);
+        Assert.Equal((0.5f, StudioView.PixelArt), (seen.exposure.value, seen.view.value)); // Dusk overrides only its exposure
+    }
+
+    [Fact]
     public void NightLamps_LightWithTheDusk()
     {
         Open("market");
