@@ -584,6 +584,20 @@ public sealed class ShowroomTests : IDisposable
     }
 
     [Fact]
+    public void Market_RowsAndMoodsReachTheLookTheCameraSees()
+    {
+        Open("market");
+        var seen = VolumeManager.instance.stack.GetComponent<StudioLook>();
+        Field<Slider>("Exposure").value = 1.6f;
+        Field<DropdownField>("View").value = "Pixel Art";
+        Frames(1);
+        Assert.Equal(1.6f, seen.exposure.value, 3); // the day's volume drives no exposure
+        Field<DropdownField>("Mood").value = "Dusk";
+        Frames(5);
+        Assert.Equal((0.5f, StudioView.PixelArt), (seen.exposure.value, seen.view.value)); // Dusk overrides only its exposure
+    }
+
+    [Fact]
     public void NightLamps_LightWithTheDusk()
     {
         Open("market");
@@ -778,12 +792,14 @@ public sealed class ShowroomTests : IDisposable
 
         var reveal = Get<StandMaterialSwitch>();
         var material = reveal.revealed.material;
-        Assert.True(reveal.reveal); // Start applies revealOnStart
+        Assert.True(reveal.reveal); // Awake applies revealOnStart
         Assert.Equal((0.25f, 0.55f), (material.GetFloat("_RevealHidden"), material.GetFloat("_RevealShown")));
         Field<Toggle>("Reveal").value = false;
         Assert.Equal((0f, 0f), (material.GetFloat("_RevealHidden"), material.GetFloat("_RevealShown")));
         Field<Toggle>("GI").value = true;
         Assert.Equal(1f, material.GetFloat("_UseGI"));
+        Press(Key.R); // the row's default was recorded after revealOnStart was applied
+        Assert.Equal((0.25f, 0.55f), (material.GetFloat("_RevealHidden"), material.GetFloat("_RevealShown")));
 
         Press(Key.G);
         Assert.Contains(new Vector3(118f, -3f, 0f), GL.Recorded.SelectMany(b => b.vertices));
