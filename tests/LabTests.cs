@@ -152,13 +152,13 @@ public sealed class LabTests : IDisposable
         Stand(1, new Vector2(8.05f, 0f));
         Frames(4);
         Assert.Equal(1, Game.Room.number);
-        Stand(1, new Vector2(8.3f, 1.3f));
+        Stand(1, new Vector2(8.9f, 1.3f));
         Frames(4);
         Assert.Equal(1, Game.Room.number);
-        Stand(1, new Vector2(8.3f, -1.1f));
+        Stand(1, new Vector2(8.3f, -0.8f));
         Frames(6);
         Assert.Equal(2, Game.Room.number);
-        Assert.Equal(-1.1f, Room(2).Local(Game.player.Position).y, 2);
+        Assert.Equal(-0.8f, Room(2).Local(Game.player.Position).y, 2);
 
         // North: the coordinate along the wall is x, and the probe lands above the far room's south wall.
         Stand(2, new Vector2(0.5f, 4.65f));
@@ -274,6 +274,29 @@ public sealed class LabTests : IDisposable
         Assert.Contains("Click", Heard());
         Assert.True(door.blocker.enabled);
         Assert.Equal(closed, door.transform.localPosition);
+    }
+
+    [Fact]
+    public void Door_ShutStopsTheProbeAsWallsStopTheCrate_TheCrateOnThePlateLetsItPass()
+    {
+        Lab();
+        var crate = In<LabCarry>(1);
+        crate.transform.position = Room(1).World(new Vector2(0f, 3.5f));
+        crate.GetComponent<Rigidbody2D>().linearVelocity = new Vector2(0f, 8f);
+        Frames(3);
+        Assert.InRange(Local(1, crate).y, 3.9f, 4.001f);
+
+        Stand(1, new Vector2(6f, 0f));
+        Keyboard.current.SetKey(Key.D, true);
+        Frames(20);
+        Assert.Equal(1, Game.Room.number);
+        Assert.Equal(7.7f, Local(1, Game.player).x, 2);
+        Assert.Equal(0f, Game.player.GetComponent<Rigidbody2D>().linearVelocity.x, 3);
+
+        crate.transform.position = In<LabPlate>(1).transform.position;
+        for (int i = 0; i < 30 && Game.Room.number == 1; i++) Frames(1);
+        Keyboard.current.SetKey(Key.D, false);
+        Assert.Equal(2, Game.Room.number);
     }
 
     [Fact]

@@ -229,6 +229,34 @@ namespace UnityEngine
             return false;
         }
 
+        // The shortest move that takes a out of b, both convex, by separating axes: the edges' normals and, for the
+        // round parts, the ways from b's points to the nearest of a; zero when they do not overlap.
+        public static Vector2 Push(Shape2D a, Shape2D b)
+        {
+            var axes = new List<Vector2>();
+            foreach (var s in new[] { a, b })
+                foreach (var (p, q) in Edges(s.p, s.closed)) axes.Add(new Vector2(p.y - q.y, q.x - p.x).normalized);
+            foreach (var q in b.p) axes.Add((Nearest(a.p, a.closed, q) - q).normalized);
+            Vector2 best = Vector2.zero; float depth = float.MaxValue;
+            foreach (var n in axes)
+            {
+                if (n == Vector2.zero) continue;
+                var (alo, ahi) = Span(a, n); var (blo, bhi) = Span(b, n);
+                float up = bhi - alo, down = ahi - blo;
+                if (up <= 0f || down <= 0f) return Vector2.zero;
+                if (up < depth) { depth = up; best = n * up; }
+                if (down < depth) { depth = down; best = -n * down; }
+            }
+            return best;
+        }
+
+        static (float, float) Span(Shape2D s, Vector2 n)
+        {
+            float lo = float.MaxValue, hi = float.MinValue;
+            foreach (var q in s.p) { float d = Vector2.Dot(q, n); lo = Math.Min(lo, d - s.r); hi = Math.Max(hi, d + s.r); }
+            return (lo, hi);
+        }
+
         static float CircleEntry(Vector2 a, Vector2 d, Vector2 c, float r)
         {
             var f = a - c; float A = Vector2.Dot(d, d), B = 2f * Vector2.Dot(f, d), C = Vector2.Dot(f, f) - r * r;

@@ -1,4 +1,4 @@
-// Stand-in for Unity's Physics2D (stubs/Unity): only the members this project calls; steps bodies (no collision solving), sends enter messages, answers queries.
+// Stand-in for Unity's Physics2D (stubs/Unity): only the members this project calls; steps bodies and keeps dynamic ones out of solid colliders (no solver beyond that), sends enter messages, answers queries.
 using System;
 using System.Collections.Generic;
 
@@ -79,7 +79,8 @@ namespace UnityEngine
             return hits.ToArray();
         }
 
-        // One physics step: joints pull, dynamic bodies fall and are damped, bodies move; then new overlaps are told.
+        // One physics step: joints pull, dynamic bodies fall and are damped, bodies move; new overlaps are told; then
+        // dynamic bodies are pushed out of the solid colliders that are not dynamic, losing their speed into them.
         public static void Simulate(float step)
         {
             foreach (var joint in Object.FindObjectsByType<TargetJoint2D>(FindObjectsSortMode.None))
@@ -92,6 +93,26 @@ namespace UnityEngine
                 body.position += body.linearVelocity * step;
             }
             Contacts();
+            var all = Live();
+            foreach (var c in all)
+            {
+                var body = c.attachedRigidbody;
+                if (c.isTrigger || body == null || body.bodyType != RigidbodyType2D.Dynamic) continue;
+                foreach (var solid in all)
+                {
+                    var other = solid.attachedRigidbody;
+                    if (solid.isTrigger || (other != null && other.bodyType == RigidbodyType2D.Dynamic)) continue;
+                    foreach (var b in solid.Shapes())
+                        foreach (var a in c.Shapes())
+                        {
+                            if (!Geo.Touch(a, b)) continue;
+                            var push = Geo.Push(a, b);
+                            body.position += push;
+                            var n = push.normalized;
+                            body.linearVelocity -= n * Math.Min(0f, Vector2.Dot(body.linearVelocity, n));
+                        }
+                }
+            }
         }
 
         static void Contacts()
