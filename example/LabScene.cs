@@ -395,6 +395,7 @@ namespace Example
             // promo NAMES [WIDTH HEIGHT]: records promo takes (002 Promo) into Recordings/Takes/, rooms stood in for first.
             Program.Commands["promo"] = w =>
             {
+                if (w.Length < 2) { Console.WriteLine("? promo NAMES [WIDTH HEIGHT]"); return; }
                 TakeRooms(game, w[1]);
                 Console.WriteLine("promo: " + Promo.PromoRecorder.Record(w[1], w.Length > 3 ? int.Parse(w[2]) : 320,
                     w.Length > 3 ? int.Parse(w[3]) : 180));

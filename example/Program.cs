@@ -2,6 +2,8 @@
 // the commands read from standard input and prints each text the HUD shows when it changes.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -15,8 +17,12 @@ namespace Example
     {
         static readonly Dictionary<string, string> s_Shown = new Dictionary<string, string>();
 
-        /// <summary>Commands a scene adds to those of standard input, by their first word.</summary>
-        public static readonly Dictionary<string, Action<string[]>> Commands = new Dictionary<string, Action<string[]>>();
+        /// <summary>Commands beyond those of the switch, by their first word: click and set in every scene, and what a
+        /// scene adds.</summary>
+        public static readonly Dictionary<string, Action<string[]>> Commands = new Dictionary<string, Action<string[]>> { ["click"] = Click, ["set"] = Set };
+
+        // What the scene prints after each frame, for the commands that run one.
+        static Action s_Report;
 
         /// <summary>Builds a scene by name (the class Example.NameScene, its static Build(string[] args)); returns what
         /// it prints after each frame, or null.</summary>
@@ -40,7 +46,7 @@ namespace Example
         {
             string scene = args.Length > 0 ? args[0] : "studio";
             PlayerLoop.Boot();
-            Action report = Build(scene, args);
+            Action report = s_Report = Build(scene, args);
             PlayerLoop.SceneLoaded();
             Frames(1, report);
             string line;
@@ -78,6 +84,48 @@ namespace Example
 
         static int Button(string[] w) => w.Length < 2 || w[1] == "left" ? 0 : w[1] == "right" ? 1 : 2;
 
+        /// <summary>click TEXT: a button the HUD shows, by its text or tooltip.</summary>
+        static void Click(string[] w)
+        {
+            string text = string.Join(" ", w.Skip(1));
+            var button = Seen().OfType<Button>().FirstOrDefault(b => Says(b, text));
+            if (button == null) Console.WriteLine("? no button " + text);
+            else button.SendEvent(new ClickEvent());
+            Frames(1, s_Report);
+        }
+
+        /// <summary>set LABEL = VALUE: a field the HUD shows, by its label (a colour row takes the swatch's number); a
+        /// value the field can't take is answered with a ? line.</summary>
+        static void Set(string[] w)
+        {
+            var parts = string.Join(" ", w.Skip(1)).Split('=', 2);
+            string label = parts[0].Trim(), value = parts.Length > 1 ? parts[1].Trim() : "";
+            var field = Seen().FirstOrDefault(e => Label(e) == label);
+            if (field == null) Console.WriteLine("? no row " + label);
+            else if (field is Slider slider && float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out float f)) slider.value = f;
+            else if (field is SliderInt sliderInt && int.TryParse(value, out int i)) sliderInt.value = i;
+            else if (field is Toggle toggle && bool.TryParse(value, out bool b)) toggle.value = b;
+            else if (field is PopupField<string> popup && popup.choices.Contains(value)) popup.value = value;
+            else if (field.Q(className: "sg-swatches") is VisualElement swatches && int.TryParse(value, out int n) && n >= 1 && n <= swatches.childCount)
+                swatches[n - 1].SendEvent(new ClickEvent());
+            else Console.WriteLine("? " + label + " can't be " + value);
+            Frames(1, s_Report);
+        }
+
+        /// <summary>Whether a button shows the text: its own (runs of spaces read as one), or the start of a label's inside
+        /// it or of its tooltip.</summary>
+        public static bool Says(Button b, string text) =>
+            string.Equals(string.Join(" ", (b.text ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries)), text, StringComparison.OrdinalIgnoreCase)
+            || (b.tooltip ?? "").StartsWith(text, StringComparison.OrdinalIgnoreCase)
+            || b.Query<Label>().ToList().Any(l => (l.text ?? "").StartsWith(text, StringComparison.OrdinalIgnoreCase));
+
+        /// <summary>The label of a row: a field's own, or the label at the head of a colour row.</summary>
+        static string Label(VisualElement e) => e switch
+        {
+            BaseField<float> f => f.label, BaseField<int> f => f.label, BaseField<bool> f => f.label, BaseField<string> f => f.label,
+            _ => e.ClassListContains("sg-field") && e.childCount > 0 && e[0] is Label l ? l.text : null,
+        };
+
         /// <summary>Runs frames, printing the scene's report and each HUD text that changed.</summary>
         public static void Frames(int count, Action report)
         {
@@ -95,10 +143,21 @@ namespace Example
                 Walk(doc.rootVisualElement, doc.name, doc.name);
         }
 
+        // What is hidden, or under something hidden, is not seen.
+        static bool Hidden(VisualElement e) => e == null || e.resolvedStyle.display == DisplayStyle.None || !e.visible;
+
+        /// <summary>The elements the HUD documents show, in order.</summary>
+        static List<VisualElement> Seen()
+        {
+            var seen = new List<VisualElement>();
+            void Add(VisualElement e) { if (Hidden(e)) return; seen.Add(e); for (int i = 0; i < e.childCount; i++) Add(e[i]); }
+            foreach (var doc in UnityEngine.Object.FindObjectsByType<UIDocument>(FindObjectsSortMode.None)) Add(doc.rootVisualElement);
+            return seen;
+        }
+
         static void Walk(VisualElement e, string path, string document)
         {
-            // What is hidden, or under something hidden, is not seen.
-            if (e == null || e.resolvedStyle.display == DisplayStyle.None || !e.visible) return;
+            if (Hidden(e)) return;
             string key = path + "/" + (string.IsNullOrEmpty(e.name) ? e.GetType().Name : e.name);
             if (e is TextElement t)
             {

@@ -2,9 +2,8 @@
 // the director with its HUD, and seven stands with their parameter rows, compare and demo entries and stand components.
 // `-stand ID` opens that stand (the director reads it from the command line). After each frame it prints what changed
 // of the director (stand, selection, compare, demo, gizmo lines) and the clipboard.
-// Commands: `click TEXT` (a HUD button by its text or tooltip), `set LABEL = VALUE` (a row; a colour row takes the
-// swatch's number), `compare N` (hold the HUD's Compare for N frames), `aim X Y` (the pointer over a point of the
-// stand, in world units from its centre), `rows` (every row's value).
+// Commands, beside the program's click and set: `compare N` (hold the HUD's Compare for N frames), `aim X Y` (the
+// pointer over a point of the stand, in world units from its centre), `rows` (every row's value).
 using System;
 using System.Linq;
 using UnityEngine;
@@ -419,31 +418,9 @@ namespace Example
                 shown = now;
                 if (GUIUtility.systemCopyBuffer != copied) Console.Write("clipboard:\n" + (copied = GUIUtility.systemCopyBuffer));
             };
-            Program.Commands["click"] = w =>
-            {
-                string text = string.Join(" ", w.Skip(1));
-                var button = root.Query<Button>().ToList().FirstOrDefault(b => Says(b, text));
-                if (button == null) Console.WriteLine("? no button " + text);
-                else button.SendEvent(new ClickEvent());
-                Program.Frames(1, report);
-            };
-            Program.Commands["set"] = w =>
-            {
-                var parts = string.Join(" ", w.Skip(1)).Split('=', 2);
-                string label = parts[0].Trim(), value = parts.Length > 1 ? parts[1].Trim() : "";
-                var field = root.Query<VisualElement>().ToList().FirstOrDefault(e => Label(e) == label);
-                if (field is Slider slider) slider.value = float.Parse(value, System.Globalization.CultureInfo.InvariantCulture);
-                else if (field is SliderInt sliderInt) sliderInt.value = int.Parse(value);
-                else if (field is Toggle toggle) toggle.value = bool.Parse(value);
-                else if (field is DropdownField dropdown) dropdown.value = value;
-                else if (field != null && field.Q(className: "sg-swatches") is VisualElement swatches && int.TryParse(value, out int n) && n >= 1 && n <= swatches.childCount)
-                    swatches[n - 1].SendEvent(new ClickEvent());
-                else Console.WriteLine("? no row " + label);
-                Program.Frames(1, report);
-            };
             Program.Commands["compare"] = w =>
             {
-                var button = root.Query<Button>().ToList().First(b => Says(b, "Compare"));
+                var button = root.Query<Button>().ToList().First(b => Program.Says(b, "Compare"));
                 button.SendEvent(new PointerDownEvent());
                 Program.Frames(w.Length > 1 ? int.Parse(w[1]) : 1, report);
                 button.SendEvent(new PointerUpEvent());
@@ -462,17 +439,5 @@ namespace Example
             };
             return report;
         }
-
-        /// <summary>Whether a button shows the text: its own, or the start of a label's inside it or of its tooltip.</summary>
-        static bool Says(Button b, string text) =>
-            string.Equals(b.text, text, StringComparison.OrdinalIgnoreCase) || (b.tooltip ?? "").StartsWith(text, StringComparison.OrdinalIgnoreCase)
-            || b.Query<Label>().ToList().Any(l => (l.text ?? "").StartsWith(text, StringComparison.OrdinalIgnoreCase));
-
-        /// <summary>The label of a row: a field's own, or the label at the head of a colour row.</summary>
-        static string Label(VisualElement e) => e switch
-        {
-            BaseField<float> f => f.label, BaseField<int> f => f.label, BaseField<bool> f => f.label, BaseField<string> f => f.label,
-            _ => e.ClassListContains("sg-field") && e.childCount > 0 && e[0] is Label l ? l.text : null,
-        };
     }
 }

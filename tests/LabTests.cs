@@ -538,6 +538,46 @@ public sealed class LabTests : IDisposable
         Assert.True(Game.Playing);
     }
 
+    /// <summary>Gives the example a line of standard input for a command of Program.Commands; returns what it printed.</summary>
+    static string Say(string line)
+    {
+        var was = Console.Out;
+        var said = new System.IO.StringWriter();
+        Console.SetOut(said);
+        try { var w = line.Split(' ', StringSplitOptions.RemoveEmptyEntries); Program.Commands[w[0]](w); }
+        finally { Console.SetOut(was); }
+        return said.ToString();
+    }
+
+    [Fact]
+    public void Commands_ClickAndSetReachTheCardMapSettingsAndInspector_AndAnswerWhatTheyCannotTake()
+    {
+        Lab(null);
+        Say("click Free mode");
+        Assert.True(Game.Playing && Game.Won);
+        Press(Key.M);
+        Say("click 4 Courtyard");
+        Frames(6);
+        Assert.Equal(4, Game.Room.number);
+
+        Press(Key.Escape);
+        Say("set Lighting = Baked");
+        Assert.Equal(StudioLighting.Baked, StudioFeature.Find().lighting);
+        Say("set 2D Lights Studio on (Q) = false");
+        Assert.False(StudioFeature.Find().isActive);
+        Assert.StartsWith("? ", Say("set Probe light (F) = yes"));
+        Assert.StartsWith("? ", Say("set Quality = Cinema"));
+        Assert.Equal(StudioQuality.High, StudioFeature.Find().quality);
+        Say("click ×");
+        Assert.False(Shown("lab-panel"));
+
+        Press(Key.L);
+        Say("set Time Of Day = 0.75");
+        Assert.Equal(0.75f, In<StudioDayNight>(4).time);
+        Assert.StartsWith("? ", Say("set Time Of Day = dusk"));
+        Assert.StartsWith("? ", Say("promo"));
+    }
+
     static string Text(string className, int nth) => Root.Query<Label>(className: className).ToList()[nth].text;
 
     [Fact]
