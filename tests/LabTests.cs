@@ -384,6 +384,17 @@ public sealed class LabTests : IDisposable
         Assert.True(Toasted("fourth"));
     }
 
+    [Fact]
+    public void Shake_ARoomEnteredMidShakeKeepsTheCameraOnIt()
+    {
+        Lab();
+        LabFeedback.Shake(0.2f, 1f);
+        Frames(2);
+        Go(2);
+        Frames(15);
+        Assert.True(Vector3.Distance(new Vector3(20f, 0f, -10f), Game.view.transform.position) < 1e-4f);
+    }
+
     // ---- The reactor
 
     [Fact]

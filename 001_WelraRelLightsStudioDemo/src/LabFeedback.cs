@@ -158,7 +158,7 @@ namespace WelraRel.LightsStudio.Demo
         // exactly what it added.
         StudioLight m_Halo;     // a light at whatever can be taken or fixed
         Transform m_HaloTarget;
-        Vector3 m_Shake;
+        Vector3 m_Shake, m_ShakenAt;
         float m_ShakeUntil, m_ShakeAmount;
 
         void LateUpdate()
@@ -201,10 +201,12 @@ namespace WelraRel.LightsStudio.Demo
                 // The previous frame's shake removed, then this frame's added.
                 var t = lab.view.transform;
                 // The last offset is undone before the new one is added, so the camera never
-                // drifts, and any other motion this frame is kept.
-                t.position -= m_Shake;
+                // drifts; only where the camera still stands where the shake put it, so a camera
+                // placed anew (a room entered) keeps its place.
+                if (t.position == m_ShakenAt) t.position -= m_Shake;
                 m_Shake = Time.unscaledTime < m_ShakeUntil ? (Vector3)(Random.insideUnitCircle * m_ShakeAmount) : Vector3.zero;
                 t.position += m_Shake;
+                m_ShakenAt = t.position;
             }
         }
 
