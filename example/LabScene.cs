@@ -183,6 +183,7 @@ namespace Example
             room.look.isGlobal = true;
             room.look.sharedProfile = Look(StudioView.HD, new Color(0.1f, 0.1f, 0.12f), 1f);
             Named(Art(Put("Floor", go.transform, Vector2.zero), 16f, 9f, new Color(0.3f, 0.3f, 0.32f), 0), "Floor", "", true);
+            Put("Bake Area", go.transform, Vector2.zero).AddComponent<StudioBakeArea>().size = 2f * room.half + Vector2.one;
             Light(go.transform, "Ceiling Lamp", new Vector2(0f, 2f), new Color(1f, 0.9f, 0.75f), 1.2f, 7f);
             Transform t = go.transform;
             switch (n)
@@ -274,7 +275,9 @@ namespace Example
                     Art(cam, 0.5f, 0.5f, new Color(0.3f, 0.3f, 0.35f));
                     var eye = cam.AddComponent<LabSecurityCamera>();
                     eye.pole = new Vector2(0f, 0.3f);
-                    Light(cam.transform, "Camera Cone", new Vector2(0f, -0.7f), new Color(1f, 0.4f, 0.3f), 0.8f, 6.5f).spotAngle = 56f;
+                    var cone = Light(cam.transform, "Camera Cone", new Vector2(0f, -0.7f), new Color(1f, 0.4f, 0.3f), 0.8f, 6.5f);
+                    cone.spotAngle = 56f;
+                    cone.transform.localRotation = Quaternion.Euler(0f, 0f, 180f);
                     Named(eye, "Security Camera", "Sweeps the room and sees only light.");
                     var laser = Put("Laser", t, new Vector2(3f, 0f));
                     var beam = laser.AddComponent<LabLaser>();
@@ -288,7 +291,7 @@ namespace Example
                     orb.AddComponent<CircleCollider2D>().radius = 0.4f;
                     Art(orb, 0.8f, 0.8f, new Color(0.1f, 0.1f, 0.15f), 20);
                     orb.AddComponent<LabDarkness>().radius = 2.2f;
-                    Light(orb.transform, "Dark", Vector2.zero, Color.white, -2f, 2.2f);
+                    Light(orb.transform, "Dark", Vector2.zero, Color.white, 2f, 2.2f).negative = true;
                     Named(body, "Shadow Orb", "A negative light: nothing is seen in its dark. Drag it.");
                     break;
                 }

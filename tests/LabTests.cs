@@ -354,6 +354,21 @@ public sealed class LabTests : IDisposable
     }
 
     [Fact]
+    public void SecurityRoom_TheConeLightsWhatTheCameraSeesAndTheOrbsLightIsNegative()
+    {
+        Lab();
+        Go(5);
+        var eye = In<LabSecurityCamera>(5);
+        Frames(5);
+        Assert.True(Vector2.Angle(In<StudioLight>(5, l => l.name == "Camera Cone").transform.up, eye.transform.rotation * Vector2.down) < 0.1f);
+
+        ClickAt(In<LabDarkness>(5).transform.position);
+        Assert.Equal("Shadow Orb", Text("sg-title", 0));
+        Assert.True(Find<Toggle>(t => t.label == "Negative").value);
+        Assert.Equal(2f, Find<Slider>(s => s.label == "Intensity").value);
+    }
+
+    [Fact]
     public void Laser_CatchesOnlyARevealedProbe()
     {
         Lab();
@@ -675,6 +690,12 @@ public sealed class LabTests : IDisposable
         Frames(15);
         Assert.True(ppu.enabledSelf);
         Assert.False(Find<Slider>(s => s.label == "Light Map Density").enabledSelf);
+
+        // Every room has a Bake Area: under Baked lighting the bake holds the bounced light.
+        Assert.True(Find<Slider>(s => s.label == "Bounce").enabledSelf);
+        StudioFeature.Find().lighting = StudioLighting.Baked;
+        Frames(15);
+        Assert.False(Find<Slider>(s => s.label == "Bounce").enabledSelf);
     }
 
     // ---- Rules
