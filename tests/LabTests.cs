@@ -152,13 +152,13 @@ public sealed class LabTests : IDisposable
         Stand(1, new Vector2(8.05f, 0f));
         Frames(4);
         Assert.Equal(1, Game.Room.number);
-        Stand(1, new Vector2(8.3f, 1.3f));
+        Stand(1, new Vector2(8.9f, 1.3f));
         Frames(4);
         Assert.Equal(1, Game.Room.number);
-        Stand(1, new Vector2(8.3f, -1.1f));
+        Stand(1, new Vector2(8.3f, -0.8f));
         Frames(6);
         Assert.Equal(2, Game.Room.number);
-        Assert.Equal(-1.1f, Room(2).Local(Game.player.Position).y, 2);
+        Assert.Equal(-0.8f, Room(2).Local(Game.player.Position).y, 2);
 
         // North: the coordinate along the wall is x, and the probe lands above the far room's south wall.
         Stand(2, new Vector2(0.5f, 4.65f));
@@ -277,6 +277,29 @@ public sealed class LabTests : IDisposable
     }
 
     [Fact]
+    public void Door_ShutStopsTheProbeAsWallsStopTheCrate_TheCrateOnThePlateLetsItPass()
+    {
+        Lab();
+        var crate = In<LabCarry>(1);
+        crate.transform.position = Room(1).World(new Vector2(0f, 3.5f));
+        crate.GetComponent<Rigidbody2D>().linearVelocity = new Vector2(0f, 8f);
+        Frames(3);
+        Assert.InRange(Local(1, crate).y, 3.9f, 4.001f);
+
+        Stand(1, new Vector2(6f, 0f));
+        Keyboard.current.SetKey(Key.D, true);
+        Frames(20);
+        Assert.Equal(1, Game.Room.number);
+        Assert.Equal(7.7f, Local(1, Game.player).x, 2);
+        Assert.Equal(0f, Game.player.GetComponent<Rigidbody2D>().linearVelocity.x, 3);
+
+        crate.transform.position = In<LabPlate>(1).transform.position;
+        for (int i = 0; i < 30 && Game.Room.number == 1; i++) Frames(1);
+        Keyboard.current.SetKey(Key.D, false);
+        Assert.Equal(2, Game.Room.number);
+    }
+
+    [Fact]
     public void Sensor_OnLitOpensTheReactorDoorOnce()
     {
         Lab();
@@ -331,6 +354,21 @@ public sealed class LabTests : IDisposable
     }
 
     [Fact]
+    public void SecurityRoom_TheConeLightsWhatTheCameraSeesAndTheOrbsLightIsNegative()
+    {
+        Lab();
+        Go(5);
+        var eye = In<LabSecurityCamera>(5);
+        Frames(5);
+        Assert.True(Vector2.Angle(In<StudioLight>(5, l => l.name == "Camera Cone").transform.up, eye.transform.rotation * Vector2.down) < 0.1f);
+
+        ClickAt(In<LabDarkness>(5).transform.position);
+        Assert.Equal("Shadow Orb", Text("sg-title", 0));
+        Assert.True(Find<Toggle>(t => t.label == "Negative").value);
+        Assert.Equal(2f, Find<Slider>(s => s.label == "Intensity").value);
+    }
+
+    [Fact]
     public void Laser_CatchesOnlyARevealedProbe()
     {
         Lab();
@@ -359,6 +397,17 @@ public sealed class LabTests : IDisposable
         Frames(2);
         Game.Alarm("fourth");
         Assert.True(Toasted("fourth"));
+    }
+
+    [Fact]
+    public void Shake_ARoomEnteredMidShakeKeepsTheCameraOnIt()
+    {
+        Lab();
+        LabFeedback.Shake(0.2f, 1f);
+        Frames(2);
+        Go(2);
+        Frames(15);
+        Assert.True(Vector3.Distance(new Vector3(20f, 0f, -10f), Game.view.transform.position) < 1e-4f);
     }
 
     // ---- The reactor
@@ -515,6 +564,46 @@ public sealed class LabTests : IDisposable
         Assert.True(Game.Playing);
     }
 
+    /// <summary>Gives the example a line of standard input for a command of Program.Commands; returns what it printed.</summary>
+    static string Say(string line)
+    {
+        var was = Console.Out;
+        var said = new System.IO.StringWriter();
+        Console.SetOut(said);
+        try { var w = line.Split(' ', StringSplitOptions.RemoveEmptyEntries); Program.Commands[w[0]](w); }
+        finally { Console.SetOut(was); }
+        return said.ToString();
+    }
+
+    [Fact]
+    public void Commands_ClickAndSetReachTheCardMapSettingsAndInspector_AndAnswerWhatTheyCannotTake()
+    {
+        Lab(null);
+        Say("click Free mode");
+        Assert.True(Game.Playing && Game.Won);
+        Press(Key.M);
+        Say("click 4 Courtyard");
+        Frames(6);
+        Assert.Equal(4, Game.Room.number);
+
+        Press(Key.Escape);
+        Say("set Lighting = Baked");
+        Assert.Equal(StudioLighting.Baked, StudioFeature.Find().lighting);
+        Say("set 2D Lights Studio on (Q) = false");
+        Assert.False(StudioFeature.Find().isActive);
+        Assert.StartsWith("? ", Say("set Probe light (F) = yes"));
+        Assert.StartsWith("? ", Say("set Quality = Cinema"));
+        Assert.Equal(StudioQuality.High, StudioFeature.Find().quality);
+        Say("click ×");
+        Assert.False(Shown("lab-panel"));
+
+        Press(Key.L);
+        Say("set Time Of Day = 0.75");
+        Assert.Equal(0.75f, In<StudioDayNight>(4).time);
+        Assert.StartsWith("? ", Say("set Time Of Day = dusk"));
+        Assert.StartsWith("? ", Say("promo"));
+    }
+
     static string Text(string className, int nth) => Root.Query<Label>(className: className).ToList()[nth].text;
 
     [Fact]
@@ -601,6 +690,12 @@ public sealed class LabTests : IDisposable
         Frames(15);
         Assert.True(ppu.enabledSelf);
         Assert.False(Find<Slider>(s => s.label == "Light Map Density").enabledSelf);
+
+        // Every room has a Bake Area: under Baked lighting the bake holds the bounced light.
+        Assert.True(Find<Slider>(s => s.label == "Bounce").enabledSelf);
+        StudioFeature.Find().lighting = StudioLighting.Baked;
+        Frames(15);
+        Assert.False(Find<Slider>(s => s.label == "Bounce").enabledSelf);
     }
 
     // ---- Rules
