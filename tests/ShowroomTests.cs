@@ -340,6 +340,9 @@ public sealed class ShowroomTests : IDisposable
         Assert.Equal(DisplayStyle.Flex, Root.Q(className: "sg-graph").resolvedStyle.display);
         Assert.True(Btn("Compare").enabledSelf && Btn("Demo").enabledSelf);
         Go(6);
+        // Turned off and on, the HUD rebuilds its tree with the stand it was bound to.
+        d.hud.enabled = false;
+        d.hud.enabled = true;
         Assert.Equal("Garden", Text("sg-title"));
         Assert.True(string.IsNullOrEmpty(Text("sg-hint")));
         Assert.Equal(DisplayStyle.None, Root.Q(className: "sg-optimization").resolvedStyle.display);

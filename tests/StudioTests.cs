@@ -317,6 +317,14 @@ public sealed class StudioTests : IDisposable
         Assert.Equal(-0.5f, at.MultiplyPoint3x4(foot.min).y, 3);
         Assert.True(foot.size.y < 1f);
         Assert.Contains(Draws("Studio Scene"), d => d.mesh == crate.Shape(out _));
+        // Stretched twice as tall, the band stays footprintDepth deep in the world.
+        crate.transform.localScale = new Vector3(1f, 2f, 1f);
+        foot = crate.Shape(out at).bounds;
+        Assert.Equal(crate.footprintDepth, at.MultiplyPoint3x4(foot.max).y - at.MultiplyPoint3x4(foot.min).y, 3);
+        // With no renderer to stand up, a Footprint occluder is its collider and stays with the solids.
+        body.shape = StudioOccluderShape.Footprint;
+        Assert.False(body.StandsUp);
+        body.TellSurface();
     }
 
     [Fact]
@@ -567,6 +575,17 @@ public sealed class StudioTests : IDisposable
         Frames(61);
         Assert.False(Recorded("Studio Direct"));
         StudioFeature.MarkChanged();
+        Frames(1);
+        Assert.True(Recorded("Studio Direct"));
+
+        // An emitter solved alone that lights only some sprites: a sprite that moves is drawn again.
+        feature.emitters = StudioEmitterSolve.EachAlone;
+        var glow = Sprite<StudioEmitter>("Glow", new Vector2(2f, 0f));
+        glow.lightFilter = new StudioSpriteFilter { enabled = true, orderChoice = StudioOrderChoice.One };
+        var post = Sprite<SpriteRenderer>("Post", new Vector2(-2f, 0f));
+        Frames(62);
+        Assert.False(Recorded("Studio Direct"));
+        post.transform.position = new Vector3(-2f, 1f, 0f);
         Frames(1);
         Assert.True(Recorded("Studio Direct"));
 
@@ -973,6 +992,11 @@ public sealed class StudioTests : IDisposable
         stamp.useSpriteRenderer = true;
         Assert.True(stamp.Prepare(out var box, out _));
         Assert.Equal(new Vector3(3f, 2f, 0f), box.center);
+        // Its Lean shadow stands on the drawn foot, (3, 1).
+        var lean = sr.gameObject.AddComponent<StudioDropShadow>();
+        lean.Refresh();
+        var w = lean.Shadow.GetComponent<MeshFilter>().sharedMesh.vertices;
+        Near((w[0] + w[1]) * 0.5f, new Vector3(3f, 1f, 0f));
     }
 
     // ---- Rules: stamps, surfaces

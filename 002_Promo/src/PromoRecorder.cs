@@ -379,6 +379,7 @@ namespace Promo
         /// the rendered screen for each of the next 80 frames.</summary>
         public static string ToggleTest(int room)
         {
+            if (Busy) return "busy";
             Busy = true;
             Log = "";
             var go = new GameObject("Promo Toggle Test");

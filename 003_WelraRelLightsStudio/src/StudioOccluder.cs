@@ -66,7 +66,7 @@ namespace WelraRel.LightsStudio
     }
     // A footprint or profile drawn standing up the screen, with no StudioSurface of its own: the
     // band above its ground line is the object's own surface, lit by the lamps in front of it.
-    internal bool StandsUp => MeshShaped && (ShapeInUse == StudioOccluderShape.Footprint
+    internal bool StandsUp => Target != null && MeshShaped && (ShapeInUse == StudioOccluderShape.Footprint
                                              || ShapeInUse == StudioOccluderShape.Profile)
                               && !m_HasSurface;
     // Where the object meets the ground: the bottom of its drawn box.
@@ -160,7 +160,7 @@ namespace WelraRel.LightsStudio
         PlaceShape(sprite);
         matrix = transform.localToWorldMatrix;
         // Footprint Depth is not checked here, because PlaceShape clears m_ProfileMade when that
-        // changes.
+        // or the vertical scale changes.
         if (!m_ProfileMade || m_ProfileHeight != height || m_ProfileFlipX != m_FlipX || m_ProfileFlipY != m_FlipY)
             MakeProfile(sprite.sprite);
         upper = m_ProfileUpper;
@@ -432,15 +432,17 @@ namespace WelraRel.LightsStudio
         Matrix4x4 placed = transform.localToWorldMatrix;
         bool foot = ShapeInUse == StudioOccluderShape.Footprint || ShapeInUse == StudioOccluderShape.Profile;
         // The shape is re-read only when the sprite, the footprint mode, or (in that mode) the
-        // depth changes. A flip or a move only places the points again.
+        // depth or the vertical scale it is divided by changes. A flip or a move only places the
+        // points again.
         bool shapeSame = m_ShapeOf == sprite.sprite && m_Foot == foot
-                         && (!foot || m_FootDepth == footprintDepth);
+                         && (!foot || m_FootDepth == footprintDepth && m_FootScale == transform.lossyScale.y);
         if (shapeSame && m_FlipX == sprite.flipX && m_FlipY == sprite.flipY && m_Placed == placed) return;
         if (!shapeSame)
         {
             ReadShape(sprite.sprite);
             m_Foot = foot;
             m_FootDepth = footprintDepth;
+            m_FootScale = transform.lossyScale.y;
             if (foot) ReadFootprint(sprite.sprite);
             // A new shape makes the cached footprint and profile meshes stale.
             if (m_FootMesh != null) DestroyMesh(ref m_FootMesh);
@@ -766,6 +768,7 @@ namespace WelraRel.LightsStudio
     private ushort[] m_Triangles;
     private bool m_Foot;
     private float m_FootDepth;
+    private float m_FootScale;
     private Mesh m_FootMesh;
     private bool m_FootFlipX, m_FootFlipY;
     private Mesh m_ProfileGround, m_ProfileUpper;

@@ -440,7 +440,7 @@ namespace WelraRel.LightsStudio
                 // An emitter's target can animate, so the sprite it draws from
                 // may change frame to frame.
                 changing |= Changing(emitters[i].Target);
-                needsFilter |= emitters[i].Group != null && emitters[i].Group.lightFilter.Active;
+                needsFilter |= (emitters[i].Group != null ? emitters[i].Group.lightFilter : emitters[i].lightFilter).Active;
             }
 
             var glass = StudioRegistry.Glass;
@@ -514,7 +514,7 @@ namespace WelraRel.LightsStudio
                 key.Add(areas[i].data);
             }
 
-            // Sprite bounds and sorting matter only when some light or group filters its
+            // Sprite bounds and sorting matter only when some light, group or emitter filters its
             // receivers, so they are hashed only then.
             if (needsFilter)
             {

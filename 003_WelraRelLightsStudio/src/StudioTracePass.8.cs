@@ -126,6 +126,7 @@ namespace WelraRel.LightsStudio
             {
                 d.material = p.material;
                 d.source = empty ? tPrev : source;
+                b.UseTexture(d.source);
                 // A count and a vector name no sorting layers, so this add filters no receivers:
                 // SetReceivers then sends zero layers and binds no layer map.
                 d.receivers = default;

@@ -68,6 +68,8 @@ namespace WelraRel.LightsStudio.Demo
             ShowroomGizmos.Detach();
             SetCompare(false);
             Stand?.ResetStand();
+            // A switch cut short (deactivation stops it) is dropped, so input and the full view come back.
+            if (m_Switch != null) { StopCoroutine(m_Switch); m_Switch = null; Fade = 1f; }
         }
 
         void Start()

@@ -61,6 +61,8 @@ namespace WelraRel.LightsStudio.Demo
         void OnEnable()
         {
             Build();
+            // The rebuilt tree is empty, so a stand bound before (or before this OnEnable) is bound again.
+            if (m_Director != null && m_Stand != null) Bind(m_Director, m_Stand);
         }
 
         /// <summary>
