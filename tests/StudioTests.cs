@@ -325,6 +325,7 @@ public sealed class StudioTests : IDisposable
         body.shape = StudioOccluderShape.Footprint;
         Assert.False(body.StandsUp);
         body.TellSurface();
+        Assert.NotNull(body.Shape(out _));
     }
 
     [Fact]

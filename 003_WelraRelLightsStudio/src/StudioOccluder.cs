@@ -47,8 +47,10 @@ namespace WelraRel.LightsStudio
     // The Look's Camera, as the world setting stands it: whether a sprite blocks by its footprint.
     internal static bool ThreeQuarter;
     // What counts for this object: its own setting, or where the Auto choice points right now.
-    internal StudioOccluderShape ShapeInUse => shape == StudioOccluderShape.Auto
-        ? (Target == null ? StudioOccluderShape.Collider : ThreeQuarter && Target is SpriteRenderer ? StudioOccluderShape.Footprint : StudioOccluderShape.Sprite)
+    // With no renderer only a collider can shape it, whatever the setting.
+    internal StudioOccluderShape ShapeInUse => Target == null ? StudioOccluderShape.Collider
+        : shape == StudioOccluderShape.Auto
+        ? (ThreeQuarter && Target is SpriteRenderer ? StudioOccluderShape.Footprint : StudioOccluderShape.Sprite)
         : shape;
     internal bool MeshShaped
     {
@@ -66,7 +68,7 @@ namespace WelraRel.LightsStudio
     }
     // A footprint or profile drawn standing up the screen, with no StudioSurface of its own: the
     // band above its ground line is the object's own surface, lit by the lamps in front of it.
-    internal bool StandsUp => Target != null && MeshShaped && (ShapeInUse == StudioOccluderShape.Footprint
+    internal bool StandsUp => MeshShaped && (ShapeInUse == StudioOccluderShape.Footprint
                                              || ShapeInUse == StudioOccluderShape.Profile)
                               && !m_HasSurface;
     // Where the object meets the ground: the bottom of its drawn box.
