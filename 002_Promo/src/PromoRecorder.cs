@@ -42,7 +42,7 @@ namespace Promo
             /// <summary>
             /// Runs after the room is open and before recording starts.
             /// </summary>
-            public System.Action<WelraRel.LightsStudio.Demo.LabGame> prepare;
+            public System.Action<LabGame> prepare;
         }
 
         static readonly Vector3 Whole = new Vector3(-24.9217f, 20.5441f, 13.13f);
@@ -151,8 +151,8 @@ namespace Promo
                 name = "craftsteel",
                 room = 257,
                 seconds = 2f,
-                from = new Vector3(-24.9217f, 20.5441f, 13.13f),
-                to = new Vector3(-24.9217f, 20.5441f, 13.13f),
+                from = Whole,
+                to = Whole,
                 path = null,
                 lamp = false
             },
@@ -160,8 +160,8 @@ namespace Promo
                 name = "bounds",
                 room = 342,
                 seconds = 3.5f,
-                from = new Vector3(-24.9217f, 20.5441f, 13.13f),
-                to = new Vector3(-24.9217f, 20.5441f, 13.13f),
+                from = Whole,
+                to = Whole,
                 path = null,
                 lamp = false
             },
@@ -323,11 +323,10 @@ namespace Promo
             // is only framed.
             if (player != null && take.path != null)
             {
-                float clear;
-                way = Plan(take.path, centre, player.transform, out clear);
+                way = Plan(take.path, centre, player.transform, out var clear);
                 Log += $"[{take.name}: {Length(way):0.0} units, {clear:0.00} clear] ";
                 Directory.CreateDirectory("Recordings/Takes");
-                System.IO.File.WriteAllLines("Recordings/Takes/" + take.name + "_way.txt",
+                File.WriteAllLines("Recordings/Takes/" + take.name + "_way.txt",
                     way.ConvertAll(p => $"{p.x - centre.x:0.000} {p.y - centre.y:0.000}"));
                 // Kinematic, so physics cannot push the avatar off the planned route while Place
                 // moves it; it is restored to Dynamic after the take.
@@ -440,7 +439,7 @@ namespace Promo
         // corners. If nothing is found the margin is eased in 10 cm steps down
         // to one cell; failing that the places are joined directly and a
         // clearance of zero is reported.
-        static readonly UnityEngine.Collider2D[] s_Hits = new UnityEngine.Collider2D[8];
+        static readonly Collider2D[] s_Hits = new Collider2D[8];
 
         static List<Vector2> Plan(Vector2[] places, Vector2 centre, Transform probe, out float clear)
         {
