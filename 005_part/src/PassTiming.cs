@@ -24,7 +24,7 @@ public sealed class PassTiming : MonoBehaviour
             new GameObject("Pass Timing").AddComponent<PassTiming>();
     }
 
-    System.Collections.IEnumerator Start()
+    IEnumerator Start()
     {
         // Keeps frames coming when the player loses focus, so timings are not stalled.
         Application.runInBackground = true;
