@@ -67,7 +67,7 @@ namespace StudioArt
         {
             // At the default 3 units this is 1 and every offset is used as written. At 6 units it
             // is 2, so the warm range becomes 10 and its radius .24.
-            var queries = viewUnits / 3f;        // the authored frame's unit scale
+            var unitScale = viewUnits / 3f;        // the authored frame's unit scale
             var at = subject != null ? subject.transform.position : Vector3.zero;
             // Only the lights of the current preset stay on. Dark enables none.
             warm.enabled = preset == Preset.WarmTorch;
@@ -77,7 +77,7 @@ namespace StudioArt
             // their Kelvin temperatures whether the view is smooth or pixel.
             warm.color = Kelvin(2700);
             // Range and radius scale with the view, but intensity does not.
-            warm.intensity = 14; warm.range = 5 * queries; warm.radius = .12f * queries;
+            warm.intensity = 14; warm.range = 5 * unitScale; warm.radius = .12f * unitScale;
             warm.height = 1.2f;
             moon.color = Kelvin(7500);
             moon.intensity = 1.6f;
@@ -86,31 +86,31 @@ namespace StudioArt
             foreach (var light in new[] { red, teal })
             {
                 light.intensity = 7;
-                light.range = 4.5f * queries;
-                light.radius = .12f * queries;
+                light.range = 4.5f * unitScale;
+                light.radius = .12f * unitScale;
                 light.height = 1f;             // low, with the subject
             }
             // Natural composition: the work lit by a warm light from the upper left.
-            var off = new Vector3(-0.9f, 0.9f, 0) * queries;
+            var off = new Vector3(-0.9f, 0.9f, 0) * unitScale;
             if (orbit)
             {
                 // The orbit makes one turn every orbitSeconds and starts at 135 degrees. At time 0
                 // it sits at 1.27 × .707 ≈ (-0.9, 0.9), the fixed offset. The Max keeps a zero or
                 // negative period from dividing by zero.
                 var angle = Mathf.PI * 2 * m_Orbit / Mathf.Max(orbitSeconds, .01f) + Mathf.PI * .75f;
-                off = new Vector3(Mathf.Cos(angle), Mathf.Sin(angle), 0) * 1.27f * queries;
+                off = new Vector3(Mathf.Cos(angle), Mathf.Sin(angle), 0) * 1.27f * unitScale;
             }
             warm.transform.position = at + off;
-            red.transform.position = at + new Vector3(-1.2f, -.2f, 0) * queries;
-            teal.transform.position = at + new Vector3(1.2f, .2f, 0) * queries;
+            red.transform.position = at + new Vector3(-1.2f, -.2f, 0) * unitScale;
+            teal.transform.position = at + new Vector3(1.2f, .2f, 0) * unitScale;
             // A rig may place its own lights.
-            if (character != null && character.TryGetComponent(out ArtCheckLights cast))
+            if (character != null && character.TryGetComponent(out ArtCheckLights rigLights))
             {
                 // Orbiting overrides the rig's warm offset, but red and teal still follow the rig.
                 // Rig offsets are not scaled by the view.
-                if (!orbit) warm.transform.position = at + (Vector3)cast.warm;
-                red.transform.position = at + (Vector3)cast.red;
-                teal.transform.position = at + (Vector3)cast.teal;
+                if (!orbit) warm.transform.position = at + (Vector3)rigLights.warm;
+                red.transform.position = at + (Vector3)rigLights.red;
+                teal.transform.position = at + (Vector3)rigLights.teal;
             }
             moon.transform.rotation = Quaternion.Euler(0, 0, 135);
             // This writes into the shared profile asset, so every volume using that profile gets
@@ -166,23 +166,23 @@ namespace StudioArt
                 scale.enabled = scale.sprite != null;
             }
             // 32 PPU, not cropped.
-            var cast2 = view.GetComponent<PixelPerfectCamera>();
+            var pixelCamera = view.GetComponent<PixelPerfectCamera>();
             if (pixel)
             {
                 // Added on first use in pixel mode and removed again in smooth mode.
-                cast2 = cast2 != null ? cast2 : view.gameObject.AddComponent<PixelPerfectCamera>();
-                cast2.assetsPPU = 32;
+                pixelCamera = pixelCamera != null ? pixelCamera : view.gameObject.AddComponent<PixelPerfectCamera>();
+                pixelCamera.assetsPPU = 32;
                 // The height in an even count of pixels, at least 18; the width at 16:9.
-                cast2.refResolutionY = Mathf.Max(18, Mathf.RoundToInt(viewUnits * 32f / 2) * 2);
-                cast2.refResolutionX = cast2.refResolutionY * 16 / 9;
-                cast2.gridSnapping = PixelPerfectCamera.GridSnapping.UpscaleRenderTexture;
-                cast2.cropFrame = PixelPerfectCamera.CropFrame.None;
+                pixelCamera.refResolutionY = Mathf.Max(18, Mathf.RoundToInt(viewUnits * 32f / 2) * 2);
+                pixelCamera.refResolutionX = pixelCamera.refResolutionY * 16 / 9;
+                pixelCamera.gridSnapping = PixelPerfectCamera.GridSnapping.UpscaleRenderTexture;
+                pixelCamera.cropFrame = PixelPerfectCamera.CropFrame.None;
             }
-            else if (cast2 != null)
+            else if (pixelCamera != null)
             {
                 // Destroy is deferred and only valid in play mode. Edit mode needs
                 // DestroyImmediate.
-                if (Application.isPlaying) Destroy(cast2); else DestroyImmediate(cast2);
+                if (Application.isPlaying) Destroy(pixelCamera); else DestroyImmediate(pixelCamera);
             }
             // Orthographic size is half the view height, so viewUnits is the full height.
             view.orthographicSize = viewUnits * .5f;
