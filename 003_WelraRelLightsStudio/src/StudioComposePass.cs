@@ -13,7 +13,7 @@ namespace WelraRel.LightsStudio
         /// <summary>
         /// Matches the default pass index in Setup.
         /// </summary>
-        int m_Pass = 11;
+        int m_Pass = StudioIds.PassCompose;
         RTHandle m_Map;
         Vector2 m_Origin, m_Right, m_Up;
         bool m_FlipBackBuffer;
@@ -56,7 +56,7 @@ namespace WelraRel.LightsStudio
         /// <summary>
         /// Values are read when the pass executes or records, so Setup must be called before then.
         /// </summary>
-        public void Setup(Material material, RTHandle map, Vector2 origin, Vector2 right, Vector2 up, bool flipBackBuffer, int pass = 11, Color haze = default)
+        public void Setup(Material material, RTHandle map, Vector2 origin, Vector2 right, Vector2 up, bool flipBackBuffer, int pass = StudioIds.PassCompose, Color haze = default)
         {
             m_Pass = pass;
             m_Haze = haze;
