@@ -121,7 +121,7 @@ namespace WelraRel.LightsStudio
             // Over-budget frames add their time; a frame within budget takes off half of its own.
             m_Over = over ? m_Over + frameTime : Mathf.Max(0f, m_Over - 0.5f * frameTime);
             // At Low it never steps down, however long frames stay over.
-            if (m_Over < Patience || Level == 0) return false; // 0 is the bottom one
+            if (m_Over < Patience || Level == StudioQuality.Low) return false;
             Level = (StudioQuality)((int)Level - 1);
             m_Over = 0f;
             // Resting counts down by the capped frame time, so about 3 s of frames go unjudged.
