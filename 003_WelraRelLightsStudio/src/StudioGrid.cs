@@ -121,16 +121,16 @@ namespace WelraRel.LightsStudio
 			var whole = RoundUp(Mathf.CeilToInt(cellsY), MarginStep);
 			// Example at 540 rows: whole is 544, and a 1-unit margin at texel 0.0185 is about 54
 			// texels, rounded up to 64. A margin of 0 still becomes 16.
-			var margin = Mathf.Clamp(MarginTexels(margins.x, texel), MarginStep, whole);
-			var margin2 = Mathf.Clamp(MarginTexels(margins.y, texel), MarginStep, whole);
-			var margin3 = Mathf.Clamp(MarginTexels(margins.z, texel), MarginStep, whole);
-			var margin4 = Mathf.Clamp(MarginTexels(margins.w, texel), MarginStep, whole);
+			var left = Mathf.Clamp(MarginTexels(margins.x, texel), MarginStep, whole);
+			var right = Mathf.Clamp(MarginTexels(margins.y, texel), MarginStep, whole);
+			var bottom = Mathf.Clamp(MarginTexels(margins.z, texel), MarginStep, whole);
+			var top = Mathf.Clamp(MarginTexels(margins.w, texel), MarginStep, whole);
 
 			// Enough cascades to reach across the grid's diagonal.
 			var cascades = MinCascades;
 			{
-				var span = Mathf.Sqrt((cellsX + margin + margin2) * (cellsX + margin + margin2)
-					+ ((cellsY + margin3 + margin4) * (cellsY + margin3 + margin4)));
+				var span = Mathf.Sqrt((cellsX + left + right) * (cellsX + left + right)
+					+ ((cellsY + bottom + top) * (cellsY + bottom + top)));
 				// The reach of c cascades is 2(4^c − 1)/3 texels: 42, 170, 682 and 2730 for 3 to
 				// 6. The count stops at the first that covers the span, or at 6. Example: 992 ×
 				// 572 texels spans about 1145, which needs 6.
@@ -143,11 +143,11 @@ namespace WelraRel.LightsStudio
 			var unit = 1 << cascades;
 			// One extra coarse unit on each axis covers the shift from snapping the origin, and
 			// both sizes are whole multiples of 2^cascades.
-			var width = RoundUp(Mathf.CeilToInt(cellsX) + unit + margin + margin2, unit);
-			var height = RoundUp(Mathf.CeilToInt(cellsY) + unit + margin3 + margin4, unit);
+			var width = RoundUp(Mathf.CeilToInt(cellsX) + unit + left + right, unit);
+			var height = RoundUp(Mathf.CeilToInt(cellsY) + unit + bottom + top, unit);
 			// The origin is snapped to whole units of the coarsest cascade.
 			var side = unit * texel;
-			var origin = center - (texel * new Vector2((0.5f * cellsX) + margin, (0.5f * cellsY) + margin3));
+			var origin = center - (texel * new Vector2((0.5f * cellsX) + left, (0.5f * cellsY) + bottom));
 			// Flooring moves the origin down and left by less than one side, and the extra unit
 			// absorbs that shift. The view and its margins stay inside the grid, and the grid
 			// moves only in whole coarse steps as the camera pans.
