@@ -134,7 +134,7 @@ namespace WelraRel.LightsStudio
 				// The reach of c cascades is 2(4^c − 1)/3 texels: 42, 170, 682 and 2730 for 3 to
 				// 6. The count stops at the first that covers the span, or at 6. Example: 992 ×
 				// 572 texels spans about 1145, which needs 6.
-				while (cascades < MaxCascades && 2f * (Mathf.Pow(4f, cascades) - 1f) / 3f < span)
+				while (cascades < MaxCascades && Interval * (Mathf.Pow(4f, cascades) - 1f) / 3f < span)
 				{
 					cascades++;
 				}
