@@ -9,15 +9,15 @@ namespace WelraRel.LightsStudio
     /// </summary>
     internal static class StudioFormats
     {
-        public static UnityEngine.Experimental.Rendering.GraphicsFormat Light { get; private set; }
-        public static UnityEngine.Experimental.Rendering.GraphicsFormat Scalar { get; private set; }
-        public static UnityEngine.Experimental.Rendering.GraphicsFormat Pair { get; private set; }
-        public static UnityEngine.Experimental.Rendering.GraphicsFormat PairExact { get; private set; }
-        public static UnityEngine.Experimental.Rendering.GraphicsFormat TwoPairs { get; private set; }
-        public static UnityEngine.Experimental.Rendering.GraphicsFormat TwoPairsExact { get; private set; }
-        public static UnityEngine.Experimental.Rendering.GraphicsFormat Mask { get; private set; }
-        public static UnityEngine.Experimental.Rendering.GraphicsFormat TwoMasks { get; private set; }
-        public static UnityEngine.Experimental.Rendering.GraphicsFormat FourMasks { get; private set; }
+        public static GraphicsFormat Light { get; private set; }
+        public static GraphicsFormat Scalar { get; private set; }
+        public static GraphicsFormat Pair { get; private set; }
+        public static GraphicsFormat PairExact { get; private set; }
+        public static GraphicsFormat TwoPairs { get; private set; }
+        public static GraphicsFormat TwoPairsExact { get; private set; }
+        public static GraphicsFormat Mask { get; private set; }
+        public static GraphicsFormat TwoMasks { get; private set; }
+        public static GraphicsFormat FourMasks { get; private set; }
         public static bool Supported { get; private set; }
 
         /// <summary>
