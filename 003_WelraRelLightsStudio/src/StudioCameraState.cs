@@ -29,7 +29,7 @@ namespace WelraRel.LightsStudio
         /// <summary>
         /// The key each level was last traced against, compared in LevelFor.
         /// </summary>
-        readonly Vector4[] m_LevelFor = new Vector4[8];
+        readonly Vector4[] m_LevelKeys = new Vector4[8];
 
         /// <summary>The probes each level was traced against.</summary>
         readonly Vector4[] m_LevelProbes = new Vector4[8];
@@ -299,8 +299,8 @@ namespace WelraRel.LightsStudio
             // The old key and probes are compared before they are overwritten. A reallocation
             // always drops the level, because its fresh texture holds nothing.
             kept = !reallocated && m_LevelKept[level]
-                && m_LevelFor[level] == key && m_LevelProbes[level] == probes;
-            m_LevelFor[level] = key;
+                && m_LevelKeys[level] == key && m_LevelProbes[level] == probes;
+            m_LevelKeys[level] = key;
             m_LevelProbes[level] = probes;
             // Any call counts as a trace, so the next call with the same key can report kept. Only
             // ForgetLevels or Release clears this. The level must be 0 to 7.
