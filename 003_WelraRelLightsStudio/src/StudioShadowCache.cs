@@ -299,10 +299,10 @@ namespace WelraRel.LightsStudio
             }
 
             // The reach on tiles, so a small move changes nothing.
-            var stale = OnTiles(reach);
+            var whole = OnTiles(reach);
             // The reach is compared on whole tiles, but texel, lamp and reach are compared as
             // exact floats, so any change in them counts.
-            bool sameLamp = kept.whole.Equals(stale) && kept.texel == texel && kept.key == key
+            bool sameLamp = kept.whole.Equals(whole) && kept.texel == texel && kept.key == key
                 && kept.lamp == lamp && kept.lampReach == lampReach
                 && kept.tinted == tinted;
             kept.still = sameLamp ? kept.still + 1 : 0;
@@ -311,7 +311,7 @@ namespace WelraRel.LightsStudio
             if (!sameLamp)
             {
                 kept.key = key;
-                kept.whole = stale;
+                kept.whole = whole;
                 kept.texel = texel;
                 kept.lamp = lamp;
                 kept.lampReach = lampReach;
@@ -354,10 +354,10 @@ namespace WelraRel.LightsStudio
 
             // The part of the reach the map shows. It is empty when the light lies wholly off the
             // map.
-            var matte = Overlap(stale, map);
-            if (matte.width <= 0 || matte.height <= 0) return false;
+            var shown = Overlap(whole, map);
+            if (shown.width <= 0 || shown.height <= 0) return false;
 
-            var wanted = OnTiles(matte);
+            var wanted = OnTiles(shown);
 
             // The kept texture stays while it holds the area and its format.
             bool rebuilt = kept.texture == null || !Holds(kept.area, wanted)
@@ -367,7 +367,7 @@ namespace WelraRel.LightsStudio
                 // A tile of room around the map, so a panning camera finds
                 // its room already cast.
                 var cover = OnTiles(Overlap(
-                    stale, new RectInt(map.xMin - Tile, map.yMin - Tile, map.width + 2 * Tile, map.height + 2 * Tile)));
+                    whole, new RectInt(map.xMin - Tile, map.yMin - Tile, map.width + 2 * Tile, map.height + 2 * Tile)));
 
                 // The cost this light already holds, handed back when its texture is replaced.
                 int took = kept.texture != null ? kept.cost : 0;
