@@ -404,8 +404,8 @@ namespace WelraRel.LightsStudio
             // row by row, in runs.
             int tilesWide = kept.area.width / Tile;
             // The number of tile rows.
-            int tiles = kept.area.height / Tile;
-            for (int row = 0; row < tiles; row++)
+            int tilesHigh = kept.area.height / Tile;
+            for (int row = 0; row < tilesHigh; row++)
             {
                 int run = -1;
                 // The extra step past the last column closes a run that reaches the right edge.
@@ -559,7 +559,7 @@ namespace WelraRel.LightsStudio
             if (!grown.Overlaps(span)) return;
 
             int tilesWide = kept.area.width / Tile;
-            int tiles = kept.area.height / Tile;
+            int tilesHigh = kept.area.height / Tile;
             // From inside the grown rectangle the wedge has no edges, so every tile is forgotten.
             if (grown.Contains(lamp))
             {
@@ -598,14 +598,14 @@ namespace WelraRel.LightsStudio
                 Mathf.Clamp(lamp.x, grown.xMin, grown.xMax), Mathf.Clamp(lamp.y, grown.yMin, grown.yMax)));
 
             // One value for each corner of the tile grid. The arrays only grow, and are reused.
-            int corners = (tilesWide + 1) * (tiles + 1);
+            int corners = (tilesWide + 1) * (tilesHigh + 1);
             if (m_Left.Length < corners)
             {
                 m_Left = new float[corners];
                 m_Right = new float[corners];
                 m_Far = new float[corners];
             }
-            for (int row = 0; row <= tiles; row++)
+            for (int row = 0; row <= tilesHigh; row++)
             {
                 for (int column = 0; column <= tilesWide; column++)
                 {
@@ -618,7 +618,7 @@ namespace WelraRel.LightsStudio
                     m_Far[index] = to.magnitude;
                 }
             }
-            for (int row = 0; row < tiles; row++)
+            for (int row = 0; row < tilesHigh; row++)
             {
                 for (int column = 0; column < tilesWide; column++)
                 {
