@@ -87,7 +87,7 @@ namespace WelraRel.LightsStudio
         // Counts the edits of every tilemap as they happen.
         static StudioShadowCache()
         {
-            static void Tiles(Tilemap tilemap, Tilemap.SyncTile[] _)
+            static void CountEdit(Tilemap tilemap, Tilemap.SyncTile[] _)
             {
                 // Entries for tilemaps that were since destroyed are dropped
                 // once the table is worth the sweep, or the key would keep
@@ -110,7 +110,7 @@ namespace WelraRel.LightsStudio
             }
             // The static constructor runs once, so this handler is added once however many caches
             // there are.
-            Tilemap.tilemapTileChanged += Tiles;
+            Tilemap.tilemapTileChanged += CountEdit;
         }
 
         /// <summary>
