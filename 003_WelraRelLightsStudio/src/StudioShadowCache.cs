@@ -385,7 +385,7 @@ namespace WelraRel.LightsStudio
                 kept.format = tinted ? TintedFormat : StudioFormats.Scalar;
                 var sized = new RenderTextureDescriptor(cover.width, cover.height, kept.format, 0);
                 RenderingUtils.ReAllocateHandleIfNeeded(
-                    ref kept.texture, ref sized, FilterMode.Point, TextureWrapMode.Clamp, 1, 0f, "_LightsStudioShadowCache");
+                    ref kept.texture, sized, FilterMode.Point, TextureWrapMode.Clamp, 1, 0f, "_LightsStudioShadowCache");
                 // The budget is charged only the difference from the texture this replaces.
                 m_Texels += asks - took;
                 kept.cost = asks;
