@@ -231,15 +231,15 @@ namespace WelraRel.LightsStudio
                 else groundRun.Add(run[r]);
             }
             int start = 0;
-            float a0 = left + column * columnWidth;
-            float a1 = a0 + columnWidth;
+            float x0 = left + column * columnWidth;
+            float x1 = x0 + columnWidth;
             // A run starting within the footprint band counts as standing on the ground. Its top
             // becomes a height scaled from the sprite onto Height: bottom 0, range 2, Height 0.5
             // and a top at 1.2 give 0.3.
             if (groundRun[0].x <= bottom + strip)
             {
                 float topHeight = (groundRun[0].y - bottom) / range * height;
-                Quad(ground, groundUv, a0, a1, bottom, bottom + strip, new Vector2(topHeight, 0f));
+                Quad(ground, groundUv, x0, x1, bottom, bottom + strip, new Vector2(topHeight, 0f));
                 m_GroundTop = Mathf.Max(m_GroundTop, topHeight);
                 start = 1;
             }
@@ -251,7 +251,7 @@ namespace WelraRel.LightsStudio
                 float high = (groundRun[groundRun.Count - 1].y - bottom) / range * height;
                 // Both quads lie in the footprint band; the heights they stand for travel only in
                 // the UV.
-                Quad(above, aboveUv, a0, a1, bottom, bottom + strip, new Vector2(low, high));
+                Quad(above, aboveUv, x0, x1, bottom, bottom + strip, new Vector2(low, high));
                 m_UpperLow = Mathf.Min(m_UpperLow, low);
                 m_UpperTop = Mathf.Max(m_UpperTop, high);
             }
