@@ -140,8 +140,7 @@ namespace WelraRel.LightsStudio
     {
         if (!MeshShaped)
         {
-            Mesh bodyShape = m_Body.Shape(this, out matrix);
-            return bodyShape;
+            return m_Body.Shape(this, out matrix);
         }
         if (ShapeInUse == StudioOccluderShape.Collider) return m_Body.ColliderShape(out matrix);
         if (ShapeInUse == StudioOccluderShape.Profile)
