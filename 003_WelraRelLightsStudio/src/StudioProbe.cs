@@ -458,20 +458,20 @@ namespace WelraRel.LightsStudio
         /// </summary>
         void Took(NativeArray<Color> read, int first, int count)
         {
-            var meant = Color.clear;
+            var sum = Color.clear;
             int lit = 0;
             for (int i = first; i < first + count; i++)
             {
-                var brightness = read[i];
+                var texel = read[i];
                 // Negatives clamp to 0 per channel before averaging and counting; alpha is forced
                 // to 1.
-                brightness = new Color(Mathf.Max(brightness.r, 0f), Mathf.Max(brightness.g, 0f), Mathf.Max(brightness.b, 0f), 1f);
-                meant += brightness;
-                var perceived = 0.2126f * brightness.r + 0.7152f * brightness.g + 0.0722f * brightness.b;
+                texel = new Color(Mathf.Max(texel.r, 0f), Mathf.Max(texel.g, 0f), Mathf.Max(texel.b, 0f), 1f);
+                sum += texel;
+                var perceived = 0.2126f * texel.r + 0.7152f * texel.g + 0.0722f * texel.b;
                 if (perceived >= litAbove) lit++;
             }
             // count is at least 1 from every caller, so the mean never divides by zero.
-            Light = new Color(meant.r / count, meant.g / count, meant.b / count, 1f);
+            Light = new Color(sum.r / count, sum.g / count, sum.b / count, 1f);
             HasReading = true;
 
             bool was = IsLit;
