@@ -160,7 +160,7 @@ namespace WelraRel.LightsStudio
                 {
                     var p = m_Particles[i];
                     var at = origin != null ? origin.TransformPoint(p.position) : p.position;
-                    var scale = (Vector3)p.GetCurrentSize3D(particles);
+                    var scale = p.GetCurrentSize3D(particles);
                     var phi = -p.rotation * Mathf.Deg2Rad;
                     var u = new Vector2(Mathf.Cos(phi), Mathf.Sin(phi));
                     var c = Tinted(tint, p.GetCurrentColor(particles));
