@@ -111,8 +111,7 @@ namespace WelraRel.LightsStudio
                 Triangulate(Path, s_Triangles);
                 m_PathHash = hash;
                 // Hidden and never saved, so no asset is left in the scene.
-                var fresh = new Mesh { hideFlags = HideFlags.HideAndDontSave };
-                m_PathMesh = fresh;
+                m_PathMesh = new Mesh { hideFlags = HideFlags.HideAndDontSave };
                 m_PathMesh.SetVertices(Path);
                 m_PathMesh.SetTriangles(s_Triangles, 0);
             }
