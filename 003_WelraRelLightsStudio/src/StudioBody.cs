@@ -149,20 +149,20 @@ namespace WelraRel.LightsStudio
                 // dropped without a triangle.
                 var wound = Cross(path[a], path[b], path[c]) * way;
                 // Positive means the corner turns the same way as the path, so it is convex.
-                var left = wound > 0f;
-                for (var k = 0; k < size && left; k++)
+                var ear = wound > 0f;
+                for (var k = 0; k < size && ear; k++)
                 {
                     var i = ring[k];
-                    left = i == a || i == b || i == c || !Inside(path[i], path[a], path[b], path[c], way);
+                    ear = i == a || i == b || i == c || !Inside(path[i], path[a], path[b], path[c], way);
                 }
-                if (!left && wound != 0f)
+                if (!ear && wound != 0f)
                 {
                     corner++;
                     stalled++;
                     continue;
                 }
 
-                if (left)
+                if (ear)
                 {
                     triangles.Add(a);
                     triangles.Add(b);
