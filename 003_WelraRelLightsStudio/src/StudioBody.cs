@@ -214,15 +214,15 @@ namespace WelraRel.LightsStudio
         // transform moved since the build.
         private Mesh ColliderMesh(out Matrix4x4 matrix)
         {
-            var map = Collider.transform.localToWorldMatrix;
+            var placed = Collider.transform.localToWorldMatrix;
             // The mesh is rebuilt only when the shape's hash changes, not when the collider moves.
-            var shape = Collider.GetShapeHash();
-            if (m_Mesh == null || shape != m_Hash)
+            var hash = Collider.GetShapeHash();
+            if (m_Mesh == null || hash != m_Hash)
             {
                 Destroy(ref m_Mesh);
                 m_Mesh = Collider.CreateMesh(false, false);
-                m_Hash = shape;
-                m_BuiltAt = map;
+                m_Hash = hash;
+                m_BuiltAt = placed;
                 if (m_Mesh != null) m_Mesh.hideFlags = HideFlags.HideAndDontSave;
             }
 
@@ -232,7 +232,7 @@ namespace WelraRel.LightsStudio
             // build gives a translation of (3, 0).
             matrix = body != null
                 ? Matrix4x4.TRS(body.transform.position, body.transform.rotation, Vector3.one)
-                : map * m_BuiltAt.inverse;
+                : placed * m_BuiltAt.inverse;
             return m_Mesh;
         }
     }
