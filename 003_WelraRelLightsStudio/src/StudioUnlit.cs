@@ -81,9 +81,9 @@ namespace WelraRel.LightsStudio
             else
                 return false;
 
-            var rect_ = graphic.rectTransform.rect;
+            var area = graphic.rectTransform.rect;
             var h = default(System.HashCode);
-            h.Add(rect_);
+            h.Add(area);
             h.Add(uv);
             // The quad is rebuilt only when the rect or the UVs change.
             int print = h.ToHashCode();
@@ -97,10 +97,10 @@ namespace WelraRel.LightsStudio
             if (m_QuadPrints[index] != print)
             {
                 m_QuadPrints[index] = print;
-                s_Corners[0] = new Vector3(rect_.xMin, rect_.yMin, 0f);
-                s_Corners[1] = new Vector3(rect_.xMax, rect_.yMin, 0f);
-                s_Corners[2] = new Vector3(rect_.xMax, rect_.yMax, 0f);
-                s_Corners[3] = new Vector3(rect_.xMin, rect_.yMax, 0f);
+                s_Corners[0] = new Vector3(area.xMin, area.yMin, 0f);
+                s_Corners[1] = new Vector3(area.xMax, area.yMin, 0f);
+                s_Corners[2] = new Vector3(area.xMax, area.yMax, 0f);
+                s_Corners[3] = new Vector3(area.xMin, area.yMax, 0f);
                 s_Uvs[0] = new Vector2(uv.xMin, uv.yMin);
                 s_Uvs[1] = new Vector2(uv.xMax, uv.yMin);
                 s_Uvs[2] = new Vector2(uv.xMax, uv.yMax);
