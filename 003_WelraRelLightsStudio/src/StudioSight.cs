@@ -10,7 +10,7 @@ namespace WelraRel.LightsStudio
     // texture over Explored Area, so a place seen once stays dimmed to
     // Explored even after it is out of sight. The memory lives as long as the
     // object does: destroy it and the picture goes.
-    [ExecuteAlways(), DisallowMultipleComponent(), AddComponentMenu("2D Lights Studio/Studio Sight")]
+    [ExecuteAlways, DisallowMultipleComponent, AddComponentMenu("2D Lights Studio/Studio Sight")]
     public sealed class StudioSight : MonoBehaviour
     {
         // How high the eye is. Objects lower than this do not block the view.
