@@ -48,11 +48,11 @@ namespace WelraRel.LightsStudio
                 var bounds = m_Renderer.bounds;
                 if (kind == StudioSurfaceKind.Floor)
                     return bounds.max.y + lineOffset;
-                var a = Slope;
+                var slope = Slope;
                 // For a turned face this is where the bottom edge line crosses x = 0. It runs
                 // through the lowest corner: min.x when the edge rises to the right, max.x
                 // otherwise. A slope of 0.5 with the bounds' min at (2, 0) gives -1.
-                return bounds.min.y + lineOffset - a * (a > 0f ? bounds.min.x : bounds.max.x);
+                return bounds.min.y + lineOffset - slope * (slope > 0f ? bounds.min.x : bounds.max.x);
             }
         }
 
