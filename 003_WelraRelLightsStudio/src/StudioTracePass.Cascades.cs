@@ -57,7 +57,7 @@ namespace WelraRel.LightsStudio
 
                             var m = Matrix4x4.TRS(chunk.area.center, Quaternion.identity,
                                 new Vector3(chunk.area.width, chunk.area.height, 1f));
-                            context.cmd.DrawMesh(d.quad, m, d.material, 0, 20, s_Block);
+                            context.cmd.DrawMesh(d.quad, m, d.material, 0, StudioIds.PassBaked, s_Block);
                         }
                     }
                 });

@@ -29,7 +29,7 @@ namespace WelraRel.LightsStudio
 			int jump0 = Mathf.Min(Mathf.NextPowerOfTwo(Mathf.Max(width, height)) / 2, MaxJump);
 			Vector4 size = new Vector4(width, height, 0f, 2f * jump0 - 1f);
 			TextureHandle prefix = Create(graph, width, height, format, "_LightsStudioSeeds");
-			Blit(graph, "Studio Seed Pair", 32, prefix,
+			Blit(graph, "Studio Seed Pair", StudioIds.PassSeedPair, prefix,
 				new Textures().With(StudioIds.Scene, scene).With(StudioIds.Heights, heights),
 				new Params().With(StudioIds.FieldSize, size));
 			for (int jump = jump0; jump >= 1; jump /= 2)
@@ -37,7 +37,7 @@ namespace WelraRel.LightsStudio
 				// Each pass writes a fresh texture because it samples the previous one, so no pass
 				// reads and writes the same target.
 				TextureHandle next = Create(graph, width, height, format, "_LightsStudioSeeds");
-				Blit(graph, "Studio Jump Pair", 33, next,
+				Blit(graph, "Studio Jump Pair", StudioIds.PassJumpPair, next,
 					new Textures().With(StudioIds.Seeds, prefix),
 					new Params().With(StudioIds.FieldSize, size).With(StudioIds.Jump, jump));
 				prefix = next;
@@ -52,7 +52,7 @@ namespace WelraRel.LightsStudio
 			TextureHandle seeds, TextureHandle scene, TextureHandle heights, float scale, string name, Vector4 size, float seedPick)
 		{
 			TextureHandle field = Create(graph, width, height, StudioFormats.Pair, name);
-			Blit(graph, "Studio Field", 5, field,
+			Blit(graph, "Studio Field", StudioIds.PassField, field,
 				new Textures().With(StudioIds.Seeds, seeds).With(StudioIds.Scene, scene).With(StudioIds.Heights, heights),
 				new Params().With(StudioIds.FieldScale, scale).With(StudioIds.FieldSize, size)
 					.With(StudioIds.SeedPick, seedPick));
@@ -436,7 +436,7 @@ namespace WelraRel.LightsStudio
 						s_Block.Clear();
 						// The cast holds because IsPatch accepts only SpriteRenderer targets.
 						s_Block.SetTexture(StudioIds.MainTex, ((SpriteRenderer)emitter.Target).sprite.texture);
-						cmd.DrawMesh(data.quad, Matrix4x4.identity, data.material, 0, 23, s_Block);
+						cmd.DrawMesh(data.quad, Matrix4x4.identity, data.material, 0, StudioIds.PassEmitterPatch, s_Block);
 					}
 					for (int k = 0; k < s_Order.Count; k++)
 					{
@@ -465,7 +465,7 @@ namespace WelraRel.LightsStudio
 						float sourceClass = emitter.Target != null ? (float)emitter.source : 2f;
 						cmd.SetGlobalVector(StudioIds.EmitInfo, new Vector4(
 							sourceClass, emitter.Falloff, emitter.alphaCutoff, SolidHeight(emitter, data.texel)));
-						Draw(cmd, emitter.Target, emitter.Shape(out Matrix4x4 at), at, data.material, 17, false);
+						Draw(cmd, emitter.Target, emitter.Shape(out Matrix4x4 at), at, data.material, StudioIds.PassEmitter, false);
 						GatherCovering(emitter.Target);
 					}
 					for (int k = 0; k < s_Order.Count; k++)
@@ -501,7 +501,7 @@ namespace WelraRel.LightsStudio
 							cmd.SetGlobalVector(StudioIds.PatchBox, patch);
 							cmd.SetGlobalVector(StudioIds.PatchUv, new Vector4(0f, 0f, 1f, 1f));
 							s_Block.SetTexture(StudioIds.MainTex, Texture2D.whiteTexture);
-							cmd.DrawMesh(data.quad, Matrix4x4.identity, data.material, 0, 23, s_Block);
+							cmd.DrawMesh(data.quad, Matrix4x4.identity, data.material, 0, StudioIds.PassEmitterPatch, s_Block);
 							continue;
 						}
 						s_Block.SetVector(StudioIds.LightColor,
@@ -511,7 +511,7 @@ namespace WelraRel.LightsStudio
 						SetPolygon(light);
 						Vector2 half = light.HalfSize;
 						Matrix4x4 at = Matrix4x4.TRS(light.Ground, Turn(light), new Vector3(2f * half.x, 2f * half.y, 1f));
-						cmd.DrawMesh(data.quad, at, data.material, 0, 1, s_Block);
+						cmd.DrawMesh(data.quad, at, data.material, 0, StudioIds.PassLight, s_Block);
 					}
 				});
 			}

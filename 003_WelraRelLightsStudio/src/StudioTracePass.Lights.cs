@@ -381,7 +381,7 @@ namespace WelraRel.LightsStudio
             s_Block.SetVector(StudioIds.ShadowCacheSize, it.buildSize);
 
             var material = it.lifted ? it.lifted : it.material;
-            var pass = it.lifted ? 4 : 31;
+            var pass = it.lifted ? StudioIds.LiftedPassShadowCache : StudioIds.PassShadowCache;
             // One draw of six vertices, two triangles, per tile, with ShadowTile set before each.
             foreach (Vector4 tile in it.tiles)
             {
@@ -719,14 +719,14 @@ namespace WelraRel.LightsStudio
             // Maps larger than 2048 on a side use the exact pair format.
             var format = Mathf.Max(width, height) > 2048 ? StudioFormats.PairExact : StudioFormats.Pair;
             var seed = Create(graph, width, height, format, "_LightsStudioSeeds", false, FilterMode.Point);
-            Blit(graph, "Studio Seed", 3, seed, new Textures()
+            Blit(graph, "Studio Seed", StudioIds.PassSeed, seed, new Textures()
                 .With(StudioIds.Scene, scene).With(StudioIds.Heights, heights),
                 new Params().With(StudioIds.FieldSize, point), default, null);
             for (var distance = jump; distance >= 1; distance /= 2)
             {
                 // Each pass reads the previous map and writes a new one.
                 var next = Create(graph, width, height, format, "_LightsStudioSeeds", false, FilterMode.Point);
-                Blit(graph, "Studio Jump", 4, next,
+                Blit(graph, "Studio Jump", StudioIds.PassJump, next,
                     new Textures().With(StudioIds.Seeds, seed),
                     new Params().With(StudioIds.FieldSize, point).With(StudioIds.Jump, distance), default, null);
                 seed = next;

@@ -127,7 +127,7 @@ namespace WelraRel.LightsStudio
             // A let-out occluder is marked by a negative threshold. The extra 0.001 keeps it below
             // zero even when the threshold is 0, so the sign alone tells the two cases apart.
             c.SetGlobalVector(StudioIds.Occluder, new Vector4(who.lightDepth, s_LetOut.Contains(who) ? -threshold - 0.001f : threshold, who.alphaCutoff, HeightOf(in drawn, scope.d.texel)));
-            Draw(c, drawn.target, drawn.shape, drawn.at, scope.d.material, 0, drawn.profile);
+            Draw(c, drawn.target, drawn.shape, drawn.at, scope.d.material, StudioIds.PassOccluder, drawn.profile);
         }
 
         internal static void AddSurfaceDraw(Renderer renderer, float kind, float line)
@@ -471,7 +471,7 @@ namespace WelraRel.LightsStudio
                 }
                 // With a lifted material, pass 0 of that material is used. Otherwise pass 10 of
                 // d.material is used.
-                cmd.DrawMesh(d.quad, at, d.lifted != null ? d.lifted : d.material, 0, d.lifted != null ? 0 : 10, s_Block);
+                cmd.DrawMesh(d.quad, at, d.lifted != null ? d.lifted : d.material, 0, d.lifted != null ? StudioIds.LiftedPassDirect : StudioIds.PassDirect, s_Block);
             }
         }
 
@@ -486,7 +486,7 @@ namespace WelraRel.LightsStudio
                     // The layer value is used rather than the ID, so ids written here follow
                     // sorting-layer order.
                     cmd.SetGlobalVector(StudioIds.LayerId, new Vector4(SortingLayer.GetLayerValueFromID(sprite.sortingLayerID), sprite.sortingOrder, 0f, 0f));
-                    cmd.DrawRenderer(sprite, d.material, 0, 13);
+                    cmd.DrawRenderer(sprite, d.material, 0, StudioIds.PassLayerId);
                 }
         }
 
@@ -532,7 +532,7 @@ namespace WelraRel.LightsStudio
                 Matrix4x4 at = LitQuad(p, sight.transform.up, sight.fieldOfView, sight.range, sight.nearRadius);
                 // With a lifted material, pass 3 of that material is used. Otherwise pass 25 of
                 // d.material is used.
-                cmd.DrawMesh(d.quad, at, d.lifted != null ? d.lifted : d.material, 0, d.lifted != null ? 3 : 25, s_Block);
+                cmd.DrawMesh(d.quad, at, d.lifted != null ? d.lifted : d.material, 0, d.lifted != null ? StudioIds.LiftedPassSight : StudioIds.PassSight, s_Block);
             }
         }
 
@@ -545,7 +545,7 @@ namespace WelraRel.LightsStudio
             s_Block.SetVector(StudioIds.ExploreRect, d.area);
             s_Block.SetVector(StudioIds.BlitScaleBias, s_IdentityScaleBias);
             // A full-screen triangle using pass 39, in the same way as Blit.
-            cmd.DrawProcedural(Matrix4x4.identity, d.material, 39, MeshTopology.Triangles, 3, 1, s_Block);
+            cmd.DrawProcedural(Matrix4x4.identity, d.material, StudioIds.PassExplore, MeshTopology.Triangles, 3, 1, s_Block);
         }
     }
 }

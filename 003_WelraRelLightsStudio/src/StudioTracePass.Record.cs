@@ -162,7 +162,7 @@ namespace WelraRel.LightsStudio
         {
             // No pass is recorded unless a debug target exists and this view is the one selected.
             if (m_Debug == null || m_DebugView != view) return;
-            Blit(graph, "Studio Debug", 21, graph.ImportTexture(m_Debug),
+            Blit(graph, "Studio Debug", StudioIds.PassDebug, graph.ImportTexture(m_Debug),
                 default(Textures).With(StudioIds.Prev, source).With(StudioIds.Albedo, albedo),
                 default(Params).With(StudioIds.DebugView, (float)view), default, null);
         }
@@ -313,9 +313,9 @@ namespace WelraRel.LightsStudio
             // target is cleared too so it shows no stale view.
             if (!m_Baked && StudioRegistry.Lights.Count == 0 && StudioRegistry.Emitters.Count == 0 && sky.maxColorComponent <= 0f && m_Sight == null)
             {
-                Blit(renderGraph, "Studio Clear", 14, showing, default(Textures), default(Params), default, null);
+                Blit(renderGraph, "Studio Clear", StudioIds.PassClear, showing, default(Textures), default(Params), default, null);
                 DrawStamps(renderGraph, showing, directions);
-                if (m_Debug != null) Blit(renderGraph, "Studio Clear Debug", 14, renderGraph.ImportTexture(m_Debug), default(Textures), default(Params), default, null);
+                if (m_Debug != null) Blit(renderGraph, "Studio Clear Debug", StudioIds.PassClear, renderGraph.ImportTexture(m_Debug), default(Textures), default(Params), default, null);
                 // No light is drawn, so the figures read none rather than the last frame's.
                 LightsDrawn = LightsKept = 0;
                 LightTexels = 0;
@@ -339,7 +339,7 @@ namespace WelraRel.LightsStudio
                 var sizeThen = m_State.PreviousGrid.WorldSize;
                 var shift = grid.Origin - m_State.PreviousGrid.Origin;
                 var previousHandle = renderGraph.ImportTexture(m_State.Previous);
-                Blit(renderGraph, "Studio Bounce", 2, scene,
+                Blit(renderGraph, "Studio Bounce", StudioIds.PassBounce, scene,
                     default(Textures).With(StudioIds.Albedo, albedo).With(StudioIds.History, previousHandle),
                     default(Params).With(StudioIds.HistoryMap, new Vector4(sizeNow.x / sizeThen.x, sizeNow.y / sizeThen.y, shift.x / sizeThen.x, shift.y / sizeThen.y))
                         .With(StudioIds.Bounce, bounce), default, null);
@@ -368,7 +368,7 @@ namespace WelraRel.LightsStudio
             // Later passes always get a valid tall field, falling back to the flat one.
             tall = tall.IsValid() ? tall : field;
             Show(renderGraph, StudioDebugView.DistanceField, field);
-            Blit(renderGraph, "Studio Classes", 15, renderGraph.ImportTexture(m_State.Classes),
+            Blit(renderGraph, "Studio Classes", StudioIds.PassClasses, renderGraph.ImportTexture(m_State.Classes),
                 default(Textures).With(StudioIds.Scene, scene).With(StudioIds.Field, field).With(StudioIds.Ranks, ranks).With(StudioIds.Seeds, fieldSeeds),
                 default(Params).With(StudioIds.ContactReach, m_ContactReach / grid.Texel), default, null);
             var farField = BuildFarField(renderGraph, grid, StudioSpriteFilter.Everything, out var baseCenter, out var baseRange);
@@ -399,7 +399,7 @@ namespace WelraRel.LightsStudio
             // to the shader.
             var resolved = sharpenEdge > 0f ? Create(renderGraph, width, height, StudioFormats.Light, "_LightsStudioResolved", false) : showing;
             Resolve(renderGraph, grid, resolved, directions, frame, field, albedo, scene, heights, sky2, resolution);
-            if (sharpenEdge > 0f) Blit(renderGraph, "Studio Sharpen", 9, showing,
+            if (sharpenEdge > 0f) Blit(renderGraph, "Studio Sharpen", StudioIds.PassSharpen, showing,
                 default(Textures).With(StudioIds.Prev, resolved).With(StudioIds.Field, field),
                 default(Params).With(StudioIds.Sharpen, new Vector4(sharpenEdge * 4f, 3f, 0f, 0f)), default, null);
             Show(renderGraph, StudioDebugView.SharedLight, showing);
@@ -448,9 +448,9 @@ namespace WelraRel.LightsStudio
                     s_Block.SetTexture(StudioIds.MainTex, stamp.Picture);
                     s_Block.SetFloat(StudioIds.Gloss, stamp.sharpness);
                     // Each blend picks its own shader pass. Any other blend uses 36.
-                    int pass = stamp.blend == StudioStampBlend.Darken ? 37
-                             : stamp.blend == StudioStampBlend.Raise ? 38
-                             : stamp.blend == StudioStampBlend.Gloss ? 40 : 36;
+                    int pass = stamp.blend == StudioStampBlend.Darken ? StudioIds.PassStampDarken
+                             : stamp.blend == StudioStampBlend.Raise ? StudioIds.PassStampRaise
+                             : stamp.blend == StudioStampBlend.Gloss ? StudioIds.PassStampGloss : StudioIds.PassStampAdd;
                     context.cmd.DrawMesh(s_StampMeshes[i], Matrix4x4.identity, d.material, 0, pass, s_Block);
                 }
             });

@@ -45,7 +45,7 @@ namespace WelraRel.LightsStudio {
                             StudioIds.Occluder,
                             new Vector4(drawn.occluder.lightDepth, drawn.rank,
                                         drawn.occluder.alphaCutoff, 0));
-                        Draw(context.cmd, drawn.target, drawn.shape, drawn.at, d.material, 16);
+                        Draw(context.cmd, drawn.target, drawn.shape, drawn.at, d.material, StudioIds.PassSolids);
                     }
                     var unlits = StudioRegistry.Unlits;
                     for (int i = 0; i < unlits.Count; i++) {
@@ -63,7 +63,7 @@ namespace WelraRel.LightsStudio {
                                     StudioIds.Occluder,
                                     new Vector4(unlit.amount, unlit.TargetIsText[k] ? 1 : 0, 0, 0));
                                 context.cmd.DrawRenderer(renderer, MaterialFor(renderer, d.material),
-                                                         0, 18);
+                                                         0, StudioIds.PassUnlit);
                             }
                         }
                         for (int k = 0; k < unlit.Graphics.Length; k++) {
@@ -75,7 +75,7 @@ namespace WelraRel.LightsStudio {
                                 StudioIds.Occluder,
                                 new Vector4(unlit.amount * graphic.color.a, text ? 1 : 0, 0, 0));
                             context.cmd.DrawMesh(mesh, graphic.transform.localToWorldMatrix,
-                                                 Textured(texture, d.material, mesh: true), 0, 18);
+                                                 Textured(texture, d.material, mesh: true), 0, StudioIds.PassUnlit);
                         }
                     }
                 });
@@ -200,7 +200,7 @@ namespace WelraRel.LightsStudio {
                             context.cmd.SetGlobalVector(
                                 StudioIds.Occluder, new Vector4(draw.kind, draw.line, 0, 0));
                             context.cmd.DrawMesh(draw.mesh, draw.at, Plain(d.material),
-                                                 0, 34);
+                                                 0, StudioIds.PassSurface);
                         }
                     });
                 }
@@ -215,7 +215,7 @@ namespace WelraRel.LightsStudio {
 
                 // The feet are grown into the surfaces target before the surfaces pass, so that
                 // pass must not clear it.
-                Blit(graph, "Studio Surface Grow", 35, target,
+                Blit(graph, "Studio Surface Grow", StudioIds.PassSurfaceGrow, target,
                      new Textures().With(StudioIds.SurfaceFeet, other),
                      new Params().With(StudioIds.SurfaceGrow, factors));
             }
@@ -247,7 +247,7 @@ namespace WelraRel.LightsStudio {
                             StudioIds.Occluder, new Vector4(draw.kind, draw.line, 0, 0));
                         context.cmd.DrawRenderer(draw.renderer,
                                                  MaterialFor(draw.renderer, d.material),
-                                                 0, 34);
+                                                 0, StudioIds.PassSurface);
                     }
                 });
             }
@@ -403,7 +403,7 @@ namespace WelraRel.LightsStudio {
                             new Vector4(0, 0, occluder.alphaCutoff,
                                         HeightOf(drawn, d.texel)));
                         Draw(context.cmd, drawn.target, drawn.shape, drawn.at, d.material,
-                             12, drawn.profile);
+                             StudioIds.PassOccluderMask, drawn.profile);
                     }
                     /// <summary>Back to the light's own map once the sweep is over.</summary>
                     context.cmd.SetGlobalVector(StudioIds.WorldToMap, d.worldToMap);
@@ -461,7 +461,7 @@ namespace WelraRel.LightsStudio {
                             StudioIds.LayerId,
                             new Vector4(SortingLayer.GetLayerValueFromID(renderer.sortingLayerID),
                                         renderer.sortingOrder, 0, 0));
-                        context.cmd.DrawRenderer(renderer, d.material, 0, 13);
+                        context.cmd.DrawRenderer(renderer, d.material, 0, StudioIds.PassLayerId);
                     }
                 });
             }

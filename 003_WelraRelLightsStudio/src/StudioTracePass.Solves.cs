@@ -109,7 +109,7 @@ namespace WelraRel.LightsStudio
                         // same draw.
                         cmd.DrawMesh(d.quad, matrix,
                                      d.lifted != null ? d.lifted : d.material,
-                                     0, d.lifted != null ? 3 : 25, s_Block);
+                                     0, d.lifted != null ? StudioIds.LiftedPassSight : StudioIds.PassSight, s_Block);
                     }
                 });
             }
@@ -187,7 +187,7 @@ namespace WelraRel.LightsStudio
                     s_Block.SetVector(StudioIds.BlitScaleBias, s_IdentityScaleBias);
                     // One triangle of three vertices covers the whole target.
                     context.cmd.DrawProcedural(Matrix4x4.identity, d.material,
-                                               39,
+                                               StudioIds.PassExplore,
                                                MeshTopology.Triangles, 3, 1, s_Block);
                 });
             }
@@ -369,7 +369,7 @@ namespace WelraRel.LightsStudio
                     Bind(StudioIds.Prev, d.source);
                     SetReceivers(in d.receivers, d.layers);
                     s_Block.SetVector(StudioIds.BlitScaleBias, s_IdentityScaleBias);
-                    context.cmd.DrawProcedural(Matrix4x4.identity, d.material, 27,
+                    context.cmd.DrawProcedural(Matrix4x4.identity, d.material, StudioIds.PassAddSolve,
                                                MeshTopology.Triangles, 3, 1, s_Block);
                 });
             }

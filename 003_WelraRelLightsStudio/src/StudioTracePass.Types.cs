@@ -143,7 +143,7 @@ namespace WelraRel.LightsStudio
                     s_Block.SetVector(StudioIds.BlitScaleBias, s_IdentityScaleBias);
                     // Draws one procedural triangle with three vertices and an identity
                     // scale-bias, using shader pass 27.
-                    context.cmd.DrawProcedural(Matrix4x4.identity, d.material, 27, MeshTopology.Triangles, 3, 1, s_Block);
+                    context.cmd.DrawProcedural(Matrix4x4.identity, d.material, StudioIds.PassAddSolve, MeshTopology.Triangles, 3, 1, s_Block);
                 });
             }
         }
@@ -169,7 +169,7 @@ namespace WelraRel.LightsStudio
                         s_Block.SetFloat(StudioIds.Gloss, stamp.sharpness);
                         // Maps blend mode to shader pass: Darken uses 37, Raise 38 and Gloss 40.
                         // Any other mode uses 36.
-                        int n = stamp.blend == StudioStampBlend.Darken ? 37 : stamp.blend == StudioStampBlend.Raise ? 38 : stamp.blend == StudioStampBlend.Gloss ? 40 : 36;
+                        int n = stamp.blend == StudioStampBlend.Darken ? StudioIds.PassStampDarken : stamp.blend == StudioStampBlend.Raise ? StudioIds.PassStampRaise : stamp.blend == StudioStampBlend.Gloss ? StudioIds.PassStampGloss : StudioIds.PassStampAdd;
                         // s_StampMeshes is indexed in parallel with s_StampList, so it needs at
                         // least as many entries.
                         context.cmd.DrawMesh(s_StampMeshes[i], Matrix4x4.identity, d.material, 0, n, s_Block);

@@ -155,7 +155,7 @@ namespace WelraRel.LightsStudio
             // Without usable history, `now` is also bound as the history and z = 0 in DirectShift,
             // so the blend only sees this frame. `shift` realigns the previous grid to the current
             // one.
-            Blit(graph, "Studio Direct Blend", 30, map,
+            Blit(graph, "Studio Direct Blend", StudioIds.PassDirectBlend, map,
                  new Textures().With(StudioIds.Prev, now)
                                .With(StudioIds.DirectHistory, keepable ? graph.ImportTexture(previous) : now),
                  new Params().With(StudioIds.DirectShift, new Vector4(shift.x, shift.y, keepable ? 1f : 0f, 0f)));
@@ -372,7 +372,7 @@ namespace WelraRel.LightsStudio
 
                         // The lifted material uses pass 0 and the base material uses pass 10.
                         context.cmd.DrawMesh(d.quad, matrix, d.lifted != null ? d.lifted : d.material, 0,
-                                             d.lifted != null ? 0 : 10, s_Block);
+                                             d.lifted != null ? StudioIds.LiftedPassDirect : StudioIds.PassDirect, s_Block);
                     }
                 });
             }
@@ -538,7 +538,7 @@ namespace WelraRel.LightsStudio
             }
 
             cmd.DrawMesh(d.quad, matrix, d.lifted != null ? d.lifted : d.material, 0,
-                         d.lifted != null ? 0 : 10, s_Block);
+                         d.lifted != null ? StudioIds.LiftedPassDirect : StudioIds.PassDirect, s_Block);
         }
 
         static Matrix4x4 SetSun (DirectData d, StudioLight light, float tallest)
