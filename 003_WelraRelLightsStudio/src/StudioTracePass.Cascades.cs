@@ -81,7 +81,7 @@ namespace WelraRel.LightsStudio
                 if (s_UprightPanes[p].Overlaps(reach)) s_PanesInReach.Add(s_UprightPanes[p]);
 
             // This greedy merge repeats the pairwise search once for every box over eight.
-            while (s_PanesInReach.Count > 8)
+            while (s_PanesInReach.Count > MaxGlassBoxes)
             {
                 var a = 0;
                 var b = 1;
@@ -109,7 +109,7 @@ namespace WelraRel.LightsStudio
                 s_PanesInReach.RemoveAt(b);
             }
 
-            for (var i = 0; i < 8; i++)
+            for (var i = 0; i < MaxGlassBoxes; i++)
             {
                 if (i < s_PanesInReach.Count)
                 {
@@ -168,7 +168,7 @@ namespace WelraRel.LightsStudio
                 // Heights within half a texel count as one. After four distinct heights, more are
                 // not recorded, though DrawPanes still draws every lying pane.
                 for (var j = 0; j < lyingCount; j++) known |= Mathf.Abs(s_LyingHeights[j] - paneHeight) < 0.5f;
-                if (!known && lyingCount < 4) s_LyingHeights[lyingCount++] = paneHeight;
+                if (!known && lyingCount < MaxLyingHeights) s_LyingHeights[lyingCount++] = paneHeight;
             }
 
             // This maps world space to 0..1 over the far span. For example, origin -50 and size
@@ -181,7 +181,7 @@ namespace WelraRel.LightsStudio
                 var key = GlassKey(in grid, out var portable);
                 // Slot 1 holds three textures. They are reused only when the key can be kept and
                 // still matches; otherwise they are redrawn and stored again under that key.
-                if (portable && m_State.Kept(1, key, 3, out var kept))
+                if (portable && m_State.Kept(GlassSlot, key, 3, out var kept))
                 {
                     maps.upright = graph.ImportTexture(kept[0]);
                     maps.uprightHeights = graph.ImportTexture(kept[1]);
@@ -193,7 +193,7 @@ namespace WelraRel.LightsStudio
                     maps.uprightHeights = Create(graph, width, height, StudioFormats.Scalar, "_LightsStudioGlassHeights", true);
                     DrawPanes(graph, maps.upright, maps.uprightHeights, false, m_State.Grid.WorldToMap);
                     maps.field = BuildField(graph, width, height, maps.upright, maps.uprightHeights, 1f, "_LightsStudioGlassField");
-                    if (portable) Keep(graph, 1, key, maps.upright, maps.uprightHeights, maps.field);
+                    if (portable) Keep(graph, GlassSlot, key, maps.upright, maps.uprightHeights, maps.field);
                 }
 
                 // The far panes are drawn again on the far grid's span.
@@ -202,7 +202,7 @@ namespace WelraRel.LightsStudio
                 DrawPanes(graph, maps.farUpright, maps.farUprightHeights, false, farMap);
                 maps.farField = BuildField(graph, farWidth, farHeight, maps.farUpright, maps.farUprightHeights, farScale / texel, "_LightsStudioGlassFarField");
             }
-            else m_State.DropKept(1);
+            else m_State.DropKept(GlassSlot);
 
             if (lyingCount > 0)
             {
@@ -449,7 +449,7 @@ namespace WelraRel.LightsStudio
                 TextureHandle cascadeColor;
                 // Only levels 3 and up are kept across frames; finer levels are created fresh each
                 // frame.
-                if (keepFar && k >= 3)
+                if (keepFar && k >= FarFrom)
                 {
                     var kept = m_State.LevelFor(k, levelWidth, levelHeight, gridSpec, stationary, out var same);
                     cascadeColor = graph.ImportTexture(kept);

@@ -102,7 +102,7 @@ namespace WelraRel.LightsStudio
 			List<StudioLight> lights = StudioRegistry.Lights;
 			// At most four distinct filters get a slot, and later lights with a new filter get
 			// none. Slots use kept kinds 8 to 11.
-			for (int i = 0; i < lights.Count && m_Casters.Count < 4; i++)
+			for (int i = 0; i < lights.Count && m_Casters.Count < MaxCasterSets; i++)
 			{
 				StudioLight light = lights[i];
 				if (!OwnCasters(light) || FindCasters(m_Casters, light) != null)
@@ -110,7 +110,7 @@ namespace WelraRel.LightsStudio
 					continue;
 				}
 				CasterFields slot = new CasterFields { filter = light.shadowFilter, ignored = light.HasIgnored ? light.ignoreOccluders : null };
-				int kind = 8 + m_Casters.Count;
+				int kind = CasterSlot + m_Casters.Count;
 				HashCode spec = new HashCode();
 				spec.Add(solids);
 				AddFilter(ref spec, slot.filter);
@@ -145,7 +145,7 @@ namespace WelraRel.LightsStudio
 			}
 			// Kinds past the last used slot are dropped so fields for filters that are gone are
 			// not kept.
-			for (int i = 8 + m_Casters.Count; i < 12; i++)
+			for (int i = CasterSlot + m_Casters.Count; i < CasterSlot + MaxCasterSets; i++)
 			{
 				m_State.DropKept(i);
 			}
@@ -571,8 +571,7 @@ namespace WelraRel.LightsStudio
 			}
 			Bounds bounds = sr.bounds;
 			Sprite sprite = sr.sprite;
-			const float tileReach = 4f;
-			float cap = tileReach * grid.Texel;
+			float cap = PatchTexels * grid.Texel;
 			// Tightly packed or rotated sprites are rejected because the UV rectangle would not
 			// match their pixels. Emitters that are also occluders or have ignore lists keep the
 			// full draw.
@@ -606,7 +605,7 @@ namespace WelraRel.LightsStudio
 			fill = 0f;
 			Vector2 half = light.HalfSize;
 			// Lights wider than four grid texels are not patches.
-			if (2f * Mathf.Max(half.x, half.y) > 4f * grid.Texel)
+			if (2f * Mathf.Max(half.x, half.y) > PatchTexels * grid.Texel)
 			{
 				return false;
 			}

@@ -39,7 +39,7 @@ namespace WelraRel.LightsStudio
                 }
 
                 var slot = found;
-                if (found < 4)
+                if (found < MaxNear)
                 {
                     found += 1;
                 }
@@ -48,7 +48,7 @@ namespace WelraRel.LightsStudio
                     // With four kept, the new one replaces the farthest. A tie with the farthest
                     // keeps the earlier one.
                     slot = 0;
-                    for (var j = 1; j < 4; j++)
+                    for (var j = 1; j < MaxNear; j++)
                     {
                         slot = s_NearDistance[j] > s_NearDistance[slot] ? j : slot;
                     }

@@ -60,10 +60,10 @@ namespace WelraRel.LightsStudio
         /// <summary>
         /// Two entries for each of the four near occluders that s_Near holds.
         /// </summary>
-        private static readonly Vector4[] s_NearQuads = new Vector4[4 * 2];
-        private static readonly float[] s_NearHeights = new float[4];
-        private static readonly float[] s_NearDistance = new float[4];
-        private static readonly StudioOccluder[] s_Near = new StudioOccluder[4];
+        private static readonly Vector4[] s_NearQuads = new Vector4[MaxNear * 2];
+        private static readonly float[] s_NearHeights = new float[MaxNear];
+        private static readonly float[] s_NearDistance = new float[MaxNear];
+        private static readonly StudioOccluder[] s_Near = new StudioOccluder[MaxNear];
         private static readonly List<PlannedShadow> s_Planned = new List<PlannedShadow>();
         private static readonly List<Vector4> s_Tiles = new List<Vector4>();
         internal static bool KeepFields = true;
@@ -106,9 +106,9 @@ namespace WelraRel.LightsStudio
         private static readonly List<StudioStamp> s_StampList = new List<StudioStamp>();
         private static readonly List<Mesh> s_StampMeshes = new List<Mesh>();
         private static readonly List<Rect> s_UprightPanes = new List<Rect>();
-        private static readonly Vector4[] s_GlassBoxes = new Vector4[8];
+        private static readonly Vector4[] s_GlassBoxes = new Vector4[MaxGlassBoxes];
         private static readonly List<Rect> s_PanesInReach = new List<Rect>();
-        private static readonly float[] s_LyingHeights = new float[4];
+        private static readonly float[] s_LyingHeights = new float[MaxLyingHeights];
 
         private static bool Shows(in DrawnOccluder drawn, ref SceneArea scope)
         {

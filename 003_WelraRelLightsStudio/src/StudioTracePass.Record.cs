@@ -353,7 +353,7 @@ namespace WelraRel.LightsStudio
             int fieldKey = FieldKey(grid, columns, out bool cacheNow);
             // Cache slot 0 holds field, seeds and, with columns, the tall field, in that order.
             // The count asked for must match what Keep stored.
-            if (cacheNow && m_State.Kept(0, fieldKey, columns ? 3 : 2, out var belt))
+            if (cacheNow && m_State.Kept(MainSlot, fieldKey, columns ? 3 : 2, out var belt))
             {
                 field = renderGraph.ImportTexture(belt[0]);
                 fieldSeeds = renderGraph.ImportTexture(belt[1]);
@@ -363,7 +363,7 @@ namespace WelraRel.LightsStudio
             {
                 if (columns) field = BuildFields(renderGraph, width, height, scene, heights, "_LightsStudioField", "_LightsStudioTallField", out fieldSeeds, out tall);
                 else field = BuildField(renderGraph, width, height, scene, heights, 1f, "_LightsStudioField", out fieldSeeds);
-                if (cacheNow) Keep(renderGraph, 0, fieldKey, field, fieldSeeds, columns ? tall : TextureHandle.nullHandle);
+                if (cacheNow) Keep(renderGraph, MainSlot, fieldKey, field, fieldSeeds, columns ? tall : TextureHandle.nullHandle);
             }
             // Later passes always get a valid tall field, falling back to the flat one.
             tall = tall.IsValid() ? tall : field;
@@ -401,7 +401,7 @@ namespace WelraRel.LightsStudio
             Resolve(renderGraph, grid, resolved, directions, frame, field, albedo, scene, heights, sky2, resolution);
             if (sharpenEdge > 0f) Blit(renderGraph, "Studio Sharpen", StudioIds.PassSharpen, showing,
                 default(Textures).With(StudioIds.Prev, resolved).With(StudioIds.Field, field),
-                default(Params).With(StudioIds.Sharpen, new Vector4(sharpenEdge * 4f, 3f, 0f, 0f)), default, null);
+                default(Params).With(StudioIds.Sharpen, new Vector4(sharpenEdge * SharpenStrength, SharpenRadius, 0f, 0f)), default, null);
             Show(renderGraph, StudioDebugView.SharedLight, showing);
             DrawSolves(renderGraph, grid, width, height, showing, spritesField, overhead, sky2);
             var glass2 = BuildGlass(renderGraph, width, height);
