@@ -433,8 +433,8 @@ namespace WelraRel.LightsStudio
             var grid = m_State.Grid;
             // Scale, cascade counts, the lifted flag and the texel size are packed into two
             // components for LevelFor. For example, scale 2, 5 cascades and 1 fixed give 2000 + 5
-            // * SunTopsRise + 1.
-            var gridSpec = new Vector4(grid.Origin.x, grid.Origin.y, scale * 1000f + cascades * SunTopsRise + fixedCascades,
+            // * 10 + 1.
+            var gridSpec = new Vector4(grid.Origin.x, grid.Origin.y, scale * 1000f + cascades * 10f + fixedCascades,
                 (lifted ? 1f : 0f) + grid.Texel * 1000f);
             var stationary = Shader.GetGlobalVector(StudioIds.ProbeRegion);
 
