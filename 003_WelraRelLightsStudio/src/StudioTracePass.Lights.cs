@@ -17,13 +17,13 @@ namespace WelraRel.LightsStudio
             var found = 0;
             for (var i = 0; i < s_DrawnCount; i++)
             {
-                ref readonly DrawnOccluder occ = ref s_Drawn[i];
-                if (!occ.solid || !Near(occ, target, NearReach))
+                ref readonly DrawnOccluder drawn = ref s_Drawn[i];
+                if (!drawn.solid || !Near(drawn, target, NearReach))
                 {
                     continue;
                 }
 
-                var occluder = occ.occluder;
+                var occluder = drawn.occluder;
                 if (!light.shadowFilter.Matches(occluder.SortingLayer, occluder.SortingOrder)
                     || light.Ignores(occluder)
                     || !occluder.TryGetQuad(out var a, out var b, out var c, out var _))
@@ -83,33 +83,33 @@ namespace WelraRel.LightsStudio
         /// solid occluder near the target.</summary>
         private static float SourceRoom(StudioLight light, Vector2 target, float wanted, float bulb)
         {
-            // Here room is the light's height, used only to compare against occluder heights.
-            var room = light.height;
-            var distance = wanted;
+            // The light's height, used only to compare against occluder heights.
+            var height = light.height;
+            var room = wanted;
             // Stops once the room reaches zero, since it can only fall further and is clamped at
             // zero anyway.
-            for (var i = 0; i < s_DrawnCount && distance > 0f; i++)
+            for (var i = 0; i < s_DrawnCount && room > 0f; i++)
             {
-                ref readonly DrawnOccluder boundary = ref s_Drawn[i];
-                if (!boundary.solid || !Near(boundary, target, wanted + 0.02f) || light.Ignores(boundary.occluder))
+                ref readonly DrawnOccluder drawn = ref s_Drawn[i];
+                if (!drawn.solid || !Near(drawn, target, wanted + 0.02f) || light.Ignores(drawn.occluder))
                 {
                     continue;
                 }
 
-                var gap = boundary.occluder.SignedDistance(target);
+                var gap = drawn.occluder.SignedDistance(target);
                 // When the light stands taller than the occluder, the target may sit inside it by
                 // the smallest of the bulb, half the height difference, and its depth inside less
                 // 0.02. Light height 2, occluder 1, bulb 0.4 and gap -0.3 give min(0.4, 0.5, 0.28)
                 // = 0.28. Outside an occluder this term is negative and loses to gap - 0.02.
-                var twin = room > boundary.height ? Mathf.Min(Mathf.Min(bulb, 0.5f * (room - boundary.height)), -gap - 0.02f) : 0f;
+                var inside = height > drawn.height ? Mathf.Min(Mathf.Min(bulb, 0.5f * (height - drawn.height)), -gap - 0.02f) : 0f;
                 // Room only ever shrinks, down to the gap less 0.02. The reach test above is
                 // widened by the same 0.02 to match.
-                distance = Mathf.Min(distance, Mathf.Max(gap - 0.02f, twin));
+                room = Mathf.Min(room, Mathf.Max(gap - 0.02f, inside));
             }
 
             // gap - 0.02 goes negative inside or touching an occluder, so the result is clamped to
             // zero.
-            return Mathf.Max(distance, 0f);
+            return Mathf.Max(room, 0f);
         }
 
         /// <summary>The height of the tallest drawn occluder or light-blocking emitter.</summary>
@@ -362,28 +362,28 @@ namespace WelraRel.LightsStudio
         }
 
         /// <summary>Draws the light being cached into its shadow image, one tile at a time.</summary>
-        private static void BuildShadow(DirectData it, RasterCommandBuffer cmd)
+        private static void BuildShadow(DirectData data, RasterCommandBuffer cmd)
         {
-            var setup = it.building;
-            if (setup.type == StudioLightType.Directional)
+            var light = data.building;
+            if (light.type == StudioLightType.Directional)
             {
-                SetSun(it, setup, TallestOccluder());
+                SetSun(data, light, TallestOccluder());
             }
             else
             {
-                SetLight(it, setup, TallestOccluder(), 1f);
+                SetLight(data, light, TallestOccluder(), 1f);
             }
 
             Matrix4x4 identity = Matrix4x4.identity;
             // 2 marks a tinted build, 1 a plain one.
-            s_Block.SetFloat(StudioIds.ShadowCacheOn, it.buildTinted ? 2f : 1f);
-            s_Block.SetVector(StudioIds.ShadowCacheOffset, it.buildOffset);
-            s_Block.SetVector(StudioIds.ShadowCacheSize, it.buildSize);
+            s_Block.SetFloat(StudioIds.ShadowCacheOn, data.buildTinted ? 2f : 1f);
+            s_Block.SetVector(StudioIds.ShadowCacheOffset, data.buildOffset);
+            s_Block.SetVector(StudioIds.ShadowCacheSize, data.buildSize);
 
-            var material = it.lifted ? it.lifted : it.material;
-            var pass = it.lifted ? StudioIds.LiftedPassShadowCache : StudioIds.PassShadowCache;
+            var material = data.lifted ? data.lifted : data.material;
+            var pass = data.lifted ? StudioIds.LiftedPassShadowCache : StudioIds.PassShadowCache;
             // One draw of six vertices, two triangles, per tile, with ShadowTile set before each.
-            foreach (Vector4 tile in it.tiles)
+            foreach (Vector4 tile in data.tiles)
             {
                 s_Block.SetVector(StudioIds.ShadowTile, tile);
                 cmd.DrawProcedural(identity, material, pass, MeshTopology.Triangles, 6, 1, s_Block);
@@ -438,9 +438,9 @@ namespace WelraRel.LightsStudio
                 if (directional)
                 {
                     footprint = screen;
-                    var flipToMap = -(Vector2)light.transform.up;
+                    var direction = -(Vector2)light.transform.up;
                     // Falls back to straight up when the up axis has almost no part in the plane.
-                    var toward = flipToMap.sqrMagnitude > 1e-6f ? flipToMap.normalized : Vector2.up;
+                    var toward = direction.sqrMagnitude > 1e-6f ? direction.normalized : Vector2.up;
                     var span = grid.WorldSize;
                     target = grid.Origin + 0.5f * span + toward * SunAway;
                     // This is tan of softness * SunSpread degrees, times the map diagonal.
@@ -471,11 +471,11 @@ namespace WelraRel.LightsStudio
                 var clip = Clip(light, grid) + new Vector4(alignment.x, alignment.y, alignment.x, alignment.y);
                 // cache.For appends tiles to s_Tiles, and the plan records the range it added.
                 var firstTile = s_Tiles.Count;
-                if (cache.For(light, KeyOf(light, tallest, texel, lifted, clip), tinted, footprint, texel, target, room, screen, s_Tiles, out var pot, out var used))
+                if (cache.For(light, KeyOf(light, tallest, texel, lifted, clip), tinted, footprint, texel, target, room, screen, s_Tiles, out var shadow, out var used))
                 {
                     s_Planned.Add(new PlannedShadow
                     {
-                        texture = graph.ImportTexture(pot),
+                        texture = graph.ImportTexture(shadow),
                         offset = new Vector4(used.xMin - alignment.x, used.yMin - alignment.y),
                         size = new Vector4(used.width, used.height),
                         tinted = tinted,
