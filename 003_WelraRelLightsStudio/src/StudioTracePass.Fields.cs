@@ -28,8 +28,8 @@ namespace WelraRel.LightsStudio
 			// can travel.
 			int jump0 = Mathf.Min(Mathf.NextPowerOfTwo(Mathf.Max(width, height)) / 2, MaxJump);
 			Vector4 size = new Vector4(width, height, 0f, 2f * jump0 - 1f);
-			TextureHandle prefix = Create(graph, width, height, format, "_LightsStudioSeeds");
-			Blit(graph, "Studio Seed Pair", StudioIds.PassSeedPair, prefix,
+			TextureHandle seeds = Create(graph, width, height, format, "_LightsStudioSeeds");
+			Blit(graph, "Studio Seed Pair", StudioIds.PassSeedPair, seeds,
 				new Textures().With(StudioIds.Scene, scene).With(StudioIds.Heights, heights),
 				new Params().With(StudioIds.FieldSize, size));
 			for (int jump = jump0; jump >= 1; jump /= 2)
@@ -38,15 +38,15 @@ namespace WelraRel.LightsStudio
 				// reads and writes the same target.
 				TextureHandle next = Create(graph, width, height, format, "_LightsStudioSeeds");
 				Blit(graph, "Studio Jump Pair", StudioIds.PassJumpPair, next,
-					new Textures().With(StudioIds.Seeds, prefix),
+					new Textures().With(StudioIds.Seeds, seeds),
 					new Params().With(StudioIds.FieldSize, size).With(StudioIds.Jump, jump));
-				prefix = next;
+				seeds = next;
 			}
-			nearest = prefix;
+			nearest = seeds;
 			// Both fields come from one seed chain. The tall field sets z=1 and picks the second
 			// seed, while the main field sets z=0 and picks the first.
-			tall = FieldFromSeeds(graph, width, height, prefix, scene, heights, 1f, tallName, new Vector4(width, height, 1f, size.w), 1f);
-			return FieldFromSeeds(graph, width, height, prefix, scene, heights, 1f, name, size, 0f);
+			tall = FieldFromSeeds(graph, width, height, seeds, scene, heights, 1f, tallName, new Vector4(width, height, 1f, size.w), 1f);
+			return FieldFromSeeds(graph, width, height, seeds, scene, heights, 1f, name, size, 0f);
 		}
 		private TextureHandle FieldFromSeeds(RenderGraph graph, int width, int height,
 			TextureHandle seeds, TextureHandle scene, TextureHandle heights, float scale, string name, Vector4 size, float seedPick)
@@ -192,17 +192,17 @@ namespace WelraRel.LightsStudio
 		}
 		private void CascadeDetail(in StudioGrid grid, out float scale, out int cascades, out int fixedCascades)
 		{
-			bool framing = false;
-			StudioCascadeQuality setting = StudioCascadeQuality.Low;
+			bool cascadeLights = false;
+			StudioCascadeQuality quality = StudioCascadeQuality.Low;
 			List<StudioLight> lights = StudioRegistry.Lights;
 			for (int i = 0; i < lights.Count; i++)
 			{
 				if (!lights[i].IsTraced && SolveOf(lights[i]) == null)
 				{
-					framing = true;
+					cascadeLights = true;
 					// The quality is the highest among lights and emitters that cascade, starting
 					// from Low.
-					setting = lights[i].cascadeQuality > setting ? lights[i].cascadeQuality : setting;
+					quality = lights[i].cascadeQuality > quality ? lights[i].cascadeQuality : quality;
 				}
 			}
 			List<StudioEmitter> emitters = StudioRegistry.Emitters;
@@ -210,11 +210,11 @@ namespace WelraRel.LightsStudio
 			{
 				if (emitters[i].IsDrawn && SolveOf(emitters[i]) == null && Included(emitters[i]))
 				{
-					framing = true;
-					setting = emitters[i].cascadeQuality > setting ? emitters[i].cascadeQuality : setting;
+					cascadeLights = true;
+					quality = emitters[i].cascadeQuality > quality ? emitters[i].cascadeQuality : quality;
 				}
 			}
-			Detail(in grid, framing, setting, out scale, out cascades, out fixedCascades);
+			Detail(in grid, cascadeLights, quality, out scale, out cascades, out fixedCascades);
 		}
 		private void Detail(in StudioGrid grid, bool cascadeLights, StudioCascadeQuality quality,
 			out float scale, out int cascades, out int fixedCascades)
@@ -239,10 +239,10 @@ namespace WelraRel.LightsStudio
 		}
 		private static int ByHeight(int a, int b)
 		{
-			float by = s_Drawn[a].height - s_Drawn[b].height;
+			float difference = s_Drawn[a].height - s_Drawn[b].height;
 			// Ties fall back to the index so the sort order is total and repeatable between
 			// frames.
-			return by < 0f ? -1 : by > 0f ? 1 : a.CompareTo(b);
+			return difference < 0f ? -1 : difference > 0f ? 1 : a.CompareTo(b);
 		}
 		private static void Profiled(ref DrawnOccluder drawn, StudioOccluder occluder, Mesh mesh, Matrix4x4 at)
 		{
