@@ -34,10 +34,10 @@ namespace WelraRel.LightsStudio
                 data.lifted   = overhead.map.IsValid() ? Lifted : null;
 
                 UseOverhead(builder, in overhead);
-                var names = new Textures().With(StudioIds.Field, field)
+                var textures = new Textures().With(StudioIds.Field, field)
                                           .With(StudioIds.Far, far)
                                           .With(StudioIds.Heights, heights);
-                names.Use(builder);
+                textures.Use(builder);
                 builder.UseTexture(in tall);
                 builder.SetRenderAttachment(graph.ImportTexture(m_Sight), 0,
                                             AccessFlags.Write);
@@ -52,7 +52,7 @@ namespace WelraRel.LightsStudio
                     cmd.ClearRenderTarget(false, true, Color.clear);
                     var m = d.grid.WorldToMap;
                     var texel = d.grid.Texel;
-                    var reach = TallestOccluder();
+                    var tallest = TallestOccluder();
 
                     var sights = StudioRegistry.Sights;
                     for (var i = 0; i < sights.Count; i++)
@@ -98,7 +98,7 @@ namespace WelraRel.LightsStudio
                             Cone((Vector2)sight.transform.up, sight.fieldOfView,
                                  InsideFade));
                         s_Block.SetVector(StudioIds.HeightInfo,
-                            new Vector4(sight.eyeHeight / texel, reach / texel, 0.25f,
+                            new Vector4(sight.eyeHeight / texel, tallest / texel, 0.25f,
                                         1f));
                         s_Block.SetFloat(StudioIds.SightDepth, sight.wallDepth / texel);
 
@@ -323,9 +323,9 @@ namespace WelraRel.LightsStudio
                 DrawScene(graph, scene, albedo, heights, ranks, solve.key, in solve.shadowFilter);
 
                 var field = BuildField(graph, width, height, scene, heights, 1f,
-                                       "_LightsStudioSolveField", out var fadeMask, false);
-                Detail(in grid, true, solve.quality, out var texel, out var steps,
-                       out var steepest);
+                                       "_LightsStudioSolveField", out _, false);
+                Detail(in grid, true, solve.quality, out var scale, out var cascades,
+                       out var fixedCascades);
 
                 // The pooled solve is built with no strength or colour of its own, so it takes
                 // SharedThrough instead of deriving one.
@@ -333,12 +333,12 @@ namespace WelraRel.LightsStudio
                                       overhead, new Vector4(0, 0, 0, skyHeight),
                                       solve.shared ? SharedThrough
                                                    : Through(solve.strength, solve.color),
-                                      texel, steps, steepest, false);
+                                      scale, cascades, fixedCascades, false);
 
                 var light = Create(graph, width, height, StudioFormats.Light,
                                    "_LightsStudioSolveLight");
                 Resolve(graph, in grid, light, TextureHandle.nullHandle, shaded, field,
-                        albedo, scene, heights, skyHeight, texel);
+                        albedo, scene, heights, skyHeight, scale);
                 // Each solve's light is added onto the shared map in list order.
                 AddSolve(graph, map, light, spriteLayers, in solve.lightFilter);
             }
