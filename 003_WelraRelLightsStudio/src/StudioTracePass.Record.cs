@@ -350,20 +350,20 @@ namespace WelraRel.LightsStudio
             var tall = TextureHandle.nullHandle;
             var fieldSeeds = TextureHandle.nullHandle;
             bool columns = HeightsDiffer();
-            int fieldKey = FieldKey(grid, columns, out bool cacheNow);
+            int fieldKey = FieldKey(grid, columns, out bool keepable);
             // Cache slot 0 holds field, seeds and, with columns, the tall field, in that order.
             // The count asked for must match what Keep stored.
-            if (cacheNow && m_State.Kept(MainSlot, fieldKey, columns ? 3 : 2, out var belt))
+            if (keepable && m_State.Kept(MainSlot, fieldKey, columns ? 3 : 2, out var kept))
             {
-                field = renderGraph.ImportTexture(belt[0]);
-                fieldSeeds = renderGraph.ImportTexture(belt[1]);
-                tall = columns ? renderGraph.ImportTexture(belt[2]) : TextureHandle.nullHandle;
+                field = renderGraph.ImportTexture(kept[0]);
+                fieldSeeds = renderGraph.ImportTexture(kept[1]);
+                tall = columns ? renderGraph.ImportTexture(kept[2]) : TextureHandle.nullHandle;
             }
             else
             {
                 if (columns) field = BuildFields(renderGraph, width, height, scene, heights, "_LightsStudioField", "_LightsStudioTallField", out fieldSeeds, out tall);
                 else field = BuildField(renderGraph, width, height, scene, heights, 1f, "_LightsStudioField", out fieldSeeds);
-                if (cacheNow) Keep(renderGraph, MainSlot, fieldKey, field, fieldSeeds, columns ? tall : TextureHandle.nullHandle);
+                if (keepable) Keep(renderGraph, MainSlot, fieldKey, field, fieldSeeds, columns ? tall : TextureHandle.nullHandle);
             }
             // Later passes always get a valid tall field, falling back to the flat one.
             tall = tall.IsValid() ? tall : field;
@@ -371,10 +371,10 @@ namespace WelraRel.LightsStudio
             Blit(renderGraph, "Studio Classes", StudioIds.PassClasses, renderGraph.ImportTexture(m_State.Classes),
                 default(Textures).With(StudioIds.Scene, scene).With(StudioIds.Field, field).With(StudioIds.Ranks, ranks).With(StudioIds.Seeds, fieldSeeds),
                 default(Params).With(StudioIds.ContactReach, m_ContactReach / grid.Texel), default, null);
-            var farField = BuildFarField(renderGraph, grid, StudioSpriteFilter.Everything, out var baseCenter, out var baseRange);
+            var farField = BuildFarField(renderGraph, grid, StudioSpriteFilter.Everything, out var mapToFar, out var farStep);
             BuildCasterFields(renderGraph, grid);
             GatherSolves();
-            var spritesField = BuildSpriteLayers(renderGraph, grid);
+            var spriteLayers = BuildSpriteLayers(renderGraph, grid);
             var overhead = BuildOverhead(renderGraph, grid, width, height);
             // The baked path skips cascades, resolve and sharpen, and draws the stored light
             // instead.
@@ -382,32 +382,32 @@ namespace WelraRel.LightsStudio
             {
                 DrawBaked(renderGraph, showing, directions);
                 Show(renderGraph, StudioDebugView.SharedLight, showing);
-                DrawSolves(renderGraph, grid, width, height, showing, spritesField, overhead, m_Look.skyHeight.value / grid.Texel);
+                DrawSolves(renderGraph, grid, width, height, showing, spriteLayers, overhead, m_Look.skyHeight.value / grid.Texel);
                 var glassBaked = BuildGlass(renderGraph, width, height);
-                DrawDirect(renderGraph, showing, directions, field, tall, farField, baseCenter, baseRange, albedo, scene, heights, spritesField, glassBaked, overhead);
+                DrawDirect(renderGraph, showing, directions, field, tall, farField, mapToFar, farStep, albedo, scene, heights, spriteLayers, glassBaked, overhead);
                 DrawStamps(renderGraph, showing, directions);
-                DrawSight(renderGraph, field, tall, farField, baseCenter, baseRange, heights, overhead);
+                DrawSight(renderGraph, field, tall, farField, mapToFar, farStep, heights, overhead);
                 Show(renderGraph, StudioDebugView.Light, showing);
                 return;
             }
-            CascadeDetail(grid, out float resolution, out int cascades, out int floorLevel);
-            var sky2 = m_Look.skyHeight.value / grid.Texel;
-            var frame = Cascades(renderGraph, width, height, field, scene, albedo, heights, overhead, new Vector4(sky.r, sky.g, sky.b, sky2), SharedThrough, resolution, cascades, floorLevel, true);
+            CascadeDetail(grid, out float scale, out int cascades, out int fixedCascades);
+            var skyHeight = m_Look.skyHeight.value / grid.Texel;
+            var frame = Cascades(renderGraph, width, height, field, scene, albedo, heights, overhead, new Vector4(sky.r, sky.g, sky.b, skyHeight), SharedThrough, scale, cascades, fixedCascades, true);
             float sharpenEdge = m_Look.shadowSharpness.value;
             // With sharpening on, the resolve goes to a temporary texture and the sharpen writes
             // the final map. Otherwise the resolve writes the map directly. An edge of 0.5 sends 2
             // to the shader.
             var resolved = sharpenEdge > 0f ? Create(renderGraph, width, height, StudioFormats.Light, "_LightsStudioResolved", false) : showing;
-            Resolve(renderGraph, grid, resolved, directions, frame, field, albedo, scene, heights, sky2, resolution);
+            Resolve(renderGraph, grid, resolved, directions, frame, field, albedo, scene, heights, skyHeight, scale);
             if (sharpenEdge > 0f) Blit(renderGraph, "Studio Sharpen", StudioIds.PassSharpen, showing,
                 default(Textures).With(StudioIds.Prev, resolved).With(StudioIds.Field, field),
                 default(Params).With(StudioIds.Sharpen, new Vector4(sharpenEdge * SharpenStrength, SharpenRadius, 0f, 0f)), default, null);
             Show(renderGraph, StudioDebugView.SharedLight, showing);
-            DrawSolves(renderGraph, grid, width, height, showing, spritesField, overhead, sky2);
-            var glass2 = BuildGlass(renderGraph, width, height);
-            DrawDirect(renderGraph, showing, directions, field, tall, farField, baseCenter, baseRange, albedo, scene, heights, spritesField, glass2, overhead);
+            DrawSolves(renderGraph, grid, width, height, showing, spriteLayers, overhead, skyHeight);
+            var glass = BuildGlass(renderGraph, width, height);
+            DrawDirect(renderGraph, showing, directions, field, tall, farField, mapToFar, farStep, albedo, scene, heights, spriteLayers, glass, overhead);
             DrawStamps(renderGraph, showing, directions);
-            DrawSight(renderGraph, field, tall, farField, baseCenter, baseRange, heights, overhead);
+            DrawSight(renderGraph, field, tall, farField, mapToFar, farStep, heights, overhead);
             Show(renderGraph, StudioDebugView.Light, showing);
         }
 
