@@ -42,13 +42,13 @@ namespace WelraRel.LightsStudio
                         {
                             // Hybrid mode draws the indirect texture and range in place of the
                             // full light.
-                            var zone = d.hybrid ? chunk.indirect : chunk.light;
-                            if (zone == null || !chunk.area.Overlaps(d.map)) continue;
+                            var texture = d.hybrid ? chunk.indirect : chunk.light;
+                            if (texture == null || !chunk.area.Overlaps(d.map)) continue;
 
                             // The block is cleared for each chunk so one chunk's properties never
                             // carry over to the next.
                             s_Block.Clear();
-                            s_Block.SetTexture(StudioIds.BakedLight, zone);
+                            s_Block.SetTexture(StudioIds.BakedLight, texture);
                             s_Block.SetFloat(StudioIds.BakedRange, d.hybrid ? chunk.indirectRange : chunk.range);
                             // Chunks without a direction texture get black, and the flag of 0
                             // tells the shader to ignore it.
@@ -97,8 +97,8 @@ namespace WelraRel.LightsStudio
                         // This is the area the union adds beyond the two boxes; it is negative
                         // when they overlap. For example, 0..2 by 0..1 and 2..4 by 0..1 give 4 - 2
                         // - 2 = 0, so touching boxes merge for free.
-                        var quotaCost = joined.width * joined.height - u.width * u.height - v.width * v.height;
-                        if (quotaCost < cost) { cost = quotaCost; a = i; b = j; }
+                        var added = joined.width * joined.height - u.width * u.height - v.width * v.height;
+                        if (added < cost) { cost = added; a = i; b = j; }
                     }
                 }
                 var first = s_PanesInReach[a];
@@ -147,7 +147,7 @@ namespace WelraRel.LightsStudio
             var texel = m_State.Grid.Texel;
             var grid = m_State.Grid;
             FarGrid(in grid, out var farOrigin, out var farWorld, out var farWidth, out var farHeight,
-                out var farScale, out var farStamps);
+                out var farTexel, out _);
             var reach = new Rect(farOrigin, farWorld);
 
             // The panes are bucketed in one pass: uprights inside the reach, lyings by their
@@ -178,10 +178,10 @@ namespace WelraRel.LightsStudio
 
             if (hasUpright)
             {
-                var key = GlassKey(in grid, out var portable);
+                var key = GlassKey(in grid, out var keepable);
                 // Slot 1 holds three textures. They are reused only when the key can be kept and
                 // still matches; otherwise they are redrawn and stored again under that key.
-                if (portable && m_State.Kept(GlassSlot, key, 3, out var kept))
+                if (keepable && m_State.Kept(GlassSlot, key, 3, out var kept))
                 {
                     maps.upright = graph.ImportTexture(kept[0]);
                     maps.uprightHeights = graph.ImportTexture(kept[1]);
@@ -193,14 +193,14 @@ namespace WelraRel.LightsStudio
                     maps.uprightHeights = Create(graph, width, height, StudioFormats.Scalar, "_LightsStudioGlassHeights", true);
                     DrawPanes(graph, maps.upright, maps.uprightHeights, false, m_State.Grid.WorldToMap);
                     maps.field = BuildField(graph, width, height, maps.upright, maps.uprightHeights, 1f, "_LightsStudioGlassField");
-                    if (portable) Keep(graph, GlassSlot, key, maps.upright, maps.uprightHeights, maps.field);
+                    if (keepable) Keep(graph, GlassSlot, key, maps.upright, maps.uprightHeights, maps.field);
                 }
 
                 // The far panes are drawn again on the far grid's span.
                 maps.farUpright = Create(graph, farWidth, farHeight, StudioFormats.Light, "_LightsStudioGlassFar", true, FilterMode.Bilinear);
                 maps.farUprightHeights = Create(graph, farWidth, farHeight, StudioFormats.Scalar, "_LightsStudioGlassFarHeights", true);
                 DrawPanes(graph, maps.farUpright, maps.farUprightHeights, false, farMap);
-                maps.farField = BuildField(graph, farWidth, farHeight, maps.farUpright, maps.farUprightHeights, farScale / texel, "_LightsStudioGlassFarField");
+                maps.farField = BuildField(graph, farWidth, farHeight, maps.farUpright, maps.farUprightHeights, farTexel / texel, "_LightsStudioGlassFarField");
             }
             else m_State.DropKept(GlassSlot);
 
@@ -299,11 +299,11 @@ namespace WelraRel.LightsStudio
             overhead.field = BuildField(graph, width, height, overhead.map, overhead.map, 1f, "_LightsStudioOverheadField", out overhead.seeds);
 
             FarGrid(in grid, out var farOrigin, out var farWorld, out var farWidth, out var farHeight,
-                out var scale, out _);
+                out var farTexel, out _);
             overhead.far = Create(graph, farWidth, farHeight, StudioFormats.Light, "_LightsStudioOverheadFar", true);
             DrawOverheadMap(graph, overhead.far, new Vector4(1f / farWorld.x, 1f / farWorld.y,
                     -farOrigin.x / farWorld.x, -farOrigin.y / farWorld.y), new Rect(farOrigin, farWorld));
-            overhead.farField = BuildField(graph, farWidth, farHeight, overhead.far, overhead.far, scale / texel, "_LightsStudioOverheadFarField", out overhead.farSeeds);
+            overhead.farField = BuildField(graph, farWidth, farHeight, overhead.far, overhead.far, farTexel / texel, "_LightsStudioOverheadFarField", out overhead.farSeeds);
 
             // x = 1 marks the overhead as present; y and z are the lifted span in texels.
             overhead.info = new Vector4(1f, s_LiftedLow / texel, s_LiftedHigh / texel, 0f);
@@ -414,17 +414,17 @@ namespace WelraRel.LightsStudio
             // With the lifted lamps live at this sky height, their solids get a field of their
             // own for the cascades to read.
             var lifted = Lifted != null && CascadeOverhead(in overhead, sky.w).w > 0.5f;
-            var booth = TextureHandle.nullHandle;
+            var cascadeField = TextureHandle.nullHandle;
             // The solids of the lifted lamps get their own field, which is passed to the cascades
             // as CascadeField.
             if (lifted)
             {
-                var field0 = Create(graph, width, height, StudioFormats.Light, "_LightsStudioCascadeSolids", false);
-                Blit(graph, "Studio Cascade Solids", (int)Pass.CascadeSolids, field0, new Textures()
+                var solids = Create(graph, width, height, StudioFormats.Light, "_LightsStudioCascadeSolids", false);
+                Blit(graph, "Studio Cascade Solids", (int)Pass.CascadeSolids, solids, new Textures()
                     .With(StudioIds.Scene, emission)
                     .With(StudioIds.Overhead, overhead.map),
                     new Params().With(StudioIds.Sky, sky));
-                booth = BuildField(graph, width, height, field0, field0, 1f, "_LightsStudioCascadeField");
+                cascadeField = BuildField(graph, width, height, solids, solids, 1f, "_LightsStudioCascadeField");
             }
 
             // The far cascades are kept from the last frame; while nothing in one has changed,
@@ -436,7 +436,7 @@ namespace WelraRel.LightsStudio
             // * 10 + 1.
             var gridSpec = new Vector4(grid.Origin.x, grid.Origin.y, scale * 1000f + cascades * 10f + fixedCascades,
                 (lifted ? 1f : 0f) + grid.Texel * 1000f);
-            var stationary = Shader.GetGlobalVector(StudioIds.ProbeRegion);
+            var probeRegion = Shader.GetGlobalVector(StudioIds.ProbeRegion);
 
             var prevHandle = TextureHandle.nullHandle;
             var moving = false;
@@ -451,7 +451,7 @@ namespace WelraRel.LightsStudio
                 // frame.
                 if (keepFar && k >= FarFrom)
                 {
-                    var kept = m_State.LevelFor(k, levelWidth, levelHeight, gridSpec, stationary, out var same);
+                    var kept = m_State.LevelFor(k, levelWidth, levelHeight, gridSpec, probeRegion, out var same);
                     cascadeColor = graph.ImportTexture(kept);
                     // Levels run coarsest first and each reads the one before it, so once a
                     // coarser kept level has changed, every finer kept level is traced again. An
@@ -477,7 +477,7 @@ namespace WelraRel.LightsStudio
                     .With(StudioIds.Albedo, albedo)
                     .With(StudioIds.Heights, heights)
                     .With(StudioIds.Overhead, overhead.map)
-                    .With(StudioIds.CascadeField, booth),
+                    .With(StudioIds.CascadeField, cascadeField),
                     new Params().With(StudioIds.Cascade, new Vector4(k, cascades, 2f * scale, m_Settings.RaySteps))
                         .With(StudioIds.Sky, sky).With(StudioIds.SkyUp, m_Look.camera.value == StudioCamera.Side ? 1f : 0f)
                         .With(StudioIds.CascadeScale, scale).With(StudioIds.OverheadInfo, CascadeOverhead(in overhead, sky.w))
