@@ -117,17 +117,17 @@ namespace WelraRel.LightsStudio
             return (!drawn.boxed || OnMap(drawn.box, scope.area)) && scope.d.casters.Matches(drawn.occluder.SortingLayer, drawn.occluder.SortingOrder);
         }
 
-        private static void DrawOccluder(RasterCommandBuffer c, in DrawnOccluder drawn, ref SceneArea scope)
+        private static void DrawOccluder(RasterCommandBuffer cmd, in DrawnOccluder drawn, ref SceneArea scope)
         {
-            StudioOccluder who = drawn.occluder;
-            Color tint = who.bounceTint;
-            c.SetGlobalVector(StudioIds.Tint, new Vector4(tint.r, tint.g, tint.b, drawn.rank));
+            StudioOccluder occluder = drawn.occluder;
+            Color tint = occluder.bounceTint;
+            cmd.SetGlobalVector(StudioIds.Tint, new Vector4(tint.r, tint.g, tint.b, drawn.rank));
             // The surface term is clamped at 2, however large the occluder or scene factor is.
-            float threshold = Mathf.Min(who.surfaceLight * scope.d.surface, 2f);
+            float threshold = Mathf.Min(occluder.surfaceLight * scope.d.surface, 2f);
             // A let-out occluder is marked by a negative threshold. The extra 0.001 keeps it below
             // zero even when the threshold is 0, so the sign alone tells the two cases apart.
-            c.SetGlobalVector(StudioIds.Occluder, new Vector4(who.lightDepth, s_LetOut.Contains(who) ? -threshold - 0.001f : threshold, who.alphaCutoff, HeightOf(in drawn, scope.d.texel)));
-            Draw(c, drawn.target, drawn.shape, drawn.at, scope.d.material, StudioIds.PassOccluder, drawn.profile);
+            cmd.SetGlobalVector(StudioIds.Occluder, new Vector4(occluder.lightDepth, s_LetOut.Contains(occluder) ? -threshold - 0.001f : threshold, occluder.alphaCutoff, HeightOf(in drawn, scope.d.texel)));
+            Draw(cmd, drawn.target, drawn.shape, drawn.at, scope.d.material, StudioIds.PassOccluder, drawn.profile);
         }
 
         internal static void AddSurfaceDraw(Renderer renderer, float kind, float line)
@@ -214,8 +214,8 @@ namespace WelraRel.LightsStudio
             {
                 // The slot is taken from count before the increment. The eighth and later calls
                 // all land in slot 6 and overwrite it, while count keeps growing.
-                int value = count++;
-                switch (value)
+                int slot = count++;
+                switch (slot)
                 {
                     case 0: id0 = id; t0 = texture; break;
                     case 1: id1 = id; t1 = texture; break;
