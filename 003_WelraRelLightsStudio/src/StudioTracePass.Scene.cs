@@ -179,7 +179,7 @@ namespace WelraRel.LightsStudio {
             bool raised = s_FootDraws.Count > 0;
             // The feet target is cleared when it is created, so texels with no foot stay empty.
             if (raised) {
-                var other = Create(graph, screenWidth, screenHeight,
+                var feet = Create(graph, screenWidth, screenHeight,
                                    UnityEngine.Experimental.Rendering.GraphicsFormat.R32G32_SFloat,
                                    "_LightsStudioSurfaceFeet", clear: true);
                 using (var builder = graph.AddRasterRenderPass<MaskData>(
@@ -188,7 +188,7 @@ namespace WelraRel.LightsStudio {
                     data.toView = m_ToView;
                     data.projection = m_Projection;
                     data.worldToClip = m_WorldToClip;
-                    builder.SetRenderAttachment(other, 0, AccessFlags.Write);
+                    builder.SetRenderAttachment(feet, 0, AccessFlags.Write);
                     builder.AllowPassCulling(false);
                     builder.AllowGlobalStateModification(true);
                     builder.SetRenderFunc((MaskData d, RasterGraphContext context) => {
@@ -210,14 +210,14 @@ namespace WelraRel.LightsStudio {
                 float pixelWorld = 2 / (Mathf.Abs(m_Projection.m11) * screenHeight);
                 // A grid texel of 0.05 over 0.01 per pixel grows the feet by 5 pixels. The 1e-6
                 // floor keeps the divisor above zero.
-                float factors = Mathf.Clamp(Mathf.Ceil(
+                float grow = Mathf.Clamp(Mathf.Ceil(
                     Mathf.Max(3, m_State.Grid.Texel / Mathf.Max(pixelWorld, 1e-6f))), 1, 8);
 
                 // The feet are grown into the surfaces target before the surfaces pass, so that
                 // pass must not clear it.
                 Blit(graph, "Studio Surface Grow", StudioIds.PassSurfaceGrow, target,
-                     new Textures().With(StudioIds.SurfaceFeet, other),
-                     new Params().With(StudioIds.SurfaceGrow, factors));
+                     new Textures().With(StudioIds.SurfaceFeet, feet),
+                     new Params().With(StudioIds.SurfaceGrow, grow));
             }
 
             using (var builder = graph.AddRasterRenderPass<MaskData>(
