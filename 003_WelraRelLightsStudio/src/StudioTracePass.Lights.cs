@@ -286,7 +286,7 @@ namespace WelraRel.LightsStudio
         /// </summary>
         private static Matrix4x4 QuadOf(StudioLight light)
         {
-            return LitQuad(light.Ground, (Vector2)light.transform.up, light.spotAngle, light.range + light.Extent - light.InnerRadius, light.Extent);
+            return LitQuad(light.Ground, light.transform.up, light.spotAngle, light.range + light.Extent - light.InnerRadius, light.Extent);
         }
 
         /// <summary>Fills the property block for drawing one light and returns the quad it

@@ -95,14 +95,14 @@ namespace WelraRel.LightsStudio
                                         sight.edgeSoftness > 0f ? d.rays : 1));
                         s_Block.SetVector(StudioIds.LightSurface, Vector4.zero);
                         s_Block.SetVector(StudioIds.LightCone,
-                            Cone((Vector2)sight.transform.up, sight.fieldOfView,
+                            Cone(sight.transform.up, sight.fieldOfView,
                                  InsideFade));
                         s_Block.SetVector(StudioIds.HeightInfo,
                             new Vector4(sight.eyeHeight / texel, tallest / texel, 0.25f,
                                         1f));
                         s_Block.SetFloat(StudioIds.SightDepth, sight.wallDepth / texel);
 
-                        var matrix = LitQuad(sightPosition, (Vector2)sight.transform.up,
+                        var matrix = LitQuad(sightPosition, sight.transform.up,
                                              sight.fieldOfView, sight.range,
                                              sight.nearRadius);
                         // The lifted material and the base one take different pass indices for the
@@ -233,7 +233,7 @@ namespace WelraRel.LightsStudio
                 // An emitter that is not drawn gets no key and so adds no solve.
                 var key = emitter.IsDrawn ? SolveOf(emitter) : null;
 
-                if (key == (object)s_LiveGlows)
+                if (key == s_LiveGlows)
                 {
                     // The pooled solve asks the hungriest of its emitters.
                     var index = s_Solves.FindIndex(solve => solve.shared);
