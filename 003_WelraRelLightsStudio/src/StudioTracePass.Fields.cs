@@ -405,8 +405,7 @@ namespace WelraRel.LightsStudio
 				builder.SetRenderFunc((SceneData data, RasterGraphContext context) =>
 				{
 					RasterCommandBuffer cmd = context.cmd;
-					Rect area = new Rect(data.grid.Origin, data.grid.WorldSize);
-					SceneArea scope = new SceneArea { area = area, d = data };
+					SceneArea scope = new SceneArea { area = new Rect(data.grid.Origin, data.grid.WorldSize), d = data };
 					List<StudioEmitter> emitters = StudioRegistry.Emitters;
 					// In baked mode, lights are drawn only into a solve.
 					bool lighting = !s_BakedMode || data.solve != null;

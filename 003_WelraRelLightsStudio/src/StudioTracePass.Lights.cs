@@ -374,7 +374,6 @@ namespace WelraRel.LightsStudio
                 SetLight(data, light, TallestOccluder(), 1f);
             }
 
-            Matrix4x4 identity = Matrix4x4.identity;
             // 2 marks a tinted build, 1 a plain one.
             s_Block.SetFloat(StudioIds.ShadowCacheOn, data.buildTinted ? 2f : 1f);
             s_Block.SetVector(StudioIds.ShadowCacheOffset, data.buildOffset);
@@ -386,7 +385,7 @@ namespace WelraRel.LightsStudio
             foreach (Vector4 tile in data.tiles)
             {
                 s_Block.SetVector(StudioIds.ShadowTile, tile);
-                cmd.DrawProcedural(identity, material, pass, MeshTopology.Triangles, 6, 1, s_Block);
+                cmd.DrawProcedural(Matrix4x4.identity, material, pass, MeshTopology.Triangles, 6, 1, s_Block);
             }
         }
 
@@ -457,8 +456,7 @@ namespace WelraRel.LightsStudio
                     // point.
                     room = SourceRoom(light, target, wanted, bulb) + light.Extent + Vector2.Distance(target, light.Ground);
                     var reach = light.range + light.Extent;
-                    var trapped = AnyPaneIn(new Rect(light.Ground.x - reach, light.Ground.y - reach, 2 * reach, 2 * reach));
-                    tinted = trapped;
+                    tinted = AnyPaneIn(new Rect(light.Ground.x - reach, light.Ground.y - reach, 2 * reach, 2 * reach));
                 }
 
                 LightsDrawn += 1;

@@ -46,8 +46,7 @@ namespace WelraRel.LightsStudio
             // unset for this draw.
             if (!handle.IsValid())
                 return;
-            RTHandle backing = handle;
-            s_Block.SetTexture(id, backing);
+            s_Block.SetTexture(id, handle);
         }
 
         /// <summary>

@@ -448,10 +448,9 @@ namespace WelraRel.LightsStudio {
                 builder.SetRenderFunc((LayerIdData d, RasterGraphContext context) => {
                     /// <summary>Sprites are cut out at an alpha of 0.5.</summary>
                     context.cmd.SetGlobalVector(StudioIds.Occluder, new Vector4(0, 0, 0.5f, 0));
-                    var sprites = d.sprites;
                     /// <summary>Each texel holds the sorting layer value and order of the sprite
                     /// drawn there.</summary>
-                    foreach (var renderer in sprites) {
+                    foreach (var renderer in d.sprites) {
                         // Sprites whose bounds miss the grid area are skipped.
                         if (renderer == null || !renderer.enabled
                             || !OnMap(renderer.bounds, d.area)) {
@@ -495,10 +494,9 @@ namespace WelraRel.LightsStudio {
 
         internal static Bounds Moved(Bounds box, in Matrix4x4 matrix) {
             Vector3 e = box.extents;
-            Matrix4x4 m = matrix;
             // This gives the axis-aligned box around the transformed box. Translation moves only
             // the centre. A 90° turn of extents (2, 1, 0) gives extents (1, 2, 0).
-            return new Bounds(m.MultiplyPoint3x4(box.center),
+            return new Bounds(matrix.MultiplyPoint3x4(box.center),
                 2 * new Vector3(
                     Mathf.Abs(matrix.m00) * e.x + Mathf.Abs(matrix.m01) * e.y + Mathf.Abs(matrix.m02) * e.z,
                     Mathf.Abs(matrix.m10) * e.x + Mathf.Abs(matrix.m11) * e.y + Mathf.Abs(matrix.m12) * e.z,

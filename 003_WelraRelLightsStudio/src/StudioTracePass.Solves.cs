@@ -306,9 +306,8 @@ namespace WelraRel.LightsStudio
         {
             // Every solve adds its full chain of passes to the graph, so the cost grows with the
             // number of solves.
-            foreach (var s in s_Solves)
+            foreach (var solve in s_Solves)
             {
-                var solve = s;
                 // Every solve gets its own scene, albedo, heights and ranks, so no solve sees
                 // another's casters.
                 var scene = Create(graph, width, height, StudioFormats.Light,
