@@ -158,7 +158,7 @@ namespace WelraRel.LightsStudio {
             // The flag and texture are set before any early return, so shaders see the off state
             // as well.
             Shader.SetGlobalFloat(StudioIds.SurfacesOn, on ? 1f : 0f);
-            /// <summary>Bound every frame, off too, so a stale buffer never stays behind.</summary>
+            // Bound every frame, off too, so a stale buffer never stays behind.
             Shader.SetGlobalTexture(StudioIds.Surfaces,
                 on ? m_State.SurfacesFor(screenWidth, screenHeight) : Texture2D.blackTexture);
         }
@@ -173,9 +173,9 @@ namespace WelraRel.LightsStudio {
             GatherSurfaceDraws();
             var target = graph.ImportTexture(m_State.SurfacesFor(screenWidth, screenHeight));
 
-            /// <summary>A standing caster's top hangs over its feet, so the feet are drawn first
-            /// into their own target and grown into the surfaces by a number of pixels scaled to
-            /// the grid texel on screen, kept between 3 and 8.</summary>
+            // A standing caster's top hangs over its feet, so the feet are drawn first
+            // into their own target and grown into the surfaces by a number of pixels scaled to
+            // the grid texel on screen, kept between 3 and 8.
             bool raised = s_FootDraws.Count > 0;
             // The feet target is cleared when it is created, so texels with no foot stay empty.
             if (raised) {
@@ -233,8 +233,8 @@ namespace WelraRel.LightsStudio {
                 builder.AllowPassCulling(false);
                 builder.AllowGlobalStateModification(true);
                 builder.SetRenderFunc((MaskData d, RasterGraphContext context) => {
-                    /// <summary>The grown feet are already in the target, so it is only cleared
-                    /// when there are none.</summary>
+                    // The grown feet are already in the target, so it is only cleared
+                    // when there are none.
                     if (d.texel < 0.5f) {
                         context.cmd.ClearRenderTarget(false, true, Color.clear);
                     }
@@ -290,8 +290,8 @@ namespace WelraRel.LightsStudio {
             if (renderer is SpriteRenderer || renderer is UnityEngine.Tilemaps.TilemapRenderer) {
                 return material;
             }
-            /// <summary>Other renderers are drawn through a copy holding their own texture,
-            /// so their alpha still shapes them.</summary>
+            // Other renderers are drawn through a copy holding their own texture,
+            // so their alpha still shapes them.
             Material source = renderer.sharedMaterial;
             // BaseMap wins over MainTex. A source with neither, or no material, falls back to
             // white.
@@ -316,7 +316,7 @@ namespace WelraRel.LightsStudio {
                 copy = new Material(material) { hideFlags = HideFlags.HideAndDontSave };
                 copy.SetTexture(StudioIds.MainTex, texture);
                 if (mesh) {
-                    /// <summary>A mesh is drawn in the plain mode.</summary>
+                    // A mesh is drawn in the plain mode.
                     copy.SetFloat(StudioIds.Plain, 1f);
                 }
                 copies[texture] = copy;
@@ -372,7 +372,7 @@ namespace WelraRel.LightsStudio {
         void DrawOccluderMask(RenderGraph graph, TextureHandle target, Vector4 worldToTarget,
                               Rect area, in StudioSpriteFilter casters,
                               StudioOccluder[] ignored = null) {
-            /// <summary>Casters are drawn through the target's own mapping.</summary>
+            // Casters are drawn through the target's own mapping.
             using (var builder = graph.AddRasterRenderPass<MaskData>(
                        "Studio Occluder Mask", out MaskData data, Sampler("Studio Occluder Mask"))) {
                 data.material = m_Material;
@@ -405,7 +405,7 @@ namespace WelraRel.LightsStudio {
                         Draw(context.cmd, drawn.target, drawn.shape, drawn.at, d.material,
                              StudioIds.PassOccluderMask, drawn.profile);
                     }
-                    /// <summary>Back to the light's own map once the sweep is over.</summary>
+                    // Back to the light's own map once the sweep is over.
                     context.cmd.SetGlobalVector(StudioIds.WorldToMap, d.worldToMap);
                 });
             }
@@ -446,10 +446,10 @@ namespace WelraRel.LightsStudio {
                 builder.AllowPassCulling(false);
                 builder.AllowGlobalStateModification(true);
                 builder.SetRenderFunc((LayerIdData d, RasterGraphContext context) => {
-                    /// <summary>Sprites are cut out at an alpha of 0.5.</summary>
+                    // Sprites are cut out at an alpha of 0.5.
                     context.cmd.SetGlobalVector(StudioIds.Occluder, new Vector4(0, 0, 0.5f, 0));
-                    /// <summary>Each texel holds the sorting layer value and order of the sprite
-                    /// drawn there.</summary>
+                    // Each texel holds the sorting layer value and order of the sprite
+                    // drawn there.
                     foreach (var renderer in d.sprites) {
                         // Sprites whose bounds miss the grid area are skipped.
                         if (renderer == null || !renderer.enabled
@@ -488,7 +488,7 @@ namespace WelraRel.LightsStudio {
                           + Mathf.Abs(worldToClip.m02) * e.z;
             float extentY = Mathf.Abs(worldToClip.m10) * e.x + Mathf.Abs(worldToClip.m11) * e.y
                           + Mathf.Abs(worldToClip.m12) * e.z;
-            /// <summary>A hair of slack, so a box against the edge is never clipped on maybe.</summary>
+            // A hair of slack, so a box against the edge is never clipped on maybe.
             return Mathf.Abs(x) <= 1.01f + extentX && Mathf.Abs(y) <= 1.01f + extentY;
         }
 
