@@ -233,13 +233,13 @@ namespace WelraRel.LightsStudio
             {
                 // Only valid handles are declared as reads. Bind skips the same ones, so the
                 // declared reads and the bound textures always match.
-                if (count > 0 && t0.IsValid()) builder.UseTexture(ref t0, AccessFlags.Read);
-                if (count > 1 && t1.IsValid()) builder.UseTexture(ref t1, AccessFlags.Read);
-                if (count > 2 && t2.IsValid()) builder.UseTexture(ref t2, AccessFlags.Read);
-                if (count > 3 && t3.IsValid()) builder.UseTexture(ref t3, AccessFlags.Read);
-                if (count > 4 && t4.IsValid()) builder.UseTexture(ref t4, AccessFlags.Read);
-                if (count > 5 && t5.IsValid()) builder.UseTexture(ref t5, AccessFlags.Read);
-                if (count > 6 && t6.IsValid()) builder.UseTexture(ref t6, AccessFlags.Read);
+                if (count > 0 && t0.IsValid()) builder.UseTexture(in t0, AccessFlags.Read);
+                if (count > 1 && t1.IsValid()) builder.UseTexture(in t1, AccessFlags.Read);
+                if (count > 2 && t2.IsValid()) builder.UseTexture(in t2, AccessFlags.Read);
+                if (count > 3 && t3.IsValid()) builder.UseTexture(in t3, AccessFlags.Read);
+                if (count > 4 && t4.IsValid()) builder.UseTexture(in t4, AccessFlags.Read);
+                if (count > 5 && t5.IsValid()) builder.UseTexture(in t5, AccessFlags.Read);
+                if (count > 6 && t6.IsValid()) builder.UseTexture(in t6, AccessFlags.Read);
             }
 
             public void Bind()
