@@ -392,13 +392,13 @@ namespace WelraRel.LightsStudio
             }
             CascadeDetail(grid, out float scale, out int cascades, out int fixedCascades);
             var skyHeight = m_Look.skyHeight.value / grid.Texel;
-            var frame = Cascades(renderGraph, width, height, field, scene, albedo, heights, overhead, new Vector4(sky.r, sky.g, sky.b, skyHeight), SharedThrough, scale, cascades, fixedCascades, true);
+            var shaded = Cascades(renderGraph, width, height, field, scene, albedo, heights, overhead, new Vector4(sky.r, sky.g, sky.b, skyHeight), SharedThrough, scale, cascades, fixedCascades, true);
             float sharpenEdge = m_Look.shadowSharpness.value;
             // With sharpening on, the resolve goes to a temporary texture and the sharpen writes
             // the final map. Otherwise the resolve writes the map directly. An edge of 0.5 sends 2
             // to the shader.
             var resolved = sharpenEdge > 0f ? Create(renderGraph, width, height, StudioFormats.Light, "_LightsStudioResolved", false) : showing;
-            Resolve(renderGraph, grid, resolved, directions, frame, field, albedo, scene, heights, skyHeight, scale);
+            Resolve(renderGraph, grid, resolved, directions, shaded, field, albedo, scene, heights, skyHeight, scale);
             if (sharpenEdge > 0f) Blit(renderGraph, "Studio Sharpen", StudioIds.PassSharpen, showing,
                 default(Textures).With(StudioIds.Prev, resolved).With(StudioIds.Field, field),
                 default(Params).With(StudioIds.Sharpen, new Vector4(sharpenEdge * SharpenStrength, SharpenRadius, 0f, 0f)), default, null);
