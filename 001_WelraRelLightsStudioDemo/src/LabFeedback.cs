@@ -40,10 +40,10 @@ namespace WelraRel.LightsStudio.Demo
             }
 
             // Pitched, short ones first: buttons, switches, the crate thud.
-            m_Clips[Sound.Click] = LabSounds.Tone("Click", 0.09f, _ => Mathf.Lerp(440f, 330f, _ / 0.09f), decay: 35f, volume: 0.3f);
-            m_Clips[Sound.Low] = LabSounds.Tone("Low", 0.14f, _ => Mathf.Lerp(170f, 140f, _ / 0.14f), decay: 22f);
+            m_Clips[Sound.Click] = LabSounds.Tone("Click", 0.09f, t => Mathf.Lerp(440f, 330f, t / 0.09f), decay: 35f, volume: 0.3f);
+            m_Clips[Sound.Low] = LabSounds.Tone("Low", 0.14f, t => Mathf.Lerp(170f, 140f, t / 0.14f), decay: 22f);
             m_Clips[Sound.Tick] = LabSounds.Tone("Tick", 0.05f, _ => 520f, decay: 80f);
-            m_Clips[Sound.Pop] = LabSounds.Tone("Pop", 0.08f, _ => Mathf.Lerp(560f, 280f, _ / 0.08f), decay: 40f);
+            m_Clips[Sound.Pop] = LabSounds.Tone("Pop", 0.08f, t => Mathf.Lerp(560f, 280f, t / 0.08f), decay: 40f);
             m_Clips[Sound.Switch] = LabSounds.Tone("Switch", 0.07f, _ => 300f, decay: 55f, volume: 0.5f);
 
             m_Clips[Sound.Chime] = LabSounds.Chord("Chime", 0.9f, 4f, stagger: 0.07f, 392f, 494f, 587f);
@@ -51,7 +51,7 @@ namespace WelraRel.LightsStudio.Demo
             m_Clips[Sound.Swell] = LabSounds.Chord("Swell", 1.2f, 2.2f, stagger: 0.05f, 131f, 196f, 262f);
             // Repeat over 0.44s gives 0.22s at 330 Hz, then 0.22s at 262 Hz, and so on.
             m_Clips[Sound.Alarm] = LabSounds.Tone("Alarm", 0.9f,
-                _ => Mathf.Repeat(_, 0.44f) < 0.22f ? 330f : 262f, decay: 1.5f, volume: 0.4f);
+                t => Mathf.Repeat(t, 0.44f) < 0.22f ? 330f : 262f, decay: 1.5f, volume: 0.4f);
 
             // Sin(k·π) is 0 at both ends and peaks at k 0.5. The thud's (1 − k)³·1.6 starts at 1.6
             // and falls to 0.
