@@ -33,10 +33,10 @@ namespace WelraRel.LightsStudio.Demo
             // is null.
             Instance = this;
 
-            void Noise(Sound s, float length, float low, float band,
-                       System.Func<float, float> envelope, bool lfo = false, int seed = 1)
+            void Noise(Sound s, float seconds, float fromHz, float toHz,
+                       System.Func<float, float> envelope, bool loop = false, int seed = 1)
             {
-                m_Clips[s] = LabSounds.Noise(s.ToString(), length, low, band, envelope, lfo, seed);
+                m_Clips[s] = LabSounds.Noise(s.ToString(), seconds, fromHz, toHz, envelope, loop, seed);
             }
 
             // Pitched, short ones first: buttons, switches, the crate thud.
