@@ -31,14 +31,14 @@ namespace WelraRel.LightsStudio.Demo
             LabThing best = null;
             // Starting at reach means a thing must be strictly closer than reach. On a tie, the
             // one registered first wins.
-            var best_distance = reach;
+            var bestDistance = reach;
             var position = player.Position;
             foreach (var thing in s_All)
             {
                 // Never what the player has picked up, however close it is.
                 if (thing.transform.IsChildOf(player.transform) || !thing.Usable(player)) continue;
                 var distance = Vector2.Distance(position, thing.transform.position);
-                if (distance < best_distance) { best = thing; best_distance = distance; }
+                if (distance < bestDistance) { best = thing; bestDistance = distance; }
             }
             return best;
         }
