@@ -325,8 +325,8 @@ namespace WelraRel.LightsStudio.Demo
             // This blocks exits while the hero is moved back.
             m_Moving = true;
             yield return hud.FadeTo(0.85f, 0.2f);
-            LabCarry core = player.SendCarriedHome();
-            if (core != null && core.isCore)
+            LabCarry carried = player.SendCarriedHome();
+            if (carried != null && carried.isCore)
                 hud.Toast("The core is back where it stood.", LabHud.ToastKind.Alarm, 3.5f);
             player.Place(Room.World(m_Entry));
             yield return hud.FadeTo(0f, 0.3f);
