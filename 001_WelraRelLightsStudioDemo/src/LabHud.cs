@@ -367,7 +367,7 @@ namespace WelraRel.LightsStudio.Demo
             m_Objective.text = game.Objective;
 
             // What E would do now, placed above the thing it would do it to.
-            var target = game.Playing ? (LabThing)game.player.Near : null;
+            var target = game.Playing ? game.player.Near : null;
             // Nothing is near when the game is not playing. The put-down hint then sits over the
             // probe.
             if (game.player.Carried != null)
@@ -725,7 +725,7 @@ namespace WelraRel.LightsStudio.Demo
             return l;
         }
 
-        VisualElement EnumField(string label, Enum value, System.Action<int> set)
+        VisualElement EnumField(string label, Enum value, Action<int> set)
         {
             var names = new List<string>(Enum.GetNames(value.GetType()));
             var field = new PopupField<string>(label, names, names.IndexOf(value.ToString()));
@@ -903,7 +903,7 @@ namespace WelraRel.LightsStudio.Demo
         void AddLookFields(StudioLook look)
         {
             var fields = typeof(StudioLook).GetFields(BindingFlags.Instance | BindingFlags.Public);
-            foreach (var parameter in ((VolumeComponent)look).parameters)
+            foreach (var parameter in look.parameters)
             {
                 // A VolumeParameter is matched to its public field by reference. This gives the
                 // row its name and tooltip, and the rows follow the order of look.parameters. A
@@ -931,7 +931,7 @@ namespace WelraRel.LightsStudio.Demo
                 else if (parameter is ClampedIntParameter i)
                 {
                     element = new SliderInt(name, i.min, i.max) { value = i.value, showInputField = true };
-                    ((SliderInt)element).AddToClassList("sg-field");
+                    element.AddToClassList("sg-field");
                     ((SliderInt)element).RegisterValueChangedCallback(e => { i.Override(e.newValue); Changed(); });
                 }
                 else if (parameter is ColorParameter c)
@@ -939,7 +939,7 @@ namespace WelraRel.LightsStudio.Demo
                 else if (parameter is BoolParameter b)
                 {
                     element = new Toggle(name) { value = b.value };
-                    ((Toggle)element).AddToClassList("sg-field");
+                    element.AddToClassList("sg-field");
                     ((Toggle)element).RegisterValueChangedCallback(e => { b.Override(e.newValue); Changed(); });
                 }
                 else if (parameter is StudioViewParameter view)
