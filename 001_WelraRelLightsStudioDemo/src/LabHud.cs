@@ -630,12 +630,11 @@ namespace WelraRel.LightsStudio.Demo
             foreach (var r in Game.rooms) rows = Mathf.Max(rows, Mathf.RoundToInt(r.transform.position.y / 12f));
             foreach (var r in Game.rooms)
             {
-                var room = r;
                 int col = Mathf.RoundToInt(r.transform.position.x / 20f);
                 int row = Mathf.RoundToInt(r.transform.position.y / 12f);
                 // The panel is closed first, which also unpauses the game, and then the room is
                 // opened.
-                var b = new Button(() => { TogglePanel(null); Game.Open(room); })
+                var b = new Button(() => { TogglePanel(null); Game.Open(r); })
                 {
                     text = string.Format("{0}  {1}", r.number, r.title),
                 };
@@ -920,11 +919,10 @@ namespace WelraRel.LightsStudio.Demo
                 {
                     // No upper bound declared: a known ceiling, or one that
                     // grows with the value.
-                    float most;
                     // A field with no entry gets whichever is larger of min + 2 and three times
                     // the value. With min 0 and value 1.5 the ceiling is 4.5; with value 0 it is
                     // 2.
-                    var max = LookMost.TryGetValue(field.Name, out most) ? Mathf.Max(most, m.value)
+                    var max = LookMost.TryGetValue(field.Name, out var most) ? Mathf.Max(most, m.value)
                         : Mathf.Max(m.min + 2f, m.value * 3f, m.min + 1f);
                     element = Slider(name, m.min, max, () => m.value, v => { m.Override(v); Changed(); });
                 }
@@ -1169,10 +1167,9 @@ namespace WelraRel.LightsStudio.Demo
             swatches.AddToClassList("sg-swatches");
             foreach (var colour in Swatches)
             {
-                var c = colour;
-                var swatch = new Button(() => set(c));
+                var swatch = new Button(() => set(colour));
                 swatch.AddToClassList("sg-swatch");
-                swatch.style.backgroundColor = c;
+                swatch.style.backgroundColor = colour;
                 swatches.Add(swatch);
             }
             row.Add(swatches);
