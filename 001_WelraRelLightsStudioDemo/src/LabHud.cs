@@ -943,14 +943,14 @@ namespace WelraRel.LightsStudio.Demo
                 else if (parameter is StudioViewParameter view)
                 {
                     var names = new List<string>(Enum.GetNames(typeof(StudioView)));
-                    var field2 = new PopupField<string>(name, names, names.IndexOf(view.value.ToString()));
-                    field2.AddToClassList("sg-field");
-                    field2.RegisterValueChangedCallback(e => { view.Override((StudioView)Enum.Parse(typeof(StudioView), e.newValue)); Changed(); });
-                    element = field2;
+                    var popup = new PopupField<string>(name, names, names.IndexOf(view.value.ToString()));
+                    popup.AddToClassList("sg-field");
+                    popup.RegisterValueChangedCallback(e => { view.Override((StudioView)Enum.Parse(typeof(StudioView), e.newValue)); Changed(); });
+                    element = popup;
                 }
                 if (element == null) continue;
-                var name2 = field.Name;
-                m_InspectorBody.Add(Describe(element, tip, () => LabFieldRules.Why(look, name2, Game != null ? Game.Room : null)));
+                var key = field.Name;
+                m_InspectorBody.Add(Describe(element, tip, () => LabFieldRules.Why(look, key, Game != null ? Game.Room : null)));
             }
         }
 
