@@ -253,12 +253,12 @@ namespace WelraRel.LightsStudio.Demo
                     // Bounds.Expand grows the size, so this adds a 0.06 margin on each side.
                     bounds.Expand(0.12f);
                     ShowroomGizmos.DrawRect(new Rect(bounds.min, bounds.size),
-                                            new Color(0.3f, 0.6f, 1f, 0.9f));
+                                            ShowroomGizmos.Blue);
                 }
             }
 
             if (!GizmosOn) return;
-            ShowroomGizmos.DrawRect(stand.Frame, new Color(1f, 1f, 1f, 0.75f));
+            ShowroomGizmos.DrawRect(stand.Frame, ShowroomGizmos.White);
             ShowroomGizmos.DrawRect(stand.Safe, new Color(1f, 1f, 1f, 0.25f));
             foreach (var gizmo in stand.GetComponentsInChildren<IStandGizmo>()) gizmo.DrawGizmo();
         }
