@@ -241,14 +241,14 @@ namespace WelraRel.LightsStudio.Demo
             {
                 // A default Bounds contains the origin, so the first renderer seeds the bounds
                 // rather than being encapsulated into it.
-                var first = false;
+                var seeded = false;
                 var bounds = new Bounds();
                 foreach (var r in selected.GetComponentsInChildren<Renderer>())
                 {
-                    if (!first) { bounds = r.bounds; first = true; }
+                    if (!seeded) { bounds = r.bounds; seeded = true; }
                     else bounds.Encapsulate(r.bounds);
                 }
-                if (first)
+                if (seeded)
                 {
                     // Bounds.Expand grows the size, so this adds a 0.06 margin on each side.
                     bounds.Expand(0.12f);
