@@ -315,8 +315,8 @@ namespace WelraRel.LightsStudio.Demo
             if (!onView) return;
 
             var down = ShowroomInput.PointerDown;
-            var down2 = ShowroomInput.SecondaryDown;
-            if (!down && !down2) return;
+            var secondaryDown = ShowroomInput.SecondaryDown;
+            if (!down && !secondaryDown) return;
 
             if (down)
             {
