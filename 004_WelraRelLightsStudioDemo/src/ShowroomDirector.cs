@@ -270,8 +270,7 @@ namespace WelraRel.LightsStudio.Demo
         {
             var stand = Stand;
             if (view == null || stand == null) return;
-            var hud = HudPixels;
-            var width = Mathf.Max(1f, Screen.width - hud);
+            var width = Mathf.Max(1f, Screen.width - HudPixels);
             view.rect = new Rect(0f, 0f, width / Screen.width, 1f);
             var aspect = width / Screen.height;
             var size = stand.frameSize;
