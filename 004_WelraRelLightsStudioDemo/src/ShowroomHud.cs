@@ -343,7 +343,7 @@ namespace WelraRel.LightsStudio.Demo
             // True once more than 0.4 s have passed since this row's last edit; every refresh that
             // checks it returns early while it is false. Because edited starts at -1 it is true
             // from the first frame, since unscaledTime is never negative.
-            bool Touched()
+            bool Settled()
             {
                 // Under half a second: long enough to outlast a drag's refreshes, short enough that a
                 // demo or code change is not blocked for noticeable time.
@@ -364,7 +364,7 @@ namespace WelraRel.LightsStudio.Demo
                     slider.RegisterValueChangedCallback(e => { Edit(); p.Set(e.newValue); });
                     m_Refresh.Add(() =>
                     {
-                        if (!Touched()) return;
+                        if (!Settled()) return;
                         // Approximately ignores tiny float differences, so a value that reads back
                         // with rounding noise does not move the slider.
                         if (p.Get() is float value && !Mathf.Approximately(value, slider.value)) slider.SetValueWithoutNotify(value);
@@ -379,7 +379,7 @@ namespace WelraRel.LightsStudio.Demo
                     slider.RegisterValueChangedCallback(e => { Edit(); p.Set(e.newValue); });
                     m_Refresh.Add(() =>
                     {
-                        if (!Touched()) return;
+                        if (!Settled()) return;
                         if (p.Get() is int value && value != slider.value) slider.SetValueWithoutNotify(value);
                     });
                     return slider;
@@ -391,7 +391,7 @@ namespace WelraRel.LightsStudio.Demo
                     toggle.RegisterValueChangedCallback(e => { Edit(); p.Set(e.newValue); });
                     m_Refresh.Add(() =>
                     {
-                        if (!Touched()) return;
+                        if (!Settled()) return;
                         if (p.Get() is bool value && value != toggle.value) toggle.SetValueWithoutNotify(value);
                     });
                     return toggle;
@@ -416,7 +416,7 @@ namespace WelraRel.LightsStudio.Demo
                         var value = current != null ? Nice(current.ToString()) : null;
                         // A null value, or one not among the choices, leaves the dropdown as it
                         // is.
-                        if (Touched() && value != null && value != dropdown.value && choices.Contains(value))
+                        if (Settled() && value != null && value != dropdown.value && choices.Contains(value))
                             dropdown.SetValueWithoutNotify(value);
                     });
                     return dropdown;
