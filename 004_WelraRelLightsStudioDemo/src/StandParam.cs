@@ -197,7 +197,7 @@ namespace WelraRel.LightsStudio.Demo
             object owner = Owner;
             // Only a method with no parameters matches, private ones included. If there is no such
             // method, nothing happens.
-            System.Reflection.MethodInfo method = owner?.GetType().GetMethod(Name,
+            MethodInfo method = owner?.GetType().GetMethod(Name,
                 BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance, null, Type.EmptyTypes, null);
             if (method != null)
                 method.Invoke(owner, null);
