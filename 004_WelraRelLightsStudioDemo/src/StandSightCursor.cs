@@ -32,7 +32,7 @@ namespace WelraRel.LightsStudio.Demo
             }
             // The z is the distance in front of the camera; with a perspective camera it picks the
             // plane the point lands on.
-            m_Point = (Vector2)cam.ScreenToWorldPoint(new Vector3(pointer.x, pointer.y, 10.0f));
+            m_Point = cam.ScreenToWorldPoint(new Vector3(pointer.x, pointer.y, 10.0f));
             seesPointer = sight.Sees(m_Point) ? "Yes" : "No";
         }
 
