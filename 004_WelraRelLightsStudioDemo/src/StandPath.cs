@@ -55,9 +55,9 @@ namespace WelraRel.LightsStudio.Demo
                 return;
             // This is one full loop in seconds. For example, points (0,0) and (2,0) at speed 1
             // with pause 0.5 give 4 + 1 = 5 s.
-            float walk = m_Length / speed + pause * points.Length;
+            float loop = m_Length / speed + pause * points.Length;
             // m_Time keeps growing, and the modulo wraps it back into the loop.
-            float t = m_Time % walk;
+            float t = m_Time % loop;
 
             Vector2 from = points[0], to = points[1];
             Moving = false;
