@@ -59,29 +59,29 @@ namespace WelraRel.LightsStudio.Demo
             // m_Time keeps growing, and the modulo wraps it back into the loop.
             float t = m_Time % loop;
 
-            Vector2 from = points[0], to = points[1];
+            Vector2 position = points[0], to = points[1];
             Moving = false;
             for (int i = 0; i < points.Length; i++)
             {
                 Vector2 a = points[i], b = points[(i + 1) % points.Length];
                 to = b;
                 // At each point the pause comes first, then the leg to the next point.
-                if (t < pause) { from = a; break; }
+                if (t < pause) { position = a; break; }
                 t -= pause;
                 float leg = Vector2.Distance(a, b) / speed;
-                if (t < leg) { from = Vector2.Lerp(a, b, t / leg); Moving = true; break; }
+                if (t < leg) { position = Vector2.Lerp(a, b, t / leg); Moving = true; break; }
                 t -= leg;
-                from = b;
+                position = b;
             }
 
             Vector2 prev = transform.localPosition;
-            transform.localPosition = new Vector3(from.x, from.y, transform.localPosition.z);
+            transform.localPosition = new Vector3(position.x, position.y, transform.localPosition.z);
             // Snapped placements don't count. Walked adds straight distance frame to frame, but
             // only while on a leg.
             if (Moving && !snap)
-                Walked += Vector2.Distance(prev, from);
+                Walked += Vector2.Distance(prev, position);
 
-            Vector2 dir = to - from;
+            Vector2 dir = to - position;
             // Two equal consecutive points give no direction, so the facing is left as it was.
             if (dir.sqrMagnitude < 1e-8f)
                 return;
