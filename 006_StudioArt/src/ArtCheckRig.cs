@@ -54,7 +54,7 @@ namespace StudioArt
         public static Color Kelvin(float k)
         {
             var t = k / 100f;
-            // Here t is hundredths of a Kelvin. Red is full up to t 66, and blue is zero at t 19
+            // Here t is the temperature in hundreds of Kelvin. Red is full up to t 66, and blue is zero at t 19
             // or below and full from 66. Kelvin(2700) gives t 27 and about (1, .65, .34).
             var r = t <= 66 ? 1f : Mathf.Clamp01(1.292936f * Mathf.Pow(t - 60, -.1332047f));
             var g = t <= 66 ? Mathf.Clamp01(.3900816f * Mathf.Log(t) - .6318414f)
