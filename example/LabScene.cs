@@ -1,4 +1,4 @@
-// The "lab" scene: the Lab demo (001) built in code as its scene would hold it: the camera with the feature, the game,
+// The "lab" scene: the Lab demo built in code as its scene would hold it: the camera with the feature, the game,
 // the HUD, the probe with its lamp, and seven rooms joined by exits and doors, with their props. `-room N` launches
 // into room N. After each frame it prints the one-shot sounds that played.
 using System;

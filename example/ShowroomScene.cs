@@ -1,4 +1,4 @@
-// The "showroom" scene: the Showroom demo (004) built in code as its scene would hold it: the camera with the feature,
+// The "showroom" scene: the Showroom demo built in code as its scene would hold it: the camera with the feature,
 // the director with its HUD, and seven stands with their parameter rows, compare and demo entries and stand components.
 // `-stand ID` opens that stand (the director reads it from the command line). After each frame it prints what changed
 // of the director (stand, selection, compare, demo, gizmo lines) and the clipboard.

@@ -1,4 +1,4 @@
-// The Lab demo (001) through the example's lab scene: the start card, rooms and exits, the probe's jobs, props, alarms,
+// The Lab demo through the example's lab scene: the start card, rooms and exits, the probe's jobs, props, alarms,
 // the reactor, the HUD and its Inspector; then the rules they rest on (field rules, exits, alarms, sound synthesis).
 using System;
 using System.Collections.Generic;

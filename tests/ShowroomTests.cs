@@ -1,4 +1,4 @@
-// The Showroom demo (004) through the example's showroom scene: the director's jobs (start, link, next and previous,
+// The Showroom demo through the example's showroom scene: the director's jobs (start, link, next and previous,
 // leaving, reset, gizmos, demo, compare, copy, drag, click select, cost meter), the HUD's (binding, list, rows of each
 // kind, read-back, groups, graph), each stand component; then the rules they rest on (StandParam's owner lookup,
 // reading, writing and converting; the demo sweep; the handle clamp; the stand's baseline and compare).

@@ -1,4 +1,4 @@
-// The lighting package (003) through the example's studio stage: the feature's two passes and the data it sets, each
+// The lighting package through the example's studio stage: the feature's two passes and the data it sets, each
 // component's job as the player loop and the feature join them, quality, formats, still frames and the shadow cache;
 // then the rules they rest on, with the worked examples from the code's comments as vectors.
 using System;
