@@ -395,7 +395,7 @@ namespace Example
             scene.SetActive(true);
             Layout(hud);
 
-            // promo NAMES [WIDTH HEIGHT]: records promo takes (002 Promo) into Recordings/Takes/, rooms stood in for first.
+            // promo NAMES [WIDTH HEIGHT]: records promo takes (Promo) into Recordings/Takes/, rooms stood in for first.
             Program.Commands["promo"] = w =>
             {
                 if (w.Length < 2) { Console.WriteLine("? promo NAMES [WIDTH HEIGHT]"); return; }
