@@ -403,7 +403,7 @@ namespace Example
                 Console.WriteLine("promo: " + Promo.PromoRecorder.Record(w[1], w.Length > 3 ? int.Parse(w[2]) : 320,
                     w.Length > 3 ? int.Parse(w[3]) : 180));
             };
-            // -passtiming: 005 part's PassTiming starts itself from the command line; frames run until it quits.
+            // -passtiming: PassTiming starts itself from the command line; frames run until it quits.
             bool timing = Array.IndexOf(args, "-passtiming") >= 0, recording = false;
             int heard = AudioSource.Plays.Count;
             Action report = null;
