@@ -1,4 +1,4 @@
-// The "artcheck" scene: 006 StudioArt's staging rig, built in code as its staging scene would hold it. Keys 1, 2, 3, 0
+// The "artcheck" scene: StudioArt's staging rig, built in code as its staging scene would hold it. Keys 1, 2, 3, 0
 // pick the light preset, P toggles the pixel close-up, O the orbit (e.g. `hold Digit2 1`, `hold P 1`).
 using System;
 using UnityEngine;

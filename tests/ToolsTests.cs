@@ -1,4 +1,4 @@
-// Tests of the tools: Promo (PromoRecorder), PassTiming, 006 StudioArt (ArtCheckRig, BlockTile).
+// Tests of the tools: Promo (PromoRecorder), PassTiming, StudioArt (ArtCheckRig, BlockTile).
 using System;
 using System.Globalization;
 using System.IO;
